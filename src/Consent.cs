@@ -129,6 +129,25 @@ namespace TorriFen
         /// </summary>
         public static void ScrollBy(float px) => Scroll = Mathf.Clamp(Scroll + px, 0f, MaxScroll);
 
+        /// <summary>
+        /// The thumbsticks' vertical axis, up positive: whichever stick is pushed further wins.
+        /// Any failure, or no controller poller, reads as a centred stick (0).
+        /// </summary>
+        public static float Stick()
+        {
+            ControllerInputPoller p = ControllerInputPoller.instance;
+            if (p == null) return 0f;
+            try
+            {
+                if (lStick == null) lStick = p.GetType().GetField("leftControllerPrimary2DAxis");
+                if (rStick == null) rStick = p.GetType().GetField("rightControllerPrimary2DAxis");
+                float l = lStick != null ? ((Vector2)lStick.GetValue(p)).y : 0f;
+                float r = rStick != null ? ((Vector2)rStick.GetValue(p)).y : 0f;
+                return Mathf.Abs(l) >= Mathf.Abs(r) ? l : r;
+            }
+            catch { return 0f; }
+        }
+
         public static void Start()
         {
             // The timer starts only if it isn't already running, so calling this every frame

@@ -284,6 +284,14 @@ namespace TorriFen
         public static ConfigEntry<int> ModWeather;
         public static ConfigEntry<float> ModTrailLength, ModSpawnSize;
 
+        // Movement and "overpowered" mods; MoveWarned records that the movement notice was accepted.
+        public static ConfigEntry<bool> MoveWarned, MoveFly, MoveNoclip, MoveIron, MoveSpeed, MoveDash, MoveStick, MoveLowGrav,
+            MoveLongArms, MovePlatforms, MoveWallWalk, MoveGrapple;
+        public static ConfigEntry<float> MoveFlySpeed, MoveIronPower, MoveSpeedMult, MoveDashPower, MoveWalkSpeed, MoveGravity,
+            MoveArmScale, MoveGrapplePull;
+        public static ConfigEntry<bool> OpTeleGun, OpAirJump, OpRewind, OpHover, OpJetpack, OpBlink, OpSize;
+        public static ConfigEntry<float> OpJumpPower, OpJetPower, OpBlinkDist, OpSizeScale;
+
         public static ConfigEntry<string> TermsAcceptedOn;
         public static ConfigEntry<bool> Speedo, Ghost, Metronome;
         public static ConfigEntry<bool> ComfortVignette, NightDimmer, IdleMute, ClapGesture, WristWidgets;
@@ -420,6 +428,38 @@ namespace TorriFen
             ModSpawnGravity = c.Bind("Mods", "SpawnGravity", true, "");
             ModSpawnSize = c.Bind("Mods", "SpawnSize", 1f, "");
             ModLaser = c.Bind("Mods", "LaserPointer", false, "");
+            // Every movement toggle starts off; the values sit inside the ranges of the Mods tab's sliders.
+            MoveWarned = c.Bind("Legal", "MovementNoticeAccepted", false, "Set when you accept the movement mods notice");
+            MoveFly = c.Bind("Movement", "Fly", false, "");
+            MoveFlySpeed = c.Bind("Movement", "FlySpeed", 12f, "");
+            MoveNoclip = c.Bind("Movement", "Noclip", false, "");
+            MoveIron = c.Bind("Movement", "IronMonke", false, "");
+            MoveIronPower = c.Bind("Movement", "IronMonkePower", 10f, "");
+            MoveSpeed = c.Bind("Movement", "SpeedBoost", false, "");
+            MoveSpeedMult = c.Bind("Movement", "SpeedMultiplier", 1.5f, "");
+            MoveDash = c.Bind("Movement", "Dash", false, "");
+            MoveDashPower = c.Bind("Movement", "DashPower", 12f, "");
+            MoveStick = c.Bind("Movement", "JoystickWalk", false, "");
+            MoveWalkSpeed = c.Bind("Movement", "WalkSpeed", 4f, "");
+            MoveLowGrav = c.Bind("Movement", "LowGravity", false, "");
+            MoveGravity = c.Bind("Movement", "Gravity", 0.3f, "Fraction of gravity kept");
+            MoveLongArms = c.Bind("Movement", "LongArms", false, "");
+            MoveArmScale = c.Bind("Movement", "ArmScale", 1.3f, "");
+            MovePlatforms = c.Bind("Movement", "Platforms", false, "");
+            MoveWallWalk = c.Bind("Movement", "WallWalk", false, "");
+            MoveGrapple = c.Bind("Movement", "Grapple", false, "");
+            MoveGrapplePull = c.Bind("Movement", "GrapplePull", 18f, "");
+            OpTeleGun = c.Bind("Overpowered", "TeleportGun", false, "");
+            OpAirJump = c.Bind("Overpowered", "AirJump", false, "");
+            OpJumpPower = c.Bind("Overpowered", "JumpPower", 6f, "");
+            OpRewind = c.Bind("Overpowered", "Rewind", false, "");
+            OpHover = c.Bind("Overpowered", "Hover", false, "");
+            OpJetpack = c.Bind("Overpowered", "Jetpack", false, "");
+            OpJetPower = c.Bind("Overpowered", "JetpackPower", 20f, "");
+            OpBlink = c.Bind("Overpowered", "Blink", false, "");
+            OpBlinkDist = c.Bind("Overpowered", "BlinkDistance", 6f, "");
+            OpSize = c.Bind("Overpowered", "SizeChanger", false, "");
+            OpSizeScale = c.Bind("Overpowered", "SizeScale", 0.5f, "");
             Speedo = c.Bind("Trainer", "Speedometer", false, "");
             Ghost = c.Bind("Trainer", "GhostReplay", false, "");
             Metronome = c.Bind("Trainer", "ClimbMetronome", false, "");

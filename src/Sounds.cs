@@ -172,6 +172,9 @@ namespace TorriFen
             I.Play(Get(PackFiles[pack]), .5f);
         }
 
+        /// <summary>A click on the pointer hand, the one not holding the menu.</summary>
+        public static void Click() => Click(S.MenuHand.Value != 0);
+
         public static int CustomCount => I == null ? 0 : I.custom.Count;
 
         /// <summary>A haptic buzz on the given hand, in the chosen pattern.</summary>

@@ -82,7 +82,9 @@ public static class UiKit
 		return img;
 	}
 
-	public static TextMeshProUGUI Txt(Transform parent, string s, float x, float y, float w, float h, float size, Color c, TextAlignmentOptions al, FontStyles st = FontStyles.Normal, bool rich = false, bool title = false)
+	public static Image Img(Transform parent, string name, float x, float y, float w, float h, Sprite s) => Img(parent, name, x, y, w, h, s, Color.white);
+
+	public static TextMeshProUGUI Txt(Transform parent, string s, float x, float y, float w, float h, float size, Color c, TextAlignmentOptions al = TextAlignmentOptions.Left, FontStyles st = FontStyles.Normal, bool rich = false, bool title = false)
 	{
 		GameObject go = new GameObject("txt", new Type[1] { typeof(RectTransform) });
 		go.transform.SetParent(parent, false);
@@ -165,7 +167,7 @@ public static class UiKit
 	/// <summary>
 	/// Registers the button with zs; its image starts dimmed and Tick turns it white while hovered.
 	/// </summary>
-	public static Zone Button(ZoneSet zs, Transform parent, string id, float x, float y, float w, float h, string label, bool active, Action act, TextAlignmentOptions al, float size, float reserveRight = 0f, Sprite icon = null, Color iconTint = default(Color))
+	public static Zone Button(ZoneSet zs, Transform parent, string id, float x, float y, float w, float h, string label, bool active, Action act, TextAlignmentOptions al = TextAlignmentOptions.Center, float size = 13f, float reserveRight = 0f, Sprite icon = null, Color iconTint = default(Color))
 	{
 		Theme current = Themes.Current;
 		if (active)
@@ -237,6 +239,9 @@ public static class UiKit
 			}
 		}
 	}
+
+	/// <summary>The header form: the panel's top-left box, leaving room for a close button.</summary>
+	public static TextMeshProUGUI Title(Transform parent, string s) => Title(parent, s, 18f, 12f, ((RectTransform)parent).rect.width - 80f, 26f, 18f);
 
 	public static TextMeshProUGUI Title(Transform parent, string s, float x, float y, float w, float h, float size)
 	{

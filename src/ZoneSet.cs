@@ -169,6 +169,8 @@ public class ZoneSet
 		return pressed;
 	}
 
+	public Zone Button(Transform parent, string id, float x, float y, float w, float h, string label, bool active, Action act, TMPro.TextAlignmentOptions al = TMPro.TextAlignmentOptions.Center, float size = 13f) => UiKit.Button(this, parent, id, x, y, w, h, label, active, act, al, size);
+
 	private void Fire(Zone z, bool pointerLeft, Vector2 local)
 	{
 		// Blocks another pointer press for 0.18 seconds.
