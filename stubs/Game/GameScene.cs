@@ -63,7 +63,7 @@ public static class GameScene
         var capsule = body.AddComponent<CapsuleCollider>();
         var cam = Child(root.transform, "Main Camera", new Vector3(0f, 0.3f, 0f));
         cam.tag = "MainCamera";
-        cam.AddComponent<Camera>();
+        cam.AddComponent<Camera>().nearClipPlane = 0.01f;   // a VR head camera's near plane
         var headGo = Child(cam.transform, "HeadCollider", Vector3.zero);
         headGo.layer = PlayerLayer;
         var head = headGo.AddComponent<SphereCollider>();

@@ -35,8 +35,6 @@ namespace Photon.Realtime
                 if (kv.Value == null) CustomProperties.Remove(kv.Key); else CustomProperties[kv.Key] = kv.Value;
             return true;
         }
-
-        public override string ToString() => $"#{ActorNumber:00} '{NickName}'";
     }
 
     public class RoomOptions
@@ -90,13 +88,6 @@ namespace Photon.Realtime
             if (!Players.Remove(player.ActorNumber)) return;
             player.RoomReference = null;
             if (player.ActorNumber == MasterClientId) MasterClientId = Players.Count > 0 ? Players.Keys.Min() : 0;
-        }
-
-        public bool SetMasterClient(Player player)
-        {
-            if (!Players.ContainsKey(player.ActorNumber)) return false;
-            MasterClientId = player.ActorNumber;
-            return true;
         }
     }
 

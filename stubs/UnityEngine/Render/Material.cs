@@ -23,6 +23,7 @@ namespace UnityEngine
             { "Unlit/Color", new[] { "_Color" } },
             { "Unlit/Texture", new[] { "_MainTex" } },
             { "Unlit/Transparent", new[] { "_MainTex" } },
+            { "TextMeshPro/Distance Field", new[] { "_FaceColor", "_MainTex", "_OutlineColor", "_OutlineWidth", "_UnderlayColor", "_UnderlaySoftness", "_UnderlayDilate", "_UnderlayOffsetX", "_UnderlayOffsetY" } },
         };
         static readonly Dictionary<string, Shader> found = new Dictionary<string, Shader>();
         static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
@@ -74,7 +75,7 @@ namespace UnityEngine
         readonly HashSet<string> keywords = new HashSet<string>();
         int queue = -1;
 
-        public Material(Shader shader) { sh = shader; name = ""; }
+        public Material(Shader shader) { sh = shader; }
 
         public Material(Material source)
         {

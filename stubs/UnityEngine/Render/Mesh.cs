@@ -18,8 +18,6 @@ namespace UnityEngine
         Vector3[] verts = new Vector3[0];
         List<int[]> subs = new List<int[]> { new int[0] };
 
-        public Mesh() { name = ""; }
-
         public IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
         public Vector3[] normals { get; set; } = new Vector3[0];
