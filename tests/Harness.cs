@@ -40,6 +40,7 @@ namespace TorriFen.Tests
             FreshStatics();
             Driver.Reset();
             Driver.Exceptions.Clear();
+            BepInEx.Logging.ManualLogSource.Errors.Clear();
             License.Now = License.State.NoKey;
             GUIUtility.systemCopyBuffer = "";
             Root = Path.Combine(Path.GetTempPath(), "tum-tests", Guid.NewGuid().ToString("N"));
@@ -65,7 +66,9 @@ namespace TorriFen.Tests
             return p;
         }
 
-        public static void NoErrors() => Assert(Driver.Exceptions.Count == 0, string.Join("\n", Driver.Exceptions.Select(e => e.ToString())));
+        /// <summary>No exception reached the frame loop and no error was logged.</summary>
+        public static void NoErrors() => Assert(Driver.Exceptions.Count == 0 && BepInEx.Logging.ManualLogSource.Errors.Count == 0,
+            string.Join("\n", Driver.Exceptions.Select(e => e.ToString()).Concat(BepInEx.Logging.ManualLogSource.Errors)));
 
         private static void Assert(bool ok, string why) { if (!ok) throw new Xunit.Sdk.XunitException(why); }
     }
