@@ -49,6 +49,26 @@ namespace TorriFen.Tests
         }
     }
 
+    public class PerfTests
+    {
+        private static double Ms() => double.Parse(Perf.Text.Split(' ')[0], System.Globalization.CultureInfo.InvariantCulture);
+
+        [Fact]
+        public void EachFramesTotalIsFoldedOnceByALaterFrame()
+        {
+            UnityEngine.Driver.Reset();
+            for (int i = 0; i < 2; i++) { UnityEngine.Driver.Frame(); Perf.Begin(); Perf.End(); }
+            UnityEngine.Driver.Frame();
+            Perf.Begin(); System.Threading.Thread.Sleep(10); Perf.End();
+            double mid = Ms();
+            Perf.Begin(); System.Threading.Thread.Sleep(10); Perf.End();   // pairs in one frame add up, not yet folded
+            Assert.Equal(mid, Ms());
+            UnityEngine.Driver.Frame();
+            Perf.Begin(); Perf.End();
+            Assert.True(Ms() - mid * 0.95 >= 20 * 0.05 - 0.01, Perf.Text);
+        }
+    }
+
     public class TimelineTests
     {
         [Fact]
