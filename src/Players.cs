@@ -148,6 +148,8 @@ namespace TorriFen
                 // Without a camera every distance is 0, and the sort then leaves the rigs in their
                 // enumeration order.
                 p.Dist = cam != null ? Vector3.Distance(cam.transform.position, rig.transform.position) : 0;
+                // Listed before the checks run, so a flag raised below finds the player by actor.
+                All.Add(p);
 
                 Player rp = PhotonNetwork.CurrentRoom?.GetPlayer(p.Actor);
                 if (rp?.CustomProperties != null)
@@ -163,7 +165,6 @@ namespace TorriFen
                 CheatCheck.ScanChecks(p, Reflect.Get<string>(player, "NickName") ?? "");
                 foreach (CheatCheck.FlagInfo f in CheatCheck.Flags(p.Actor))
                     p.Cheats.Add(f.Name + " - " + CheatCheck.Level(f));
-                All.Add(p);
             }
             CheatCheck.LearnFromLobby(keyLists);
             All.Sort((a, b) => a.Dist.CompareTo(b.Dist));
