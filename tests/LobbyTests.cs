@@ -157,14 +157,17 @@ namespace TorriFen.Tests
             Assert.Equal("ABC", S.Favorites.Value);
             Lobby.Touch("Join by code");
             foreach (var k in new[] { "X", "Y", "7", "DEL", "Z", "JOIN" }) Menu.Touch(k);
+            Driver.Seconds(0.5f);
             Assert.Equal("XYZ", PhotonNetwork.CurrentRoom.Name);
             Menu.Touch("Back");
             Driver.Seconds(0.6f);
             Lobby.Seek("Favorites (1)");
             Lobby.Touch("Rejoin last room");
+            Driver.Seconds(0.5f);
             Assert.Equal("ABC", PhotonNetwork.CurrentRoom.Name);
             Assert.Equal("ABC;XYZ", S.History.Value);
             Lobby.Touch("XYZ");
+            Driver.Seconds(0.5f);
             Assert.Equal("XYZ", PhotonNetwork.CurrentRoom.Name);
             Lobby.Touch("join / remove");
             Lobby.Touch("Remove favorite");

@@ -103,6 +103,27 @@ namespace TorriFen.Tests
         }
 
         [Fact]
+        public void VerdictsStayInTheRoomTheyWereMadeIn()
+        {
+            Lobby.Start();
+            var fox = Lobby.Add("Fox");
+            int actor = fox.Creator.ActorNumber;
+            PhotonNetwork.NetworkingClient.OnEvent(new ExitGames.Client.Photon.EventData { Code = 68, Sender = actor, CustomData = new object[] { "kick" } });
+            Driver.Seconds(0.6f);
+            Assert.NotEmpty(Lobby.P("Fox").Cheats);
+            Menu.Tab("Room");
+            Lobby.Touch("Join by code");
+            foreach (var k in new[] { "N", "E", "W", "JOIN" }) Menu.Touch(k);
+            Driver.Seconds(1.5f);
+            Assert.Equal("NEW", PhotonNetwork.CurrentRoom.Name);
+            Lobby.Add("Amy");
+            Assert.Equal(actor, Lobby.P("Amy").Actor);
+            Assert.Empty(Lobby.P("Amy").Cheats);
+            Assert.Contains(Timeline.Events, e => e.EndsWith("Left ABC"));
+            Game.NoErrors();
+        }
+
+        [Fact]
         public void CheckerSettingsSwitchChecksOff()
         {
             Lobby.Start();

@@ -40,11 +40,17 @@ namespace GorillaNetworking
 
         void Awake() { Instance = this; }
 
+        string pending;
+        float joinAt;
+
         // As the computer's room code does: leave the current room, connect if needed, then join the
         // room (created private if new) under the computer's name, queue and game mode in the current zone.
+        // Out of a room the join is at once; from inside one the game first goes back to the master
+        // server, so the next room is joined half a second later.
         public void AttemptToJoinSpecificRoom(string roomID)
         {
-            if (PhotonNetwork.InRoom) PhotonNetwork.LeaveRoom();
+            if (PhotonNetwork.InRoom) { PhotonNetwork.LeaveRoom(); pending = roomID; joinAt = Time.unscaledTime + 0.5f; return; }
+            pending = null;
             if (!PhotonNetwork.IsConnected) PhotonNetwork.ConnectUsingSettings();
             var computer = GorillaComputer.instance;
             PhotonNetwork.LocalPlayer.NickName = computer.savedName;
@@ -56,6 +62,13 @@ namespace GorillaNetworking
                 MaxPlayers = maxPlayers,
                 CustomRoomProperties = new Hashtable { { "gameMode", zone + computer.currentQueue + mode.ToString().ToUpperInvariant() } },
             });
+        }
+
+        void Update()
+        {
+            // A room joined some other way meanwhile wins.
+            if (pending == null || Time.unscaledTime < joinAt) return;
+            if (PhotonNetwork.InRoom) pending = null; else AttemptToJoinSpecificRoom(pending);
         }
     }
 }
