@@ -251,17 +251,20 @@ namespace TorriFen.Tests
             Lobby.Touch("Cheating  (confirmed)");
             Lobby.Touch("Cheating  (confirmed)");
             Assert.Single(GorillaPlayerScoreboardLine.reports);
+            Lobby.Touch("Report: Toxicity");
+            Lobby.Touch("Tap again to confirm");
+            Assert.Equal(GorillaPlayerLineButton.ButtonType.Toxicity, GorillaPlayerScoreboardLine.reports[1].reason);
             Menu.Touch("Back");
-            Lobby.See("Sent this session", "1");
+            Lobby.See("Sent this session", "2");
             UnityEngine.Object.Destroy(Lobby.Line(bob).gameObject);
             Driver.Seconds(2.1f);
             Lobby.Touch("Bob");
             Lobby.Touch("Report: Hate Speech");
             Driver.Seconds(3.1f);
             Lobby.Touch("Report: Hate Speech");
-            Assert.Single(GorillaPlayerScoreboardLine.reports);
+            Assert.Equal(2, GorillaPlayerScoreboardLine.reports.Count);
             Lobby.Touch("Tap again to confirm");
-            Assert.Equal((bob.Creator.UserId, "Bob", GorillaPlayerLineButton.ButtonType.HateSpeech), GorillaPlayerScoreboardLine.reports[1]);
+            Assert.Equal((bob.Creator.UserId, "Bob", GorillaPlayerLineButton.ButtonType.HateSpeech), GorillaPlayerScoreboardLine.reports[2]);
             Lobby.See("Hate Speech  (sent)", "Bob (Hate Speech): Sent, not confirmed");
             Game.NoErrors();
         }

@@ -67,6 +67,8 @@ namespace TorriFen.Tests
             Lobby.See("1 OF 2", "Ann !", "Ben !", "Void menu open right now", "live");
             Menu.Touch("NEXT >");
             Lobby.See("2 OF 2", "Gorilla Watch", "not a cheat");
+            Lobby.Touch("Ben !");
+            Lobby.See("1 OF 2", "Void menu open right now");
             Game.NoErrors();
         }
 
@@ -177,6 +179,25 @@ namespace TorriFen.Tests
             Assert.Equal(id, GUIUtility.systemCopyBuffer);
             Lobby.Touch("Report this player");
             Lobby.See("Reporting", "Report: Cheating");
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void AccountAgeFallsBackToTheProfileAndSaysWhenTheGameBlocksIt()
+        {
+            Lobby.Start();
+            PlayFab.PlayFabServer.AllowAccountInfo = false;
+            Lobby.Add("Ann");
+            Menu.Tab("Players");
+            Lobby.Touch("Ann");
+            Driver.Seconds(0.6f);
+            Lobby.See(DateTime.UtcNow.AddDays(-365).ToString("MMM d, yyyy"));
+            Menu.Touch("Back");
+            PlayFab.PlayFabServer.AllowProfileCreated = false;
+            Lobby.Add("Bob");
+            Lobby.Touch("Bob");
+            Driver.Seconds(0.6f);
+            Lobby.See("Blocked by game (NotAuthorized)");
             Game.NoErrors();
         }
 

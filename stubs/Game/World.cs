@@ -55,7 +55,7 @@ public class GorillaPlayerScoreboardLine : MonoBehaviour
     public bool reportInProgress, reported, reportedHateSpeech, reportedCheating, reportedToxicity;
 
     // Mute is remembered per user id and silences the player's voice; Report opens the reasons, and
-    // a reason sends the report once per line.
+    // each reason is sent once per line.
     public void PressButton(bool isOn, GorillaPlayerLineButton.ButtonType buttonType)
     {
         switch (buttonType)
@@ -68,14 +68,16 @@ public class GorillaPlayerScoreboardLine : MonoBehaviour
                     if (a.GetComponent<Speaker>() != null) a.mute = isOn;
                 break;
             case GorillaPlayerLineButton.ButtonType.Report:
-                reportInProgress = !reported;
+                reportInProgress = true;
                 break;
             case GorillaPlayerLineButton.ButtonType.Cancel:
                 reportInProgress = false;
                 break;
             default:
                 if (!reportInProgress) return;
-                ReportPlayer(linePlayer.UserId, buttonType, linePlayer.NickName);
+                bool before = buttonType == GorillaPlayerLineButton.ButtonType.HateSpeech ? reportedHateSpeech
+                    : buttonType == GorillaPlayerLineButton.ButtonType.Cheating ? reportedCheating : reportedToxicity;
+                if (!before) ReportPlayer(linePlayer.UserId, buttonType, linePlayer.NickName);
                 reportInProgress = false;
                 reported = true;
                 reportedHateSpeech |= buttonType == GorillaPlayerLineButton.ButtonType.HateSpeech;
