@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Photon.Pun;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace TorriFen.Tests
 {
@@ -13,12 +11,14 @@ namespace TorriFen.Tests
     public static class Lobby
     {
         public static readonly HashSet<string> Toasts = new HashSet<string>();
+        static bool on;
         static Lobby()
         {
-            // Every toast card drawn, title and body.
+            // Every toast card drawn, title and body, while a lobby test runs.
+            Driver.OnReset += () => on = false;
             Driver.AfterGUI += () =>
             {
-                foreach (var t in UnityEngine.Object.FindObjectsByType<TMPro.TMP_Text>(FindObjectsSortMode.None))
+                if (on) foreach (var t in UnityEngine.Object.FindObjectsByType<TMPro.TMP_Text>(FindObjectsSortMode.None))
                     if (t.gameObject.activeInHierarchy && t.transform.root.name == "ElvomexToasts") Toasts.Add(t.text);
             };
         }
@@ -27,6 +27,7 @@ namespace TorriFen.Tests
         {
             Game.Unlocked();
             Toasts.Clear();
+            on = true;
             if (room != null) Join(room);
             Menu.Open();
             if (Menu.Shows("Skip")) Menu.Touch("Skip");
@@ -193,6 +194,9 @@ namespace TorriFen.Tests
             Driver.Seconds(0.6f);
             Menu.Tab("Voice");
             Lobby.See("TALKING", "||||||");
+            GorillaNetworking.GorillaComputer.instance.pttType = "PUSH TO TALK";
+            Driver.Seconds(0.6f);
+            Lobby.See("PTT");
             Lobby.Touch("Mute everyone (leaderboard)");
             Assert.False(Lobby.Line(ann).muteButton.isOn);
             Lobby.Touch("Tap again to confirm");
