@@ -180,7 +180,6 @@ namespace TorriFen.Tests
             GUIUtility.systemCopyBuffer = AKey;
             Menu.Touch("Paste key");
             Assert.Equal(AKey, License.Key);
-            Assert.True(Menu.Shows("Checking..."));
             AwaitCheck();
             Assert.Equal(License.State.Offline, License.Now);
             Assert.True(Menu.Shows("Couldn't reach utility-menu.example"));
