@@ -1,0 +1,312 @@
+using System.Collections.Generic;
+using System.Linq;
+using ExitGames.Client.Photon;
+using GorillaLocomotion;
+using GorillaNetworking;
+using Photon.Pun;
+using Photon.Realtime;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+namespace TorriFen.Tests
+{
+    /// <summary>The Mods tab: the notice, the lobby lock, and each job started by its own item and input.</summary>
+    public class ModsTests
+    {
+        static ControllerInputPoller P => ControllerInputPoller.instance;
+        static GTPlayer Player => GTPlayer.Instance;
+        static Rigidbody Body => Player.playerRigidBody;
+
+        // Behind the gates with the notice accepted, on the Mods tab (and a sub-page).
+        static void Mods(string sub = null)
+        {
+            Game.Unlocked();
+            S.MoveWarned.Value = true;
+            Menu.Tab("Mods");
+            if (sub != null) Menu.Touch(sub);
+        }
+
+        // Pages on until the text shows.
+        static void Find(string words) { for (int i = 0; i < 8 && !Menu.Shows(words); i++) Menu.Touch(">"); }
+        static void Press(string words) { Find(words); Menu.Touch(words); }
+
+        // Puts the pointer finger on a slider's track at a fraction of its length.
+        static void Slide(string label, float at)
+        {
+            Find(label);
+            var track = (RectTransform)Menu.Visible().First(t => Menu.Plain(t.text) == label).transform.parent.Find("track");
+            var c = new Vector3[4];
+            track.GetWorldCorners(c);
+            var hand = G.Hand(S.MenuHand.Value != 0);
+            var was = hand.position;
+            hand.position = Vector3.Lerp(c[0], c[3], at) + (c[1] - c[0]) * 0.5f - hand.forward * S.Reach.Value;
+            Driver.Frame();
+            hand.position = was;
+            Driver.Frames(2);
+        }
+
+        static bool Toasted(string words) => Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None)
+            .Any(t => t.transform.root.name == "ElvomexToasts" && t.text.Contains(words));
+
+        // The body somewhere else, at rest.
+        static void Put(Vector3 at) => Player.TeleportTo(at, Player.transform.rotation);
+
+        static GameObject Box(Vector3 at, Vector3 size)
+        {
+            var g = new GameObject("Block");
+            g.transform.position = at;
+            g.AddComponent<BoxCollider>().size = size;
+            return g;
+        }
+
+        static void Public(string mode = "forestDEFAULTINFECTION")
+        {
+            PhotonNetwork.LeaveRoom();
+            PhotonNetwork.JoinOrCreateRoom("PUB" + mode.Length, new RoomOptions { IsVisible = true, MaxPlayers = 10, CustomRoomProperties = new Hashtable { { "gameMode", mode } } });
+        }
+
+        // ---------------------------------------------------------------- notice and lock
+
+        [Fact]
+        public void MovementNoticeHasTwoPagesNotNowLeavesAndAcceptingOpensTheMods()
+        {
+            Game.Unlocked();
+            Menu.Tab("Mods");
+            Assert.True(Menu.Shows("We are NOT responsible"));
+            Menu.Touch("Not now");
+            Assert.False(Consent.MoveFlow || Menu.Shows("Not now"));
+            Assert.False(S.MoveWarned.Value);
+            Menu.Tab("Mods");
+            Driver.Seconds(2.1f);
+            Menu.Touch("Accept");
+            Assert.True(Menu.Shows("only work in private and modded lobbies"));
+            Driver.Seconds(2.1f);
+            Menu.Touch("I understand");
+            Assert.True(S.MoveWarned.Value);
+            Assert.True(Menu.Shows("Fly (hold A)"));
+            Assert.True(Toasted("Mods unlocked"));
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void LobbyLockAllowsOfflinePrivateAndModdedAndSwitchesAllOffInPublic()
+        {
+            Mods();
+            Assert.True(Menu.Shows("Offline: movement mods are available"));
+            PhotonNetworkController.Instance.AttemptToJoinSpecificRoom("PRIV");
+            Driver.Frame();
+            Assert.False(Movement.Allowed);                        // 3 s settle after a room change
+            Driver.Seconds(3.1f);
+            Assert.True(Movement.Allowed);
+            Press("Fly (hold A)");
+            Press("Teleport gun");
+            Assert.True(S.MoveFly.Value && S.OpTeleGun.Value);
+            Public();
+            Driver.Seconds(3.5f);
+            Assert.False(Movement.Allowed);
+            Assert.False(S.MoveFly.Value || S.OpTeleGun.Value);
+            Assert.True(Toasted("Movement mods off") && Toasted("Overpowered mods off"));
+            Menu.Tab("Mods");
+            Assert.True(Menu.Shows("Public lobby: movement mods are locked"));
+            Assert.False(Menu.Shows("Fly (hold A)"));
+            Public("MODDED_forestDEFAULTINFECTION");
+            Driver.Seconds(3.1f);
+            Assert.True(Movement.Allowed);
+            PhotonNetwork.LeaveRoom();
+            Driver.Frame();
+            Assert.True(Movement.Allowed);
+            Game.NoErrors();
+        }
+
+        // ---------------------------------------------------------------- movement
+
+        [Fact]
+        public void FlyHoldingAMovesAlongTheGazeAtTheSliderSpeed()
+        {
+            Mods();
+            Press("Fly (hold A)");
+            Slide("Fly speed", 1f);
+            Assert.Equal(30f, S.MoveFlySpeed.Value);
+            P.rightControllerPrimaryButton = true;
+            Driver.Seconds(1f);
+            Assert.Equal(30f, Body.velocity.z, 2);
+            Assert.True(Body.position.z > 25f && Body.position.y > 0.25f);
+            Assert.False(Body.useGravity);
+            P.rightControllerPrimaryButton = false;
+            Press("Fly (hold A)");
+            Driver.Frames(3);
+            Assert.True(Body.useGravity);
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void NoclipEmptiesTheLayersAndBodyColliderAndPutsThemBack()
+        {
+            Mods();
+            Press("Noclip (hold A to fly)");
+            Driver.Frames(2);
+            Assert.Equal(0, Player.locomotionEnabledLayers.value);
+            Assert.False(Player.bodyCollider.enabled);
+            Put(new Vector3(0, 5, 0));
+            Driver.Seconds(0.5f);
+            Assert.True(Body.position.y > 4.9f);                   // no gravity
+            Press("Noclip (hold A to fly)");
+            Driver.Frames(2);
+            Assert.Equal(~(1 << 2), Player.locomotionEnabledLayers.value);
+            Assert.True(Player.bodyCollider.enabled && Body.useGravity);
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void IronMonkePushesAlongTheHandsWithTheThrust()
+        {
+            Mods();
+            Press("Iron Monke (hold triggers)");
+            Slide("Thrust", 1f);
+            P.leftControllerIndexFloat = 1f;
+            Driver.Seconds(1f);
+            Assert.InRange(Body.velocity.x, 23f, 26f);
+            P.rightControllerIndexFloat = 1f;                      // the right hand pushes the other way
+            Driver.Frames(2);
+            var v = Body.velocity.x;
+            Driver.Seconds(0.5f);
+            Assert.Equal(v, Body.velocity.x, 1);
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void SpeedBoostScalesTheJumpValuesAndRestoresThem()
+        {
+            Mods();
+            Press("Speed boost");
+            Slide("Speed", 1f);
+            Driver.Frames(2);
+            Assert.Equal(6.5f * 4f, Player.maxJumpSpeed, 3);
+            Assert.Equal(1.1f * 4f, Player.jumpMultiplier, 3);
+            Press("Speed boost");
+            Driver.Frames(2);
+            Assert.Equal(6.5f, Player.maxJumpSpeed);
+            Assert.Equal(1.1f, Player.jumpMultiplier);
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void DashTapXOncePerCooldown()
+        {
+            Mods();
+            Press("Dash (tap X)");
+            Slide("Dash power", 1f);
+            Put(new Vector3(0, 20, 0));
+            P.leftControllerPrimaryButton = true;
+            Driver.Frame();
+            Assert.Equal(25f, Body.velocity.z, 1);
+            Body.velocity = Vector3.zero;
+            Driver.Frames(40);                                     // held: one dash only
+            Assert.True(Body.velocity.z < 1f);
+            P.leftControllerPrimaryButton = false; Driver.Frame();
+            P.leftControllerPrimaryButton = true; Driver.Frame();
+            Assert.Equal(25f, Body.velocity.z, 1);
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void JoystickWalkEasesTowardTheStickRelativeToTheHead()
+        {
+            Mods();
+            Press("Joystick walk (left stick)");
+            Slide("Walk speed", 1f);
+            P.leftControllerPrimary2DAxis = new Vector2(1, 0);
+            Driver.Seconds(1f);
+            Assert.Equal(10f, Body.velocity.x, 1);
+            Assert.Equal(0f, Body.velocity.z, 1);
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void LowGravityKeepsTheSliderFraction()
+        {
+            Mods();
+            Press("Low gravity");
+            Slide("Gravity", 0f);
+            Put(new Vector3(0, 10, 0));
+            Driver.Seconds(1f);
+            Assert.Equal(10f, Body.position.y, 1);
+            Slide("Gravity", 1f);                                  // 0.9 kept
+            Body.velocity = Vector3.zero;
+            Driver.Seconds(1f);
+            Assert.Equal(-9.81f * 0.9f, Body.velocity.y, 0);
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void LongArmsScalesThePlayerAndSizeChangerMultiplies()
+        {
+            Mods();
+            Press("Long arms");
+            Slide("Arm length", 1f);
+            Driver.Frames(2);
+            Assert.Equal(1.6f, Player.transform.localScale.x, 3);
+            Press("Size changer");
+            Slide("Size", 0f);
+            Driver.Frames(2);
+            Assert.Equal(1.6f * 0.3f, Player.transform.localScale.y, 3);
+            Press("Long arms");
+            Press("Size changer");
+            Driver.Frames(2);
+            Assert.Equal(Vector3.one, Player.transform.localScale);
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void PlatformsAppearUnderAHeldGripAndCanBeClimbed()
+        {
+            Mods();
+            Press("Platforms (hold grip)");
+            P.rightGrab = true;
+            Driver.Frame();
+            var plat = GameObject.Find("ElvomexPlatform");
+            var hand = G.Hand(false);
+            Assert.Equal(hand.position.y - 0.07f, plat.transform.position.y, 3);
+            float y = Body.position.y;
+            for (int i = 0; i < 10; i++) { hand.position += Vector3.down * 0.03f; Driver.Frame(); }
+            Assert.True(Body.position.y > y + 0.15f);               // pushing down on it lifts the body
+            P.rightGrab = false;
+            Driver.Frame();
+            Assert.Null(GameObject.Find("ElvomexPlatform"));
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void WallWalkHoldsTheBodyOnASteepSurface()
+        {
+            Mods();
+            Press("Wall walk (touch a wall)");
+            Put(new Vector3(0, 5, 0));
+            Box(new Vector3(0.4f, 5, 0.25f), new Vector3(0.1f, 4, 4));
+            G.Hand(false).rotation = Quaternion.Euler(0, 0, 90);   // palm toward the wall
+            Driver.Seconds(0.2f);
+            Assert.False(Body.useGravity);
+            Assert.True(Body.velocity.x > 0f && Body.position.y > 4.95f);                // free fall would be 4.8
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void GrappleHoldBHooksAndPullsWithTheSliderForce()
+        {
+            Mods();
+            Press("Grapple (hold B)");
+            Slide("Grapple pull", 1f);
+            Box(new Vector3(0.2f, 0.3f, 30), new Vector3(2, 2, 2));
+            Put(new Vector3(0, 0.31f, 0));
+            P.rightControllerSecondaryButton = true;
+            Driver.Seconds(0.5f);
+            Assert.InRange(Body.velocity.z, 15f, 21f);
+            Assert.True(GameObject.Find("ElvomexGrappleLine").GetComponent<LineRenderer>().enabled);
+            P.rightControllerSecondaryButton = false;
+            Driver.Frame();
+            Assert.False(GameObject.Find("ElvomexGrappleLine").GetComponent<LineRenderer>().enabled);
+            Game.NoErrors();
+        }
+    }
+}
