@@ -46,8 +46,13 @@ namespace TorriFen.Tests
             Driver.Frames(2);
         }
 
-        static bool Toasted(string words) => Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None)
-            .Any(t => t.transform.root.name == "ElvomexToasts" && t.text.Contains(words));
+        // A toast shows at once or, with four cards up, once one has gone (4 s).
+        static bool Toasted(string words)
+        {
+            for (int i = 0; i < 300; i++, Driver.Frame())
+                if (Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None).Any(t => t.transform.root.name == "ElvomexToasts" && t.text.Contains(words))) return true;
+            return false;
+        }
 
         // The body somewhere else, at rest.
         static void Put(Vector3 at) => Player.TeleportTo(at, Player.transform.rotation);
@@ -306,6 +311,130 @@ namespace TorriFen.Tests
             P.rightControllerSecondaryButton = false;
             Driver.Frame();
             Assert.False(GameObject.Find("ElvomexGrappleLine").GetComponent<LineRenderer>().enabled);
+            Game.NoErrors();
+        }
+
+        // ---------------------------------------------------------------- overpowered
+
+        static void CloseMenu() { Menu.Key(UnityEngine.InputSystem.Key.Tab); Driver.Frames(30); }
+
+        [Fact]
+        public void TeleportGunAimsWithTheFreeTriggerAndLandsOnRelease()
+        {
+            Mods();
+            Press("Teleport gun (hold right trigger, let go)");
+            G.Hand(false).rotation = Quaternion.Euler(10, 0, 0);  // a little down, at the floor ahead
+            P.rightControllerIndexFloat = 1f;
+            Driver.Frames(2);
+            Assert.True(GameObject.Find("ElvomexTeleportBeam").GetComponent<LineRenderer>().enabled);
+            var mark = GameObject.Find("ElvomexTeleportMarker").transform.position;
+            P.rightControllerIndexFloat = 0f;
+            Driver.Frame();
+            Assert.Equal(mark.x, G.Head.position.x, 2);
+            Assert.Equal(mark.z, G.Head.position.z, 2);
+            Assert.Equal(0.35f + 0.55f, G.Head.position.y, 1);   // 0.35 off the floor, head 0.55 above
+            Assert.Null(GameObject.Find("ElvomexTeleportMarker"));
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void AirJumpTwicePerLandingWithTheJumpPower()
+        {
+            Mods();
+            Press("Air jump (tap left trigger in the air)");
+            Slide("Jump power", 1f);
+            Put(new Vector3(0, 10, 0));
+            Driver.Frames(5);
+            for (int i = 0; i < 3; i++)
+            {
+                float vy = Body.velocity.y;
+                P.leftControllerIndexFloat = 1f; Driver.Frame();
+                P.leftControllerIndexFloat = 0f;
+                if (i < 2) Assert.Equal(Mathf.Max(vy, 0) + 14f, Body.velocity.y, 0);
+                else Assert.True(Body.velocity.y < vy);            // no third jump
+                Driver.Frame();
+            }
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void RewindNowGoesBackToTheOldestRecordedPlace()
+        {
+            Mods();
+            Press("Rewind now");
+            Assert.True(Toasted("Turn Rewind on first"));
+            Press("Rewind (keeps your last 5 seconds)");
+            var start = G.Head.position;
+            Driver.Seconds(1f);
+            Put(new Vector3(6, 0.3f, 6));
+            Driver.Seconds(1f);
+            Press("Rewind now");
+            Assert.True(Vector3.Distance(start, G.Head.position) < 0.05f);
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void CheckpointSavesAndReturnsAndIsDroppedOnARoomChange()
+        {
+            Mods();
+            Press("Save checkpoint here");
+            Assert.True(Toasted("Checkpoint saved") && Menu.Shows("saved"));
+            var at = G.Head.position;
+            Put(new Vector3(8, 0.3f, -4));
+            Driver.Frames(30);                                     // the menu catches up with the hand
+            Menu.Touch("Go to checkpoint");
+            Assert.True(Vector3.Distance(at, G.Head.position) < 0.05f);
+            PhotonNetworkController.Instance.AttemptToJoinSpecificRoom("PRIV");
+            Driver.Seconds(3.1f);
+            Assert.False(OpMods.HasCheckpoint);
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void HoverHoldsTheBodyWhileBothGripsAreHeld()
+        {
+            Mods();
+            Press("Hover (hold both grips)");
+            Put(new Vector3(0, 5, 0));
+            P.leftGrab = P.rightGrab = true;
+            Driver.Seconds(1f);
+            Assert.Equal(5f, Body.position.y, 1);
+            P.rightGrab = false;
+            Driver.Seconds(0.5f);
+            Assert.True(Body.position.y < 4f);
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void JetpackLiftsWithTheFreeStickOnlyWithTheMenuClosed()
+        {
+            Mods();
+            Press("Jetpack (hold right stick up)");
+            Slide("Jetpack power", 1f);
+            P.rightControllerPrimary2DAxis = new Vector2(0, 1);
+            Driver.Seconds(0.5f);
+            Assert.True(Body.velocity.y <= 0f);                    // the menu uses the sticks
+            CloseMenu();
+            Driver.Seconds(2f);
+            Assert.Equal(12f, Body.velocity.y, 1);                  // capped
+            Assert.True(Body.position.y > 10f && Body.velocity.z > 0f);
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void BlinkHopsAlongTheGazeAndStopsShortOfWalls()
+        {
+            Mods();
+            Press("Blink (flick left stick up)");
+            Slide("Blink distance", 1f);
+            CloseMenu();
+            float z = G.Head.position.z;
+            P.leftControllerPrimary2DAxis = new Vector2(0, 1); Driver.Frame();
+            Assert.Equal(z + 15f, G.Head.position.z, 1);
+            Box(new Vector3(0, 0.6f, 25), new Vector3(4, 4, 2));    // face at 24
+            P.leftControllerPrimary2DAxis = Vector2.zero; Driver.Seconds(0.4f);
+            P.leftControllerPrimary2DAxis = new Vector2(0, 1); Driver.Frame();
+            Assert.Equal(24f - 0.2f - 0.35f, G.Head.position.z, 2);
             Game.NoErrors();
         }
     }
