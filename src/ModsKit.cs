@@ -226,6 +226,7 @@ namespace TorriFen
             var shape = weather.shape;
             shape.shapeType = ParticleSystemShapeType.Box;
             shape.scale = new Vector3(12, 0.5f, 12);
+            shape.position = Vector3.zero;   // fireflies and embers lower it; every other mode starts at the emitter
             var vol = weather.velocityOverLifetime;
             vol.enabled = true;
             var noise = weather.noise;

@@ -437,5 +437,81 @@ namespace TorriFen.Tests
             Assert.Equal(24f - 0.2f - 0.35f, G.Head.position.z, 2);
             Game.NoErrors();
         }
+
+        // ---------------------------------------------------------------- visual
+
+        [Fact]
+        public void HandTrailsFollowEachHandForTheTrailLength()
+        {
+            Mods("Visual");
+            Press("Hand trails");
+            Slide("Trail length", 0f);
+            var hand = G.Hand(true);
+            var tr = hand.Find("ElvomexTrail0").GetComponent<TrailRenderer>();
+            Assert.Equal(0.1f, tr.time, 3);
+            Assert.Equal(Themes.Current.AccA, tr.colorGradient.colorKeys[0].color);
+            for (int i = 0; i < 5; i++) { hand.position += Vector3.up * 0.05f; Driver.Frame(); }
+            Assert.True(tr.positionCount >= 4);
+            Driver.Seconds(0.2f);
+            Assert.True(tr.positionCount <= 1);                    // older than the trail length
+            Press("Hand trails");
+            Assert.False(tr.gameObject.activeSelf);
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void HandprintsAndImpactRingsMarkAFastTouch()
+        {
+            Mods("Visual");
+            Press("Handprints where you touch");
+            Press("Impact rings");
+            var hand = G.Hand(true);
+            for (int i = 0; i < 5; i++) { hand.position += Vector3.down * 0.05f; Driver.Frame(); }
+            var decals = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.name == "ElvomexDecal").ToList();
+            Assert.Equal(2, decals.Count);
+            Assert.All(decals, d => Assert.Equal(0f, d.position.y, 2));
+            Driver.Seconds(0.3f);
+            Assert.Contains(decals, d => d.localScale.x > 0.3f);     // the ring grows
+            Driver.Seconds(0.2f);
+            Assert.Single(decals, d => d != null);                  // the ring is gone, the print stays 6 s
+            Driver.Seconds(5.5f);
+            Assert.DoesNotContain(decals, d => d != null);
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void WeatherEachModeStartsFromItsOwnEmitterPosition()
+        {
+            Mods("Visual");
+            float[] drop = { 0f, 0f, -3.2f, -4.2f, 0f, 0f };       // snow, sakura, fireflies, embers, rain, snow again
+            ParticleSystem ps = null;
+            foreach (var (mode, k) in new[] { (1, 0), (2, 1), (3, 2), (4, 3), (5, 4), (0, -1), (1, 5) })
+            {
+                Press("Weather");
+                Driver.Seconds(0.5f);
+                Assert.Equal(mode, S.ModWeather.Value);
+                ps = ps ?? GameObject.Find("ElvomexWeather").GetComponent<ParticleSystem>();
+                Assert.Equal(mode > 0, ps.gameObject.activeSelf);
+                if (k < 0) continue;
+                Assert.Equal(G.Head.position.y + 4f, ps.transform.position.y, 2);
+                Assert.Equal(drop[k], ps.shape.position.y, 2);
+                Assert.True(ps.particleCount > 0);
+            }
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void SpeedLinesShowOnlyWhenFast()
+        {
+            Mods("Visual");
+            Press("Speed lines when you're fast");
+            for (int i = 0; i < 40; i++) { Player.transform.position += Vector3.forward * 0.2f; Driver.Frame(); }
+            var streaks = GameObject.Find("ElvomexSpeedLines").GetComponentsInChildren<Renderer>();
+            Assert.Equal(28, streaks.Length);
+            Assert.All(streaks, r => Assert.True(r.material.color.a > 0.25f));
+            Driver.Seconds(1f);
+            Assert.All(streaks, r => Assert.Equal(0f, r.material.color.a));
+            Game.NoErrors();
+        }
     }
 }
