@@ -513,5 +513,94 @@ namespace TorriFen.Tests
             Assert.All(streaks, r => Assert.Equal(0f, r.material.color.a));
             Game.NoErrors();
         }
+
+        // ---------------------------------------------------------------- fun
+
+        static List<GameObject> Named(string name) => Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
+            .Where(t => t.name == name).Select(t => t.gameObject).ToList();
+
+        [Fact]
+        public void PocketBallIsBouncyGrabbedThrownAndBroughtBack()
+        {
+            Mods("Fun");
+            Press("Pocket ball (grab with grip)");
+            var ball = GameObject.Find("ElvomexBall").GetComponent<Rigidbody>();
+            Assert.Equal(0.82f, ball.GetComponent<Collider>().material.bounciness);
+            Assert.Equal(PhysicMaterialCombine.Maximum, ball.GetComponent<Collider>().material.bounceCombine);
+            var hand = G.Hand(true);
+            hand.position = ball.position; P.leftGrab = true; Driver.Frame();
+            for (int i = 0; i < 6; i++) { hand.position += Vector3.right * 0.05f; Driver.Frame(); }
+            Assert.True(ball.isKinematic && Vector3.Distance(ball.position, hand.position) < 0.05f);
+            P.leftGrab = false; hand.position += Vector3.right * 0.05f; Driver.Frame();   // let go mid-swing
+            Assert.False(ball.isKinematic);
+            Assert.InRange(ball.velocity.x, 2.5f, 4.5f);            // the hand's 3 m/s, boosted
+            Driver.Seconds(5f);                                    // fallen far: it comes back by itself
+            Assert.True(Vector3.Distance(ball.position, G.Head.position) < 80f);
+            Press("Bring the ball back");
+            var at = G.Head.position + G.Head.forward * 0.5f;
+            Assert.Equal(at.z, ball.position.z, 2);
+            Assert.True(Mathf.Abs(ball.velocity.y) < 3f);
+            Press("Pocket ball (grab with grip)");
+            Assert.False(ball.gameObject.activeSelf);
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void BubbleWandBlowsWithTheLeftTriggerAndTheRightHandPops()
+        {
+            Mods("Fun");
+            Press("Bubble wand (hold left trigger)");
+            P.leftControllerIndexFloat = 1f;
+            Driver.Seconds(0.5f);
+            P.leftControllerIndexFloat = 0f;
+            var bubbles = Named("ElvomexBubble");
+            Assert.InRange(bubbles.Count, 4, 7);                   // one every 0.09 s
+            G.Hand(false).position = bubbles[0].transform.position;
+            Driver.Frame();
+            Assert.True(bubbles[0] == null);
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void AirDoodleDrawsWithTheRightTriggerInRainbowOrAccentAndClears()
+        {
+            Mods("Fun");
+            Press("Draw in the air (hold right trigger)");
+            var hand = G.Hand(false);
+            for (int s = 0; s < 2; s++)
+            {
+                if (s == 1) Press("Rainbow ink");                  // on by default: now off
+                P.rightControllerIndexFloat = 1f;
+                for (int i = 0; i < 6; i++) { hand.position += Vector3.up * 0.02f; Driver.Frame(); }
+                P.rightControllerIndexFloat = 0f;
+                Driver.Frame();
+            }
+            var strokes = Named("ElvomexDoodle").Select(g => g.GetComponent<LineRenderer>()).ToList();
+            Assert.Equal(2, strokes.Count);
+            Assert.All(strokes, l => Assert.Equal(6, l.positionCount));
+            Assert.NotEqual(Themes.Current.AccA, strokes[0].material.color);
+            Assert.Equal(Themes.Current.AccA, strokes[1].material.color);
+            Press("Clear my doodles");
+            Assert.Empty(Named("ElvomexDoodle"));
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void FireworksRiseAndBurst()
+        {
+            Mods("Fun");
+            Press("Launch fireworks");
+            var rockets = Named("ElvomexRocket");
+            Assert.Equal(3, rockets.Count);
+            Driver.Seconds(1.6f);
+            Assert.All(rockets, r => Assert.True(r == null));
+            var bursts = Named("ElvomexBurst");
+            Assert.Equal(3, bursts.Count);
+            Assert.All(bursts, b => Assert.InRange(b.GetComponent<ParticleSystem>().particleCount, 100, 120));
+            Assert.All(bursts, b => Assert.True(b.transform.position.y > G.Head.position.y + 3f));
+            Driver.Seconds(3f);
+            Assert.Empty(Named("ElvomexBurst"));
+            Game.NoErrors();
+        }
     }
 }
