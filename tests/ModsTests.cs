@@ -602,5 +602,81 @@ namespace TorriFen.Tests
             Assert.Empty(Named("ElvomexBurst"));
             Game.NoErrors();
         }
+
+        // ---------------------------------------------------------------- sandbox
+
+        static Vector3 Centre(string words)
+        {
+            var c = new Vector3[4];
+            Menu.Visible().First(t => Menu.Plain(t.text) == words).rectTransform.GetWorldCorners(c);
+            return (c[0] + c[2]) * 0.5f;
+        }
+
+        [Fact]
+        public void SandboxChipsListPadsItemsAndCosmeticsWithThumbnails()
+        {
+            Mods("Sandbox");
+            Assert.True(Menu.Shows("Bounce pad") && Menu.Shows("Speed pad"));
+            Menu.Touch("Items");
+            Assert.True(Menu.Shows("STICK") && Menu.Shows("SNOWBALL"));
+            Menu.Touch("Cosmetics");
+            Assert.True(Menu.Shows("RED TEE") && Menu.Shows("BANANA HAT") && !Menu.Shows("STICK"));
+            Driver.Frames(10);
+            var thumbs = Object.FindObjectsByType<UnityEngine.UI.RawImage>(FindObjectsSortMode.None).Where(r => r.name == "thumb" && r.gameObject.activeInHierarchy).ToList();
+            Assert.Equal(5, thumbs.Count);
+            Assert.All(thumbs, r => Assert.Contains(((Texture2D)r.texture).GetPixels32(), p => p.a > 128));
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void SpawningATileMakesASizedPropAtTheHandThatGravityFreezeAndClearControl()
+        {
+            Mods("Sandbox");
+            Menu.Touch("Items");
+            Slide("Size", 1f);
+            Menu.Touch("Gravity on");
+            var at = Centre("STICK") + G.Hand(false).forward * (0.3f - S.Reach.Value);
+            Menu.Touch("STICK");
+            var prop = GameObject.Find("ElvomexSpawn STICK").GetComponent<Rigidbody>();
+            Assert.True(Vector3.Distance(at, prop.position) < 0.01f);
+            Assert.Equal(Vector3.one * 3f, prop.transform.localScale);
+            Assert.False(prop.useGravity || prop.isKinematic);
+            Menu.Touch("Gravity off");
+            Assert.True(prop.useGravity);
+            Menu.Touch("Freeze");
+            Assert.True(prop.isKinematic && Menu.Shows("Frozen"));
+            Menu.Touch("Clear 1/40");
+            Assert.True(prop == null && Menu.Shows("Clear 0/40"));
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void BouncePadLiesOnTheGroundAheadAndLaunchesTheBody()
+        {
+            Mods("Sandbox");
+            Menu.Touch("Bounce pad");
+            var pad = GameObject.Find("ElvomexSpawn Bounce pad").transform;
+            Assert.Equal(new Vector3(0, 0.005f, G.Head.position.z + 1.2f), pad.position);
+            Put(new Vector3(0, 0.3f, pad.position.z));            // step onto it
+            Driver.Frame();
+            Assert.Equal(9f, Body.velocity.y, 0);
+            Driver.Seconds(0.3f);
+            Assert.True(Body.position.y > 1f);
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void SandboxLocksAndClearsInAPublicLobby()
+        {
+            Mods("Sandbox");
+            Menu.Touch("Bounce pad");
+            Public();
+            Menu.Touch("Super bounce");                            // before the page notices
+            Assert.True(Toasted("Sandbox locked"));
+            Assert.True(Toasted("Sandbox cleared"));
+            Assert.Equal(0, ModsKit.SandboxCount);
+            Assert.True(Menu.Shows("Locked: public lobby"));
+            Game.NoErrors();
+        }
     }
 }
