@@ -678,5 +678,78 @@ namespace TorriFen.Tests
             Assert.True(Menu.Shows("Locked: public lobby"));
             Game.NoErrors();
         }
+
+        // ---------------------------------------------------------------- tools
+
+        [Fact]
+        public void TapeMeasureMarksTwoRightHandPoints()
+        {
+            Mods("Tools");
+            Menu.Touch("Tape measure (right hand)");
+            Assert.True(Menu.Shows("First point set"));
+            G.Hand(true).position += new Vector3(0.3f, 0.4f, 0);   // the menu and the finger go with it
+            Driver.Frames(30);
+            Menu.Touch("Tape measure (right hand)");
+            Assert.True(Menu.Shows("0.50 m  (1.6 ft)") && Toasted("Measured"));
+            var line = GameObject.Find("ElvomexMeasure").GetComponent<LineRenderer>();
+            Assert.Equal(0.5f, Vector3.Distance(line.GetPosition(0), line.GetPosition(1)), 2);
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void HeightAndCompassReadTheHead()
+        {
+            Mods("Tools");
+            Assert.True(Menu.Shows("0.6 m above the ground") && Menu.Shows("N  0°"));
+            Player.transform.rotation = Quaternion.Euler(0, 135, 0);
+            Driver.Seconds(1f);
+            Assert.True(Menu.Shows("SE  135°"));
+            Put(new Vector3(0, 10, 0));
+            Driver.Frame();
+            Assert.Equal($"{G.Head.position.y:0.0} m above the ground", ModsKit.HeightText);
+            Put(new Vector3(0, 300, 0));
+            Driver.Frame();
+            Assert.Equal("Very high up", ModsKit.HeightText);
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void StickyNotesShowTheirNumberTimeAndRoomUpToTwentyAndClear()
+        {
+            Mods("Tools");
+            Press("Drop a sticky note");
+            PhotonNetworkController.Instance.AttemptToJoinSpecificRoom("NOTE5");
+            Menu.Touch("Drop a sticky note");
+            string Card(GameObject n) => string.Join(" ", n.GetComponentsInChildren<TMP_Text>().Select(t => t.text));
+            var notes = Named("ElvomexNote");
+            Assert.Equal(2, notes.Count);
+            Assert.Contains(notes, n => Card(n).Contains("Note 1") && Card(n).Contains("Offline"));
+            Assert.Contains(notes, n => Card(n).Contains("Note 2") && Card(n).Contains("NOTE5") && Card(n).Contains(System.DateTime.Now.ToString("h:")));
+            for (int i = 0; i < 20; i++) ModsKit.DropNote();
+            Driver.Frame();
+            Assert.Equal(20, Named("ElvomexNote").Count);
+            Menu.Touch("Clear sticky notes");
+            Assert.Empty(Named("ElvomexNote"));
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void LaserPointerStopsOnAHitOrReachesTwentyMetres()
+        {
+            Mods("Tools");
+            var block = Box(new Vector3(0.2f, 0.3f, 6), new Vector3(1, 1, 1));
+            Press("Laser pointer (right hand)");
+            var laser = GameObject.Find("ElvomexLaser").GetComponent<LineRenderer>();
+            var dot = GameObject.Find("laserDot");
+            Assert.Equal(5.5f, dot.transform.position.z, 3);
+            Assert.Equal(5.5f, laser.GetPosition(1).z, 3);
+            Object.Destroy(block);
+            Driver.Frames(2);
+            Assert.Equal(20f, Vector3.Distance(laser.GetPosition(0), laser.GetPosition(1)), 2);
+            Assert.False(dot.activeSelf);
+            Press("Laser pointer (right hand)");
+            Assert.False(laser.enabled);
+            Game.NoErrors();
+        }
     }
 }
