@@ -100,17 +100,21 @@ namespace TorriFen.Tests
             Mods();
             Assert.True(Menu.Shows("Offline: movement mods are available"));
             PhotonNetworkController.Instance.AttemptToJoinSpecificRoom("PRIV");
-            Driver.Frame();
+            Driver.Seconds(0.6f);
             Assert.False(Movement.Allowed);                        // 3 s settle after a room change
-            Driver.Seconds(3.1f);
+            Assert.True(Menu.Shows("Checking the lobby..."));
+            Driver.Seconds(2.5f);
             Assert.True(Movement.Allowed);
-            Press("Fly (hold A)");
+            Press("Noclip (hold A to fly)");
+            Press("Long arms");
             Press("Teleport gun");
-            Assert.True(S.MoveFly.Value && S.OpTeleGun.Value);
+            Driver.Frame();
+            Assert.True(Player.transform.localScale.x > 1f && !Player.bodyCollider.enabled);
             Public();
             Driver.Seconds(3.5f);
             Assert.False(Movement.Allowed);
-            Assert.False(S.MoveFly.Value || S.OpTeleGun.Value);
+            Assert.False(S.MoveNoclip.Value || S.MoveLongArms.Value || S.OpTeleGun.Value);
+            Assert.True(Player.transform.localScale == Vector3.one && Player.bodyCollider.enabled && Player.locomotionEnabledLayers.value != 0);
             Assert.True(Toasted("Movement mods off") && Toasted("Overpowered mods off"));
             Menu.Tab("Mods");
             Assert.True(Menu.Shows("Public lobby: movement mods are locked"));
@@ -121,6 +125,28 @@ namespace TorriFen.Tests
             PhotonNetwork.LeaveRoom();
             Driver.Frame();
             Assert.True(Movement.Allowed);
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void ModsOnTheMenuButtonAreBlockedAndLabelsFollowTheMenuHand()
+        {
+            Game.Unlocked();
+            S.MoveWarned.Value = true;
+            S.MenuHand.Value = 1;                                  // menu in the right hand, opened with A
+            S.OpenButton.Value = 1;
+            Menu.Tab("Mods");
+            Press("Fly (used by your menu button)");
+            Assert.True(S.MoveFly.Value);
+            P.rightControllerPrimaryButton = true;
+            Driver.Seconds(0.5f);
+            Assert.True(Body.useGravity && Body.velocity.z < 0.1f);
+            P.rightControllerPrimaryButton = false;
+            foreach (var label in new[] { "Dash (tap X)", "Grapple (hold Y)", "Teleport gun (hold left trigger, let go)", "Air jump (tap right trigger in the air)", "Blink (flick right stick up)" })
+            {
+                Find(label);
+                Assert.True(Menu.Shows(label), label);
+            }
             Game.NoErrors();
         }
 
@@ -558,6 +584,10 @@ namespace TorriFen.Tests
             G.Hand(false).position = bubbles[0].transform.position;
             Driver.Frame();
             Assert.True(bubbles[0] == null);
+            S.MoveIron.Value = true;                               // Iron Monke has the triggers
+            P.leftControllerIndexFloat = 1f;
+            Driver.Seconds(0.5f);
+            Assert.DoesNotContain(Named("ElvomexBubble"), b => !bubbles.Contains(b));
             Game.NoErrors();
         }
 
@@ -615,10 +645,20 @@ namespace TorriFen.Tests
         [Fact]
         public void SandboxChipsListPadsItemsAndCosmeticsWithThumbnails()
         {
-            Mods("Sandbox");
+            Game.Unlocked();
+            foreach (var (name, size) in new[] { ("Beach_Ball (2)", 0.4f), ("BigRock", 5f), ("ball collider", 0.4f) })
+            {
+                var toy = GameObject.CreatePrimitive(PrimitiveType.Sphere);  // scene meshes: only toy-sized toy names
+                toy.name = name; toy.transform.localScale = Vector3.one * size;
+                toy.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+            }
+            S.MoveWarned.Value = true;
+            Menu.Tab("Mods");
+            Menu.Touch("Sandbox");
             Assert.True(Menu.Shows("Bounce pad") && Menu.Shows("Speed pad"));
             Menu.Touch("Items");
-            Assert.True(Menu.Shows("STICK") && Menu.Shows("SNOWBALL"));
+            Assert.True(Menu.Shows("STICK") && Menu.Shows("SNOWBALL") && Menu.Shows("Beach Ball"));
+            Assert.False(Menu.Shows("Big Rock") || Menu.Shows("ball collider"));
             Menu.Touch("Cosmetics");
             Assert.True(Menu.Shows("RED TEE") && Menu.Shows("BANANA HAT") && !Menu.Shows("STICK"));
             Driver.Frames(10);
