@@ -353,7 +353,7 @@ namespace TorriFen
         // Actions: things that only fire one way into the game
         // ------------------------------------------------------------------
 
-        public static void SetTab(int i) { I.tab = i; I.tabSection = i / TabsPerSection; I.stack.Clear(); I.cur = Tabs.All[i].Root(); I.page = 0; I.dirty = true; I.launcher = false; }
+        public static void SetTab(int i) { I.tab = i; I.tabSection = i / TabsPerSection; I.stack.Clear(); I.cur = Tabs.All[i].Root(); I.page = 0; I.dirty = true; I.launcher = false; if (Tabs.All[i].Name == "Mods") Consent.StartMoveFlow(); }
         public static void Push(Page p) { I.stack.Push(I.cur); I.cur = p; I.page = 0; I.dirty = true; }
         public static void Pop() { if (I.stack.Count > 0) { I.cur = I.stack.Pop(); I.page = 0; I.dirty = true; } }
         public static void ResetPage() { if (I) { I.page = 0; I.dirty = true; } }

@@ -12,13 +12,15 @@ namespace TorriFen
         public static Menu3D I;
         private class Lift { public RectTransform Rt; public float Z; public float PressedAt = -9f; }
         private static readonly List<Lift> lifts = new List<Lift>();
+        private static string pressedName;
+        private static float pressedAt = -9f;
 
         private void Awake()
         {
             I = this;
-            // The press time is stamped on every lift whose rect matches, and LateUpdate turns it
-            // into the dip.
-            ZoneSet.Pressed += (rt, lp) => { foreach (Lift l in lifts) if (l.Rt == rt) l.PressedAt = Time.unscaledTime; };
+            // The press time is stamped on every lift whose rect matches, and kept by name for the
+            // lifts of the rebuild the press causes; LateUpdate turns it into the dip.
+            ZoneSet.Pressed += (rt, lp) => { pressedName = rt.name; pressedAt = Time.unscaledTime; foreach (Lift l in lifts) if (l.Rt == rt) l.PressedAt = pressedAt; };
         }
 
         private static float Depth => (S.Menu3D.Value ? Mathf.Clamp(S.Depth3D.Value, 0.3f, 2f) : 0f);
@@ -69,7 +71,7 @@ namespace TorriFen
 
                 Vector3 lp = rt.localPosition;
                 rt.localPosition = new Vector3(lp.x, lp.y, -Z);
-                lifts.Add(new Lift { Rt = rt, Z = -Z });
+                lifts.Add(new Lift { Rt = rt, Z = -Z, PressedAt = rt.name == pressedName ? pressedAt : -9f });
             }
         }
 

@@ -63,10 +63,12 @@ namespace TorriFen
     public static class Undo
     {
         // Every setting carries its previous value, so one press steps back one
-        // change. Some settings change on their own during play and are NOT
+        // change. Some settings change on their own during play, or record the
+        // licence, the accepted terms and notices and earned stats; those are NOT
         // worth restoring.
         private static readonly HashSet<string> ignore = new HashSet<string>
-        { "PlaytimeSeconds", "PlaytimeDate", "History", "IgnoredKeys", "MicModeBeforeMute", "TourDone", "PalmAxis" };
+        { "PlaytimeSeconds", "PlaytimeDate", "History", "IgnoredKeys", "MicModeBeforeMute", "TourDone", "PalmAxis",
+          "Key", "Verified", "Accepted", "Revision", "AcceptedOn", "MovementNoticeAccepted", "Achievements", "DailyDone", "Records", "TaggedBy" };
         private static readonly Dictionary<BepInEx.Configuration.ConfigEntryBase, object> snap = new Dictionary<BepInEx.Configuration.ConfigEntryBase, object>();
         private static readonly List<KeyValuePair<BepInEx.Configuration.ConfigEntryBase, object>> history = new List<KeyValuePair<BepInEx.Configuration.ConfigEntryBase, object>>();
         private static bool applying, init;

@@ -1035,9 +1035,9 @@ namespace TorriFen
 
         private static Page ModsPage() => new Page("Mods", () =>
         {
-            // Until the warning has been accepted, no mods sub-page is built. Each visit starts
-            // the consent flow again.
-            if (!S.MoveWarned.Value) { Consent.StartMoveFlow(); return new List<Item> { new InfoItem("", "Read the warning to continue") }; }
+            // Until the warning has been accepted, no mods sub-page is built. Each opening of the
+            // tab (ElvomexMenu.SetTab) starts the consent flow again.
+            if (!S.MoveWarned.Value) return new List<Item> { new InfoItem("", "Read the warning to continue") };
             // Any value outside 1..4, including 0, falls to Movement.
             switch (modsSub)
             {
