@@ -46,13 +46,13 @@ namespace TorriFen.Tests
         public static void Press(string name) => Press(Obj(name));
 
         /// <summary>Turns pages with the pager's next arrow until the words show.</summary>
-        public static void Seek(string words) { for (int i = 0; i < 12 && !Menu.Shows(words); i++) Menu.Touch(">"); }
+        public static void Seek(string words) { for (int i = 0; i < 12 && !Menu.Texts().Contains(words); i++) Menu.Touch(">"); }
 
         /// <summary>Holds the finger on a slider's track at a fraction of its hit area.</summary>
         public static void Slide(string label, float fx)
         {
             Point(At((RectTransform)Text(label).transform.parent.Find("hit"), fx));
-            Driver.Frames(2);
+            Driver.Frame();
             Away(); Driver.Frames(12);
         }
 
@@ -275,7 +275,7 @@ namespace TorriFen.Tests
             Do.Seek("Theme editor");
             Menu.Touch("Theme editor");
             Assert.StartsWith("Style  /  Theme editor", Do.Sub);
-            Do.Seek("Save as new");
+            Do.Seek("Save as new theme");
             Menu.Touch("Save as new");
             Menu.Touch("Rename Theme #1");
             Assert.StartsWith("Style  /  Rename theme", Do.Sub);      // the root, then the current page
@@ -315,7 +315,7 @@ namespace TorriFen.Tests
             Do.Seek("Theme editor");
             Menu.Touch("Theme editor");
             Assert.True(Menu.Shows("No themes"));
-            for (int i = 0; i < 4; i++) { Do.Seek("Save as new"); Menu.Touch("Save as new"); }
+            for (int i = 0; i < 4; i++) { Do.Seek("Save as new theme"); Menu.Touch("Save as new"); }
             Assert.True(Do.Obj("strip0") != null && Do.Obj("strip3") == null);
             Do.Press("stripR");
             Assert.True(Do.Obj("strip3") != null && Do.Obj("strip0") == null);
@@ -362,13 +362,15 @@ namespace TorriFen.Tests
             Assert.NotEqual("", S.Achieved.Value);
             Do.Press("undo");
             Assert.False(S.HighContrast.Value);
-            Assert.Contains("Undone", Do.Toasted);
+            Assert.Equal(0, Undo.Count);
             Menu.Tab("Tools");
+            Menu.Touch("Auto-rejoin");
+            Assert.True(Menu.Shows("1 saved"));
             Menu.Touch("Undo last change");
-            Assert.False(Consent.LaunchNeeded);                     // the terms stay accepted
+            Assert.False(S.AutoRejoin.Value);
+            Menu.Touch("Undo last change");                         // nothing left: the terms stay accepted
+            Assert.False(Consent.LaunchNeeded);
             Assert.NotEqual("", S.Achieved.Value);
-            Driver.Frames(3);
-            Assert.Contains("Nothing to undo", Do.Toasted);
             Game.NoErrors();
         }
 
