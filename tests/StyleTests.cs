@@ -323,6 +323,8 @@ namespace TorriFen.Tests
 
             Set("24-hour clock");
             Assert.Matches(@"^\d\d:\d\d$", Watch.Time());
+            Set("Date format", 3);
+            Assert.Equal(System.DateTime.Now.ToString("yyyy-MM-dd"), Watch.Date());
             Set("Analog face");
             Driver.Frames(2);
             Assert.NotNull(Do.Find("tick", "ElvomexWatch"));
