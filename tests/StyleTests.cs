@@ -189,7 +189,10 @@ namespace TorriFen.Tests
             buzz.Clear(); taps.Clear();
             Menu.Touch("Haptic pattern");                          // Buzz
             Assert.Equal((false, 0.35f, 0.05f), buzz[0]);
-            Set("Click sounds", 7);                                // Silent
+            Set("Click sounds", 1);                                // Soft: the embedded clip
+            Menu.Touch("Haptic pattern");
+            Assert.Equal("soft", Sounds.I.GetComponents<AudioSource>().SelectMany(a => a.OneShots).Last().clip.name);
+            Set("Click sounds", 6);                                // Silent
             taps.Clear();
             Menu.Touch("Haptic pattern");
             Assert.Empty(taps);
