@@ -156,7 +156,7 @@ namespace TorriFen
             // watch. 1000 makes it effectively instant when animations are off.
             float step = S.Anim ? 1f / (holo ? 0.32f : 0.22f) : 1000f;
             bool anyOpen = vrOpen || kbOpen;
-            if (anyOpen && Trainer.Focus) Trainer.Focus = false;
+            if (anyOpen && anim <= 0.001f && Trainer.Focus) Trainer.Focus = false;
             // This fires only on the closed-to-opening edge, so the open animation and the consent
             // countdown restart once per open, not every frame.
             if (anyOpen && anim <= 0.001f) { openedAt = Time.unscaledTime; if (Consent.Needed) Consent.PageAt = Time.unscaledTime; }     // restart the open animation + the page countdown
