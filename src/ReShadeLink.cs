@@ -105,7 +105,9 @@ namespace TorriFen
             Toasts.Show("Look applied", l.Name + (Linked ? "" : Installed ? "  |  finish ReShade setup first" : "  |  install ReShade first"), "shaders");
         }
 
-        void Awake() { I = this; Refresh(); }
+        // A moved slider makes the look "Custom"; Apply names its look after setting the values.
+        static BepInEx.Configuration.ConfigEntryBase[] Sliders => new BepInEx.Configuration.ConfigEntryBase[] { S.RsVibrance, S.RsSaturation, S.RsContrast, S.RsExposure, S.RsShadows, S.RsHighlights, S.RsWarmth, S.RsVignette, S.RsBloom, S.RsSharpen };
+        void Awake() { I = this; Refresh(); S.File.SettingChanged += (s, a) => { if (Array.IndexOf(Sliders, a.ChangedSetting) >= 0) S.RsLookName.Value = "Custom"; }; }
 
         [DllImport("user32.dll", EntryPoint = "keybd_event")]
         static extern void keybd_event(byte vk, byte scan, uint flags, nuint extra);

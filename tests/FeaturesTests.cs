@@ -12,10 +12,11 @@ namespace TorriFen.Tests.Features
     static class Do
     {
         /// <summary>Turns the page with the pager arrow until the words show.</summary>
-        public static void Find(string words)
+        public static void Find(string words, bool exact = false)
         {
-            for (int i = 0; i < 12 && !Menu.Shows(words); i++) Menu.Touch(">");
-            Assert.True(Menu.Shows(words), "no page shows \"" + words + "\"");
+            Func<bool> shows = () => exact ? Menu.Texts().Contains(words) : Menu.Shows(words);
+            for (int i = 0; i < 12 && !shows(); i++) Menu.Touch(">");
+            Assert.True(shows(), "no page shows \"" + words + "\"");
         }
 
         /// <summary>Touches the menu row (not a header) whose text holds the words, turning pages until it shows.</summary>
@@ -42,7 +43,7 @@ namespace TorriFen.Tests.Features
         /// <summary>Puts the pointer finger on the slider's track at fraction u (0 = left end, 1 = right end).</summary>
         public static void Slide(string label, float u)
         {
-            Find(label);
+            Find(label, true);
             var t = Menu.Visible().First(x => Menu.Plain(x.text) == label);
             Put(t.transform.parent.Find("hit") as RectTransform, 0.03f + 0.94f * u);   // the ends of the hit area reach past the track
         }
@@ -50,7 +51,7 @@ namespace TorriFen.Tests.Features
         /// <summary>The value shown at the right of a menu row.</summary>
         public static string Value(string label)
         {
-            Find(label);
+            Find(label, true);
             var t = Menu.Visible().First(x => Menu.Plain(x.text) == label);
             return string.Join(" ", t.transform.parent.GetComponentsInChildren<TMP_Text>().Where(x => x != t).Select(x => Menu.Plain(x.text)));
         }
@@ -205,6 +206,139 @@ namespace TorriFen.Tests.Features
             Assert.True(Vector3.Dot(quad.transform.position - head.position, head.forward) > 0.6f);
             Do.Touch("Personal mirror"); Driver.Frame();
             Assert.False(quad.activeSelf);
+            Game.NoErrors();
+        }
+    }
+}
+
+namespace TorriFen.Tests.Features
+{
+    public class CosmeticsTests
+    {
+        [Fact]
+        public void CatalogueFiltersDetailPreviewWishlistAndOutfits()
+        {
+            Game.Unlocked();
+            Menu.Tab("Cosmetics");
+            Assert.Equal("1250", Do.Value("Shiny rocks"));
+            Assert.Equal("7 of 7", Do.Value("Showing"));
+            for (int i = 0; i < 3; i++) Do.Touch("Category");                 // All, Badge, Face, Hat
+            Assert.Equal("2 of 7", Do.Value("Showing"));
+            Do.Touch("Owned"); Do.Touch("Owned");                          // not owned
+            Assert.Equal("1 of 7", Do.Value("Showing"));
+            Do.Touch("PARTY HAT");
+            Assert.Equal("250 Shiny Rocks", Do.Value("Price"));
+            Assert.Equal("No", Do.Value("You own it"));
+            Do.Touch("Add to wishlist");
+            Do.Touch("Preview in front of me");
+            var pivot = GameObject.Find("ElvomexPreviewPivot");
+            var head = G.Cam.transform;
+            Assert.Equal(0.55f, Vector3.ProjectOnPlane(pivot.transform.position - head.position, Vector3.up).magnitude, 2);
+            Do.Find("Previewing PARTY HAT");
+            Do.Touch("Close preview");
+            Assert.True(pivot == null);
+            Do.Touch("Back");
+            Assert.Equal("250 SR (1 items)", Do.Value("Wishlist total"));
+            Do.Touch("Owned");                                             // all again
+            Do.Touch("Starts with"); Do.Touch("Starts with");              // B
+            Assert.Equal("1 of 7", Do.Value("Showing"));
+            Do.Find("BANANA HAT");
+
+            var shop = GorillaNetworking.CosmeticsController.instance;
+            var rig = G.T.offlineVRRig;
+            Do.Touch("Outfit presets");
+            Do.Touch("Save what I'm wearing"); Do.Touch("Tap again");
+            Assert.Equal("Saved outfit 1 (1 items)", Do.Value("Status"));
+            shop.ApplyCosmeticItemToSet(shop.currentWornSet, shop.allCosmetics[0], false, false);   // takes the hat off
+            shop.UpdateWornCosmetics(true);
+            Assert.False(rig.cosmetics[0].activeSelf);
+            Do.Touch("Wear outfit 1");
+            Assert.True(rig.cosmetics[0].activeSelf);
+            Assert.Equal("Wearing outfit 1", Do.Value("Status"));
+            Do.Touch("Back");
+            Do.Touch("Reload list");
+            Assert.Equal("7 cosmetics", Do.Value("Reload list"));
+            Game.NoErrors();
+        }
+    }
+}
+
+namespace TorriFen.Tests.Features
+{
+    public class ShadersTests
+    {
+        static string GameDir => Path.GetDirectoryName(Application.dataPath);
+
+        static void Shader(string file)
+        {
+            Directory.CreateDirectory(Path.Combine(GameDir, "reshade-shaders", "Shaders"));
+            File.WriteAllText(Path.Combine(GameDir, "reshade-shaders", "Shaders", file), "// fx");
+        }
+
+        [Fact]
+        public void ReShadeIsFoundSetUpLookedAndSaved()
+        {
+            Game.Unlocked();
+            Menu.Tab("Shaders");
+            Assert.Equal("ReShade not installed", Do.Value("ReShade"));
+            Assert.True(Menu.Shows("Get ReShade from reshade.me"));
+
+            File.WriteAllText(Path.Combine(GameDir, "ReShade.ini"), "[GENERAL]\nEffectSearchPaths=.\\reshade-shaders\\Shaders\\**\nPresetPath=.\\ReShadePreset.ini\n");
+            Shader("Deband.fx"); Shader("qUINT_lightroom.fx"); Shader("qUINT_bloom.fx");
+            Do.Touch("Check ReShade again");
+            Assert.Equal("Missing shader packs", Do.Value("ReShade"));
+            Assert.Equal("SweetFX", Do.Value("Still need"));
+            Shader("CAS.fx");
+            Do.Touch("Check ReShade again");
+            Assert.Equal("Found - tap Set up", Do.Value("ReShade"));
+
+            Do.Touch("Set up ReShade (one time)");
+            string ini = File.ReadAllText(Path.Combine(GameDir, "ReShade.ini"));
+            Assert.Contains("PresetShortcutKeys=130,0,0,0,131,0,0,0", ini);
+            Assert.Contains("StartupPresetPath=.\\reshade-presets\\Elvomex\\ElvomexLiveA.ini", ini);
+            Assert.Contains("EffectSearchPaths=", ini);
+            Assert.True(File.Exists(Path.Combine(GameDir, "ReShade.ini.elvomex-backup")));
+            Assert.True(File.Exists(Path.Combine(GameDir, "reshade-presets", "Elvomex", "ElvomexLiveB.ini")));
+            Assert.Equal("Restart the game to finish", Do.Value("ReShade"));
+
+            Do.Touch("Cinematic");
+            Assert.Equal(0.35f, S.RsContrast.Value, 3);
+            Assert.True(S.RsOn.Value);
+            Assert.Equal("on", Do.Value("Cinematic"));
+            Do.Slide("Contrast", 1f);                                       // the look is now the player's own
+            Assert.Equal(1f, S.RsContrast.Value, 3);
+            Assert.Equal("", Do.Value("Cinematic"));
+            Do.Touch("Save as a ReShade preset");
+            var saved = Directory.GetFiles(Path.Combine(GameDir, "reshade-presets", "Elvomex"), "My look *.ini");
+            Assert.Single(saved);
+            Assert.Contains("LIGHTROOM_GLOBAL_CONTRAST=0.600000", File.ReadAllText(saved[0]));
+            Assert.Contains("Techniques=Deband@Deband.fx,Lightroom@qUINT_lightroom.fx,Bloom@qUINT_bloom.fx,ContrastAdaptiveSharpen@CAS.fx", File.ReadAllText(saved[0]));
+            Do.Touch("Golden hour");
+            Do.Touch("Save as a ReShade preset");
+            Assert.True(File.Exists(Path.Combine(GameDir, "reshade-presets", "Elvomex", "Golden hour custom.ini")));
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void LinkedReShadeGetsTheSettledLookInTheOtherSlot()
+        {
+            Game.Unlocked();
+            File.WriteAllText(Path.Combine(GameDir, "ReShade.ini"), "[GENERAL]\nPresetShortcutKeys=130,0,0,0,131,0,0,0\nPresetShortcutPaths=.\\reshade-presets\\Elvomex\\ElvomexLiveA.ini\n");
+            Shader("Deband.fx"); Shader("qUINT_lightroom.fx"); Shader("qUINT_bloom.fx"); Shader("CAS.fx");
+            Directory.CreateDirectory(Path.Combine(GameDir, "reshade-presets", "Elvomex"));
+            Menu.Tab("Shaders");
+            Do.Touch("Check ReShade again");
+            Assert.Equal("Linked", Do.Value("ReShade"));
+            Assert.False(Menu.Shows("Set up ReShade"));
+            string a = Path.Combine(GameDir, "reshade-presets", "Elvomex", "ElvomexLiveA.ini"), b = a.Replace("LiveA", "LiveB");
+            Do.Touch("Noir");
+            Driver.Seconds(0.7f);
+            string noir = new[] { a, b }.Single(f => File.ReadAllText(f).Contains("LIGHTROOM_GLOBAL_SATURATION=-1.000000"));
+            Do.Touch("Shaders on");                                         // off: the other slot gets the look with no techniques
+            Driver.Seconds(0.7f);
+            string off = File.ReadAllText(noir == a ? b : a).Replace("\r", "");
+            Assert.Contains("Techniques=\n", off);
+            Assert.Contains("LIGHTROOM_GLOBAL_SATURATION=-1.000000", off);
             Game.NoErrors();
         }
     }
