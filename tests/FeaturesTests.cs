@@ -343,3 +343,112 @@ namespace TorriFen.Tests.Features
         }
     }
 }
+
+namespace TorriFen.Tests.Features
+{
+    public class PerformanceTests
+    {
+        [Fact]
+        public void PresetsAndSettingsReachTheRenderer()
+        {
+            Game.Unlocked();
+            var urp = (UnityEngine.Rendering.Universal.UniversalRenderPipelineAsset)UnityEngine.Rendering.GraphicsSettings.currentRenderPipeline;
+            var sparks = new GameObject("Sparks").AddComponent<ParticleSystemRenderer>();
+            Menu.Tab("Performance");
+            Assert.Equal("60  |  16.7 ms", Do.Value("FPS / frametime"));
+            Assert.EndsWith("ms / frame", Do.Value("Menu cost"));
+
+            Do.Touch("Potato");
+            Driver.Seconds(3.1f);
+            Assert.Equal((0f, 1, 0.85f, 1, 0.6f), (urp.shadowDistance, urp.msaaSampleCount, UnityEngine.XR.XRSettings.eyeTextureResolutionScale,
+                QualitySettings.globalTextureMipmapLimit, QualitySettings.lodBias));
+            Assert.False(sparks.enabled);
+            Do.Touch("Quality");
+            Driver.Seconds(3.1f);
+            Assert.Equal((60f, 4, 1.2f, 0, 2f), (urp.shadowDistance, urp.msaaSampleCount, UnityEngine.XR.XRSettings.eyeTextureResolutionScale,
+                QualitySettings.globalTextureMipmapLimit, QualitySettings.lodBias));
+            Assert.True(sparks.enabled);
+            Do.Touch("Game default");
+            Driver.Frame();
+            Assert.Equal((50f, 1, 1f, 0, 1f), (urp.shadowDistance, urp.msaaSampleCount, UnityEngine.XR.XRSettings.eyeTextureResolutionScale,
+                QualitySettings.globalTextureMipmapLimit, QualitySettings.lodBias));
+
+            Do.Touch("Shadows"); Do.Touch("Shadows");                       // low: 40 % of the game's, at least 5 m
+            Do.Touch("Anti-aliasing"); Do.Touch("Anti-aliasing");           // 2x
+            Do.Touch("Textures"); Do.Touch("Textures"); Do.Touch("Textures");   // quarter
+            Do.Slide("Render scale", 0f);
+            Do.Slide("Detail distance (0 = game)", 1f);
+            Do.Touch("Particles");
+            Do.Touch("Mirror quality");
+            Driver.Seconds(3.1f);
+            Assert.Equal((20f, 2, 0.6f, 2, 3f), (urp.shadowDistance, urp.msaaSampleCount, UnityEngine.XR.XRSettings.eyeTextureResolutionScale,
+                QualitySettings.globalTextureMipmapLimit, QualitySettings.lodBias));
+            Assert.False(sparks.enabled);
+            Assert.Equal(2, S.MirrorQuality.Value);
+            RenderSettings.fog = true;
+            Do.Touch("Remove fog"); Driver.Frame();
+            Assert.False(RenderSettings.fog);
+            Game.NoErrors();
+        }
+    }
+}
+
+namespace TorriFen.Tests.Features
+{
+    public class MusicTests
+    {
+        /// <summary>A mono 16-bit PCM WAV of a quiet tone.</summary>
+        static void Wav(string name, float seconds)
+        {
+            int rate = 8000, n = (int)(rate * seconds);
+            var dir = Path.Combine(Game.Root, "BepInEx", "config", "ElvomexMusic");
+            Directory.CreateDirectory(dir);
+            using var w = new BinaryWriter(File.Create(Path.Combine(dir, name)));
+            w.Write("RIFF".ToCharArray()); w.Write(36 + n * 2); w.Write("WAVEfmt ".ToCharArray());
+            w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
+            w.Write("data".ToCharArray()); w.Write(n * 2);
+            for (int i = 0; i < n; i++) w.Write((short)(3000 * Math.Sin(i * 0.3)));
+        }
+
+        [Fact]
+        public void PlayerPlaysTheFolderAndMovesOnWhenATrackEnds()
+        {
+            Game.Unlocked();
+            Wav("a_first.wav", 1f); Wav("b_second.wav", 2f);
+            var src = (AudioSource)typeof(Music).GetField("src", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Music.I);
+            Menu.Tab("Music");
+            Do.Find("Songs (2)");
+            Do.Touch("Play");
+            Driver.Frames(3);
+            Assert.Equal("a_first", Do.Value("Now playing"));
+            Assert.StartsWith("Playing  0:00 / 0:01", Do.Value("Status"));
+            Assert.Contains("Now playing", Do.Toasts());
+            Do.Touch("Pause");
+            Assert.Equal("Paused", Do.Value("Status"));
+            float at = src.time;
+            Driver.Seconds(1f);
+            Assert.Equal(at, src.time);
+            Do.Touch("Play");
+            Driver.Seconds(1.2f);                                            // the first track ends; the next one starts
+            Assert.Equal("b_second", Do.Value("Now playing"));
+            Assert.True(Music.Playing);
+
+            Do.Touch("Next"); Driver.Frames(3);
+            Assert.Equal("a_first", Do.Value("Now playing"));               // wraps round
+            Do.Touch("Previous"); Driver.Frames(3);
+            Assert.Equal("b_second", Do.Value("Now playing"));
+            Do.Slide("Volume", 0f);
+            Assert.Equal(0f, src.volume);
+            Do.Touch("Stop");
+            Assert.False(Music.Playing);
+            Assert.Equal("Stopped", Do.Value("Status"));
+            Do.Touch("a_first"); Driver.Frames(3);
+            Assert.Equal("a_first", Do.Value("Now playing"));
+            Do.Touch("Shuffle");
+            Assert.True(S.MusicShuffle.Value);
+            Driver.Seconds(1.1f);                                            // a shuffled pick follows
+            Assert.True(Music.Playing);
+            Game.NoErrors();
+        }
+    }
+}
