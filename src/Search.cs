@@ -37,6 +37,8 @@ namespace TorriFen
             int hits = 0;
             for (int ti = 0; ti < Tabs.All.Length && hits < 40; ti++)
             {
+                // Building the Mods root opens its warning, so that tab is searched only once the warning is accepted.
+                if (Tabs.All[ti].Name == "Mods" && !S.MoveWarned.Value) continue;
                 List<Item> built;
                 // A tab whose page fails to build is skipped so one broken tab cannot empty the
                 // results.
@@ -148,13 +150,15 @@ namespace TorriFen
             body.textWrappingMode = TMPro.TextWrappingModes.Normal;
             UiKit.Txt(panel, (step + 1) + " / " + n, cx + 18, cy + ch - 44, 60, 30, 11f, th.Sub, TMPro.TextAlignmentOptions.Left);
             // Skip sets the step past the end so any later Draw call ends the tour at once.
-            UiKit.Button(zs, panel, "tourSkip", cx + cw - 196, cy + ch - 48f, 84f, 34f, "Skip", false, () => { step = n; S.TourDone.Value = true; ElvomexMenu.Refresh(); });
-            UiKit.Button(zs, panel, "tourNext", cx + cw - 104, cy + ch - 48f, 86f, 34f, step == n - 1 ? "Done" : "Next", true, () =>
+            var skip = UiKit.Button(zs, panel, "tourSkip", cx + cw - 196, cy + ch - 48f, 84f, 34f, "Skip", false, () => { step = n; S.TourDone.Value = true; ElvomexMenu.Refresh(); });
+            var next = UiKit.Button(zs, panel, "tourNext", cx + cw - 104, cy + ch - 48f, 86f, 34f, step == n - 1 ? "Done" : "Next", true, () =>
             {
                 step++;
                 if (step >= n) S.TourDone.Value = true;
                 ElvomexMenu.Refresh();
             });
+            // The card lies over the page, so its buttons are hit-tested before the rows beneath it.
+            zs.Zones.RemoveAll(z => z == skip || z == next); zs.Zones.InsertRange(0, new[] { skip, next });
         }
     }
 }

@@ -11,6 +11,9 @@ namespace TorriFen.Tests.Features
     /// <summary>Small steps a player takes on menu pages: turn pages, drag a slider, read a world-space card.</summary>
     static class Do
     {
+        /// <summary>Starts behind the gates as a returning player, who has seen the tour (its card would cover the rows).</summary>
+        public static void Unlocked() { Game.Unlocked(); S.TourDone.Value = true; }
+
         /// <summary>Turns the page with the pager arrow until the words show.</summary>
         public static void Find(string words, bool exact = false)
         {
@@ -60,8 +63,11 @@ namespace TorriFen.Tests.Features
         public static string Card(string root) => string.Join(" | ", Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None)
             .Where(t => t.gameObject.activeInHierarchy && t.transform.root.name == root).Select(t => Menu.Plain(t.text)));
 
+        /// <summary>The toasts on show and those queued behind them.</summary>
         public static string Toasts() => string.Join(" | ", Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None)
-            .Where(t => t.gameObject.activeInHierarchy && t.transform.root.name.Contains("Toast")).Select(t => Menu.Plain(t.text)));
+            .Where(t => t.gameObject.activeInHierarchy && t.transform.root.name == "ElvomexToasts").Select(t => Menu.Plain(t.text))
+            .Concat(((System.Collections.Generic.IEnumerable<string[]>)typeof(TorriFen.Toasts).GetField("pending", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                .GetValue(null)).Select(d => d[0] + " " + d[1])));
     }
 
     public class WorldTests
@@ -69,7 +75,7 @@ namespace TorriFen.Tests.Features
         [Fact]
         public void TimeWeatherAndFogFollowTheWorldTab()
         {
-            Game.Unlocked();
+            Do.Unlocked();
             var dn = BetterDayNightManager.instance;
             var rain = dn.weatherCycle.ToArray();
             Menu.Tab("World");
@@ -97,7 +103,7 @@ namespace TorriFen.Tests.Features
         [Fact]
         public void HudShowsWhatItsTogglesPick()
         {
-            Game.Unlocked();
+            Do.Unlocked();
             Menu.Tab("World");
             Do.Touch("HUD");
             Driver.Seconds(0.5f);
@@ -122,7 +128,7 @@ namespace TorriFen.Tests.Features
         [Fact]
         public void StreamCameraModesDriveTheGamesDesktopCamera()
         {
-            Game.Unlocked();
+            Do.Unlocked();
             var desk = Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).First(c => c.name == "Shoulder Camera");
             var brain = desk.GetComponent<Cinemachine.CinemachineBrain>();
             float fov0 = desk.fieldOfView;
@@ -168,7 +174,7 @@ namespace TorriFen.Tests.Features
         [Fact]
         public void RecordingHidesTheMenuAndTagsFromDesktopCameras()
         {
-            Game.Unlocked();
+            Do.Unlocked();
             S.HideUi.Value = false;
             Menu.Tab("Camera");
             Driver.Seconds(1.1f);
@@ -187,7 +193,7 @@ namespace TorriFen.Tests.Features
         [Fact]
         public void PersonalMirrorStandsBeforeMeAndFollowsItsSettings()
         {
-            Game.Unlocked();
+            Do.Unlocked();
             Menu.Tab("Camera");
             Do.Touch("Personal mirror");
             Driver.Frame();
@@ -218,7 +224,7 @@ namespace TorriFen.Tests.Features
         [Fact]
         public void CatalogueFiltersDetailPreviewWishlistAndOutfits()
         {
-            Game.Unlocked();
+            Do.Unlocked();
             Menu.Tab("Cosmetics");
             Assert.Equal("1250", Do.Value("Shiny rocks"));
             Assert.Equal("7 of 7", Do.Value("Showing"));
@@ -278,7 +284,7 @@ namespace TorriFen.Tests.Features
         [Fact]
         public void ReShadeIsFoundSetUpLookedAndSaved()
         {
-            Game.Unlocked();
+            Do.Unlocked();
             Menu.Tab("Shaders");
             Assert.Equal("ReShade not installed", Do.Value("ReShade"));
             Assert.True(Menu.Shows("Get ReShade from reshade.me"));
@@ -322,7 +328,7 @@ namespace TorriFen.Tests.Features
         [Fact]
         public void LinkedReShadeGetsTheSettledLookInTheOtherSlot()
         {
-            Game.Unlocked();
+            Do.Unlocked();
             File.WriteAllText(Path.Combine(GameDir, "ReShade.ini"), "[GENERAL]\nPresetShortcutKeys=130,0,0,0,131,0,0,0\nPresetShortcutPaths=.\\reshade-presets\\Elvomex\\ElvomexLiveA.ini\n");
             Shader("Deband.fx"); Shader("qUINT_lightroom.fx"); Shader("qUINT_bloom.fx"); Shader("CAS.fx");
             Directory.CreateDirectory(Path.Combine(GameDir, "reshade-presets", "Elvomex"));
@@ -351,7 +357,7 @@ namespace TorriFen.Tests.Features
         [Fact]
         public void PresetsAndSettingsReachTheRenderer()
         {
-            Game.Unlocked();
+            Do.Unlocked();
             var urp = (UnityEngine.Rendering.Universal.UniversalRenderPipelineAsset)UnityEngine.Rendering.GraphicsSettings.currentRenderPipeline;
             var sparks = new GameObject("Sparks").AddComponent<ParticleSystemRenderer>();
             Menu.Tab("Performance");
@@ -413,7 +419,7 @@ namespace TorriFen.Tests.Features
         [Fact]
         public void PlayerPlaysTheFolderAndMovesOnWhenATrackEnds()
         {
-            Game.Unlocked();
+            Do.Unlocked();
             Wav("a_first.wav", 1f); Wav("b_second.wav", 2f);
             var src = (AudioSource)typeof(Music).GetField("src", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Music.I);
             Menu.Tab("Music");
