@@ -25,10 +25,10 @@ namespace TorriFen.Tests.Features
         /// <summary>Touches the menu row (not a header) whose text holds the words, turning pages until it shows.</summary>
         public static void Touch(string words)
         {
-            Find(words);
-            var t = Menu.Visible().Where(x => Menu.Plain(x.text).IndexOf(words, StringComparison.OrdinalIgnoreCase) >= 0)
-                .OrderBy(x => System.Text.RegularExpressions.Regex.IsMatch(x.transform.parent.name, @"^i\d+:") ? 0 : 1).ThenBy(x => x.text.Length).First();
-            Put(t.rectTransform, 0.5f);
+            Func<TMP_Text> row = () => Menu.Visible().Where(x => System.Text.RegularExpressions.Regex.IsMatch(x.transform.parent.name, @"^(i\d+:|tour|back$)")
+                && Menu.Plain(x.text).IndexOf(words, StringComparison.OrdinalIgnoreCase) >= 0).OrderBy(x => x.text.Length).FirstOrDefault();
+            for (int i = 0; i < 12 && row() == null; i++) Menu.Touch(">");
+            Put((row() ?? throw new Xunit.Sdk.XunitException("no row shows \"" + words + "\": " + string.Join(" | ", Menu.Texts()))).rectTransform, 0.5f);
         }
 
         static void Put(RectTransform rt, float u)

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using GorillaNetworking;
 using Photon.Pun;
 using UnityEngine;
 using Xunit;
@@ -56,6 +57,105 @@ namespace TorriFen.Tests.Features
             for (int i = 0; i < 5; i++) Menu.Touch("Next");
             Menu.Touch("Done");
             Assert.True(S.TourDone.Value);
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void AutoRejoinAfterADropButNotAfterMyOwnLeave()
+        {
+            Do.Unlocked();
+            Menu.Tab("Tools");
+            Do.Touch("Auto-rejoin after disconnect");
+            PhotonNetworkController.Instance.AttemptToJoinSpecificRoom("TREE22");
+            Driver.Seconds(1f);
+            PhotonNetwork.LeaveRoom();                                       // dropped by the server
+            Driver.Seconds(3.8f);
+            Assert.Equal("TREE22", PhotonNetwork.CurrentRoom?.Name);
+            Assert.Contains("Rejoining TREE22", Do.Toasts());
+            G.Disconnect();                                                  // leaving on purpose
+            Driver.Seconds(4f);
+            Assert.False(PhotonNetwork.InRoom);
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void FocusModeHidesTheHudUntilTheMenuOpensAgain()
+        {
+            Do.Unlocked();
+            S.HudOn.Value = true;
+            Menu.Tab("Tools");
+            Do.Touch("Focus mode (hide everything)");
+            Driver.Seconds(0.5f);
+            Assert.True(Trainer.Focus);
+            Menu.Key(UnityEngine.InputSystem.Key.Tab);
+            Driver.Seconds(0.5f);
+            Assert.Equal("", Do.Card("ElvomexHud"));
+            Menu.Open();
+            Driver.Seconds(0.5f);
+            Assert.False(Trainer.Focus);
+            Assert.Contains("FPS", Do.Card("ElvomexHud"));
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void RoomCodeGeneratorAndLobbyGames()
+        {
+            Do.Unlocked();
+            Menu.Tab("Tools");
+            Do.Touch("Generate new code");
+            string code = Do.Value("Code");
+            Assert.Matches("^[A-HJ-NP-Z2-9]{6}$", code);
+            Do.Touch("Save to favorites");
+            Assert.Contains(code, RoomTools.Favorites);
+            Do.Touch("Join it");
+            Driver.Frames(2);
+            Assert.Equal(code, PhotonNetwork.CurrentRoom?.Name);
+
+            GameScene.AddRemote("BOB", Color.red, "");
+            Driver.Seconds(1f);
+            Do.Touch("Pick a random player");
+            Assert.Contains(Do.Value("Pick a random player"), new[] { "BOB", PhotonNetwork.LocalPlayer.NickName });
+            Do.Touch("Flip a coin");
+            Assert.Contains(Do.Value("Flip a coin"), new[] { "Heads", "Tails" });
+            Do.Touch("Copy lobby snapshot");
+            Assert.StartsWith("Room " + code + "  |  2/10", GUIUtility.systemCopyBuffer);
+            Assert.Contains("- BOB  [", GUIUtility.systemCopyBuffer);
+            Do.Touch("Race countdown");
+            Driver.Seconds(3.1f);
+            Assert.Contains("GO!", Do.Toasts());
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void ComputerShortcutsSetColourNameQueueModeAndTurning()
+        {
+            Do.Unlocked();
+            var rig = G.T.offlineVRRig;
+            Menu.Tab("Tools");
+            Do.Touch("Gorilla Computer shortcuts");
+            Do.Touch("Red"); Do.Touch("Green");                              // 9 5 9 becomes 0 6 9
+            Do.Touch("Apply this color");
+            Assert.Equal(new Color(0f, 6f / 9f, 1f), rig.playerColor);
+            Assert.Equal(6f / 9f, PlayerPrefs.GetFloat("greenValue", 0f));
+            Assert.Equal(0f, GorillaComputer.instance.redValue);
+            Do.Touch("Save as preset");
+            Assert.Equal("0 6 9", Do.Value("Preset 1"));
+            Do.Touch("Red");
+            Do.Touch("Apply preset 1");
+            Assert.Equal("0  >", Do.Value("Red"));
+            Do.Touch("Delete preset 1"); Do.Touch("Tap again");
+            Assert.Empty(ComputerPrefs.Colors);
+
+            Do.Touch("Type a name to save");
+            foreach (var k in new[] { "M", "O", "N", "K" }) Do.Touch(k);
+            Do.Touch("SAVE");
+            Do.Touch("MONK");
+            Assert.Equal("MONK", PlayerPrefs.GetString("playerName", ""));
+            Assert.Equal("MONK", GorillaComputer.instance.savedName);
+
+            Do.Touch("Queue"); Do.Touch("Game mode"); Do.Touch("Turning");
+            Assert.Equal(("MINIGAMES", "MINIGAMES", "CASUAL"), (PlayerPrefs.GetString("currentQueue", ""), GorillaComputer.instance.currentQueue, PlayerPrefs.GetString("currentGameMode", "")));
+            Assert.Equal("SMOOTH", Object.FindObjectOfType<GorillaSnapTurn>().turnType);
             Game.NoErrors();
         }
     }
