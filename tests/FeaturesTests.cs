@@ -26,7 +26,7 @@ namespace TorriFen.Tests.Features
         public static void Touch(string words)
         {
             Func<TMP_Text> row = () => Menu.Visible().Where(x => System.Text.RegularExpressions.Regex.IsMatch(x.transform.parent.name, @"^(i\d+:|tour|back$)")
-                && Menu.Plain(x.text).IndexOf(words, StringComparison.OrdinalIgnoreCase) >= 0).OrderBy(x => x.text.Length).FirstOrDefault();
+                && Menu.Plain(x.text).IndexOf(words, StringComparison.OrdinalIgnoreCase) >= 0).OrderBy(x => Menu.Plain(x.text) == words ? 0 : 1).ThenBy(x => x.text.Length).FirstOrDefault();
             for (int i = 0; i < 12 && row() == null; i++) Menu.Touch(">");
             Put((row() ?? throw new Xunit.Sdk.XunitException("no row shows \"" + words + "\": " + string.Join(" | ", Menu.Texts()))).rectTransform, 0.5f);
         }

@@ -158,5 +158,89 @@ namespace TorriFen.Tests.Features
             Assert.Equal("SMOOTH", Object.FindObjectOfType<GorillaSnapTurn>().turnType);
             Game.NoErrors();
         }
+
+        [Fact]
+        public void StopwatchTimerAndColourCode()
+        {
+            Do.Unlocked();
+            S.HudOn.Value = true;
+            Menu.Tab("Tools");
+            Do.Touch("Start");
+            Driver.Seconds(2f);
+            Do.Touch("Stop");
+            Assert.Equal("0:02", Do.Value("Time"));
+            Driver.Seconds(2f);
+            Assert.Equal("0:02", Do.Value("Time"));
+            Do.Touch("Reset");
+            Assert.Equal("0:00", Do.Value("Time"));
+
+            Do.Slide("Minutes", 0f);                                          // at least one minute
+            Do.Touch("Start timer");
+            Driver.Seconds(0.5f);
+            Assert.Equal("0:59", Do.Value("Left"));
+            Assert.Contains("Timer 0:59", Do.Card("ElvomexHud"));
+            var buzz = G.T.vibrations.Count;
+            Driver.Seconds(60f);
+            Assert.Contains("Timer done", Do.Toasts());
+            Assert.Equal(new[] { true, false }, G.T.vibrations.Skip(buzz).Where(v => v.Item3 == 0.3f).Select(v => v.Item1));
+            Assert.Equal("-", Do.Value("Left"));
+            Do.Touch("Start timer"); Do.Touch("Cancel timer");
+            Assert.Equal("-", Do.Value("Left"));
+
+            Do.Touch("Red"); Do.Touch("Blue"); Do.Touch("Blue");
+            Assert.Equal("0 5 1", Do.Value("Preview"));
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void DistanceGoalAndReminders()
+        {
+            Do.Unlocked();
+            Menu.Tab("Tools");
+            var body = G.Cam.transform.parent;
+            for (int i = 0; i < 12; i++) { body.position += Vector3.forward; Driver.Frame(); }
+            body.position += Vector3.forward * 50f;                           // a teleport is not walked
+            Driver.Frames(30);
+            Assert.Equal("12 m here  |  12 m total", Do.Value("Distance moved"));
+
+            Do.Touch("10");
+            Do.Touch("5");
+            Assert.Equal("5 min, 10 min", Do.Value("Set"));
+            Do.Slide("Playtime goal (min)", 0f);
+            Do.Touch("Start goal");
+            Assert.Equal("5 min left", Do.Value("Start goal"));
+            Menu.Key(UnityEngine.InputSystem.Key.Tab);
+            Driver.Seconds(300.5f);
+            Menu.Open();
+            Assert.Contains("5 minute reminder", Do.Toasts());
+            Assert.Contains("Goal reached!", Do.Toasts());
+            Assert.Equal("done!", Do.Value("Start goal"));
+            Assert.Equal("5 min", Do.Value("Set"));
+            Do.Touch("Clear reminders");
+            Assert.Equal("none", Do.Value("Set"));
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void SettingsProfilesSaveLoadAndDelete()
+        {
+            Do.Unlocked();
+            Menu.Tab("Tools");
+            Do.Touch("Save current settings");
+            var file = Path.Combine(Game.Root, "BepInEx", "config", "ElvomexProfiles", "Profile #1.cfg");
+            Assert.True(File.Exists(file));
+            Do.Touch("Auto-rejoin after disconnect");
+            Assert.True(S.AutoRejoin.Value);
+            Do.Touch("Profile #1");
+            Do.Touch("Load this profile");
+            Assert.True(S.AutoRejoin.Value);                                 // the first tap only arms it
+            Do.Touch("Tap again");
+            Assert.False(S.AutoRejoin.Value);
+            Assert.Contains("Profile loaded", Do.Toasts());
+            Do.Touch("Delete"); Do.Touch("Tap again");
+            Assert.False(File.Exists(file));
+            Do.Find("Save current settings");                               // back on the Tools page
+            Game.NoErrors();
+        }
     }
 }
