@@ -136,10 +136,10 @@ namespace TorriFen
             if (Speed > TopSpeed + 0.05f && Speed < 25f)  // 25 m/s ≈ 90 km/h sanity cap
             {
                 TopSpeed = Speed;
-                // TopSpeed is written to disk only on every 30th frame to avoid constant rewrites.
-                // A top speed reached on other frames stays in memory until a later save.
-                if (Time.frameCount % 30 == 0) SaveRecord("speed", TopSpeed);
             }
+            // TopSpeed is written to disk only on every 30th frame to avoid constant rewrites.
+            // A top speed reached on other frames is written on the next 30th frame.
+            if (Time.frameCount % 30 == 0 && TopSpeed > (records.TryGetValue("speed", out float kept) ? kept : 0f)) SaveRecord("speed", TopSpeed);
 
             // jump: measure horizontal travel until we're grounded again
             if (airStart < 0f && vy > 1.6f) { airStart = Time.time; jumpFrom = pos; falling = false; }

@@ -458,3 +458,92 @@ namespace TorriFen.Tests.Features
         }
     }
 }
+
+namespace TorriFen.Tests.Features
+{
+    public class TrainerTests
+    {
+        static Rigidbody Body => GorillaLocomotion.GTPlayer.Instance.playerRigidBody;
+
+        [Fact]
+        public void SpeedometerJumpAndGhostReplay()
+        {
+            Do.Unlocked();
+            Menu.Tab("Trainer");
+            Do.Touch("Speedometer");
+            var start = G.Cam.transform.position;
+            Body.velocity = new Vector3(5f, 0f, 0f);
+            Driver.Seconds(1.5f);
+            Assert.Matches(@"^[45]\.\d m/s   top 5\.\d", Do.Card("ElvomexChips"));       // physics steps at 50 Hz, frames at 60
+            Body.velocity = Vector3.zero;
+            Driver.Seconds(1f);
+            Assert.Equal("0.0 m/s", Do.Value("Speed now"));
+            Assert.InRange(Trainer.TopSpeed, 5f, 5.6f);
+            Assert.Equal(Trainer.TopSpeed.ToString("0.0") + " m/s", Do.Value("Top speed"));
+            Assert.StartsWith("speed=" + Trainer.TopSpeed.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture), S.Records.Value);
+
+            Body.velocity = new Vector3(0f, 4f, 4f);                           // a leap forward
+            Driver.Seconds(1.2f);
+            Body.velocity = Vector3.zero;
+            Driver.Seconds(0.5f);
+            Assert.InRange(Trainer.LastJump, 3.0f, 3.6f);                        // 3.26 m in flight, give or take the smoothing
+            Assert.Equal(Trainer.LastJump, Trainer.BestJump);
+            Assert.Contains("jump=", S.Records.Value);
+
+            Do.Touch("Replay my last 30 seconds");
+            Driver.Frames(2);
+            var ghost = GameObject.Find("ElvomexGhost").transform.Find("head");
+            Assert.True(Vector3.Distance(start, ghost.position) < 0.2f);         // the replay starts where I stood
+            Driver.Seconds(3f);
+            Assert.True(ghost.position.x > start.x + 4f);                        // and follows my run
+            Assert.True(Trainer.GhostWatched);
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void WaypointCourseTimesALapAndKeepsTheBest()
+        {
+            Do.Unlocked();
+            var root = G.Cam.transform.parent;
+            Menu.Tab("Trainer");
+            Assert.Equal("forest", Do.Value("Map"));
+            Do.Touch("Drop waypoint here");
+            root.position += new Vector3(0f, 0f, 5f);
+            Driver.Frames(30);
+            Do.Touch("Drop waypoint here");
+            Assert.Equal("2 / 12", Do.Value("Waypoints"));
+            Assert.Equal(2, Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Count(t => t.name == "ElvomexWaypoint"));
+
+            root.position -= new Vector3(0f, 0f, 5f);                            // back to the first: the lap starts
+            Driver.Frames(2);
+            Assert.Contains("Course started", Do.Toasts());
+            for (int i = 0; i < 50; i++) { root.position += new Vector3(0f, 0f, 0.1f); Driver.Frame(); }
+            Assert.Contains("New personal best!", Do.Toasts());
+            Assert.Equal(1, Trainer.CoursesFinished);
+            Assert.InRange(Trainer.Pb("forest"), 0.65f, 0.75f);                // 4.1 m to within 0.9 m of the second point
+            Assert.Equal(Trainer.Pb("forest").ToString("0.00") + " s", Do.Value("Personal best"));
+            Assert.Contains("pb:forest=0.7", S.Records.Value);
+
+            Do.Touch("Remove last waypoint");
+            Assert.Equal("1 / 12", Do.Value("Waypoints"));
+            Do.Touch("Clear waypoints"); Do.Touch("Tap again");
+            Assert.Equal("0 / 12", Do.Value("Waypoints"));
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void MetronomeBuzzesLeftAndRightOnTheBeat()
+        {
+            Do.Unlocked();
+            Menu.Tab("Trainer");
+            Do.Slide("Beats per minute", 1f);
+            Do.Touch("Haptic metronome");
+            int from = G.T.vibrations.Count;
+            Driver.Seconds(1.01f);
+            var beats = G.T.vibrations.Skip(from).Where(v => v.amplitude == 0.18f).Select(v => v.left).ToList();
+            Assert.Equal(4, beats.Count);                                        // 240 per minute
+            Assert.Equal(new[] { true, false, true, false }.Take(beats.Count).Select((b, i) => b ^ !beats[0]), beats);
+            Game.NoErrors();
+        }
+    }
+}
