@@ -547,3 +547,61 @@ namespace TorriFen.Tests.Features
         }
     }
 }
+
+namespace TorriFen.Tests.Features
+{
+    public class AwardsTests
+    {
+        [Fact]
+        public void AchievementsUnlockWithAScreenshotAndBadgesShowcase()
+        {
+            Do.Unlocked();
+            Menu.Tab("Awards");
+            Assert.Equal(Achievements.Count + " / 31", Do.Value("Unlocked"));
+            Assert.Contains("first", Achievements.Unlocked);                      // "open the menu"
+            Do.Touch("Screenshot when I unlock one");
+            Photon.Pun.PhotonNetwork.JoinOrCreateRoom("AWARD1", new Photon.Realtime.RoomOptions { MaxPlayers = 10 });
+            Driver.Seconds(2.1f);
+            Assert.Contains("room1", Achievements.Unlocked);
+            Assert.Contains("Door opener - Join a room", Do.Toasts());
+            Assert.Contains(Timeline.Events, e => e.EndsWith("Unlocked Door opener"));
+            Assert.NotEmpty(Directory.GetFiles(Path.Combine(Game.Root, "BepInEx", "config", "ElvomexScreenshots")));
+            Assert.Contains("room1", S.Achieved.Value);
+
+            Do.Touch("Hello there");
+            Assert.Equal("showcased", Do.Value("Hello there"));
+            Do.Touch("??? Zoomer");                                                // locked badges can't be shown
+            Assert.Equal("first", S.Showcase.Value);
+            Do.Touch("Door opener"); Do.Touch("Hello there");
+            Assert.Equal("room1", S.Showcase.Value);
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void TodaysChallengesAreMarkedDoneAndAllThreeUnlockABadge()
+        {
+            Do.Unlocked();
+            S.PlayDate.Value = DateTime.Now.ToString("yyyy-MM-dd");               // 47 minutes played today already
+            S.PlaySeconds.Value = 2820f;
+            S.Preset.Value = 1;
+            var body = GorillaLocomotion.GTPlayer.Instance.playerRigidBody;
+            Photon.Pun.PhotonNetwork.JoinOrCreateRoom("SOLO", new Photon.Realtime.RoomOptions { MaxPlayers = 1 });   // a full room
+            Driver.Seconds(1f);
+            GorillaNetworking.PhotonNetworkController.Instance.AttemptToJoinSpecificRoom("ROOM2"); Driver.Seconds(1f);
+            GorillaNetworking.PhotonNetworkController.Instance.AttemptToJoinSpecificRoom("ROOM3"); Driver.Seconds(1f);
+            ToolsKit.Screenshot();
+            body.velocity = new Vector3(7f, 0f, 0f); Driver.Seconds(1f);
+            body.velocity = new Vector3(0f, 4f, 4f); Driver.Seconds(1.2f);
+            body.velocity = Vector3.zero;
+            Driver.Seconds(90f);
+            var rig = G.T.offlineVRRig;
+            for (int i = 0; i < 3; i++) { rig.ChangeMaterialLocal(2); Driver.Seconds(1f); rig.ChangeMaterialLocal(0); Driver.Seconds(1f); }
+            Driver.Seconds(4.1f);
+            Menu.Tab("Awards");
+            foreach (var d in Daily.List) Assert.Equal("done", Do.Value(d[0]));
+            Assert.StartsWith(DateTime.Now.ToString("yyyy-MM-dd") + "|", S.DailyDone.Value);
+            Assert.Contains("daily", Achievements.Unlocked);
+            Game.NoErrors();
+        }
+    }
+}
