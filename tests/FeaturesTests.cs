@@ -605,3 +605,79 @@ namespace TorriFen.Tests.Features
         }
     }
 }
+
+namespace TorriFen.Tests.Features
+{
+    public class WatchTests
+    {
+        /// <summary>Puts the pointer finger on the middle of a world-space rect, then takes it away.</summary>
+        static void Tap(RectTransform rt)
+        {
+            var c = new Vector3[4];
+            rt.GetWorldCorners(c);
+            var hand = G.Hand(S.MenuHand.Value != 0);
+            var was = hand.position;
+            hand.position = (c[0] + c[2]) * 0.5f - hand.forward * S.Reach.Value;
+            Driver.Frames(6);                                                     // a finger rests a moment on the glass
+            hand.position = was;
+            Driver.Frames(30);
+        }
+
+        [Fact]
+        public void WatchFaceTellsTheTimeAndOpensTheHologram()
+        {
+            Do.Unlocked();
+            Menu.Tab("Modes");
+            Do.Touch("Mode");                                                   // Watch
+            Assert.Equal(1, S.Mode.Value);
+            Menu.Key(UnityEngine.InputSystem.Key.Tab);
+            Driver.Seconds(1f);
+            Assert.Empty(Menu.Visible());
+            var watch = GameObject.Find("ElvomexWatch").transform;
+            var hand = G.Hand(S.MenuHand.Value == 0);
+            Assert.True(Vector3.Distance(hand.position + hand.forward * S.WatchForward.Value + hand.up * S.WatchUp.Value, watch.position) < 0.001f);
+            string face = Do.Card("ElvomexWatch");
+            Assert.Contains(Watch.Time(), face);
+            Assert.Contains(Watch.Date().ToUpperInvariant(), face);
+            Assert.Contains("MIC", face);
+
+            Tap((RectTransform)watch.Find("face"));
+            Assert.True(ElvomexMenu.HoloOpen);
+            Assert.NotEmpty(Menu.Visible());
+            Do.Touch("Analog face");
+            Do.Touch("24-hour clock");
+            Do.Slide("Watch size", 1f);
+            Tap((RectTransform)GameObject.Find("ElvomexWatch").transform.Find("face"));
+            Assert.False(ElvomexMenu.HoloOpen);
+            Driver.Seconds(1f);
+            watch = GameObject.Find("ElvomexWatch").transform;
+            Assert.Equal(0.0007f, watch.localScale.x, 5);
+            var hands = watch.Cast<Transform>().Where(t => t.name == "hand").ToList();
+            Assert.Equal(2, hands.Count);
+            var now = DateTime.Now;
+            Assert.Equal(Quaternion.Euler(0, 0, -(now.Minute + now.Second / 60f) * 6f).eulerAngles.z, hands[1].localRotation.eulerAngles.z, 0);
+            Assert.Equal(now.ToString("HH:mm"), Watch.Time());
+            Game.NoErrors();
+        }
+
+        [Fact]
+        public void WristWidgetShowsClockFpsPingAndBatteryBesideTheMenuHand()
+        {
+            Do.Unlocked();
+            Photon.Pun.PhotonNetwork.JoinOrCreateRoom("WRIST1", new Photon.Realtime.RoomOptions { MaxPlayers = 10 });
+            Menu.Tab("Accessibility");
+            Do.Touch("Wrist widgets");
+            Driver.Seconds(0.5f);
+            var card = Do.Card("ElvomexWrist");
+            Assert.Contains(Watch.Time(), card);
+            Assert.Contains("60 fps  " + G.Ping + " ms", card);
+            Assert.Contains(G.Battery(UnityEngine.XR.XRNode.Head), card);
+            var wrist = GameObject.Find("ElvomexWrist").transform;
+            Assert.True(Vector3.Distance(wrist.position, G.Hand(S.MenuHand.Value == 0).position) < 0.2f);
+            Trainer.ToggleFocus();                                             // the clap gesture's effect
+            Driver.Frame();
+            Assert.Equal("", Do.Card("ElvomexWrist"));
+            Game.NoErrors();
+        }
+    }
+}
