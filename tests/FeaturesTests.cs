@@ -107,15 +107,19 @@ namespace TorriFen.Tests.Features
             Menu.Tab("World");
             Do.Touch("HUD");
             Driver.Seconds(0.5f);
-            string hud = Do.Card("ElvomexHud");
-            Assert.Contains("FPS", hud);
-            Assert.Contains("Not in a room", hud);
-            Do.Touch("FPS + frametime");
-            Do.Touch("Room, region, queue");
-            Driver.Seconds(0.5f);
-            hud = Do.Card("ElvomexHud");
-            Assert.DoesNotContain("FPS", hud);
-            Assert.DoesNotContain("room", hud);
+            Assert.Contains("Not in a room", Do.Card("ElvomexHud"));
+            Photon.Pun.PhotonNetwork.JoinOrCreateRoom("HUD1", new Photon.Realtime.RoomOptions { MaxPlayers = 10 });
+            var parts = new[] { ("FPS + frametime", "60 FPS 16.7ms"), ("Ping", @"\d+ ms\b"), ("Clock", @"\d:\d\d"), ("Room, region, queue", "HUD1  1/10  USW"),
+                ("Battery", "HMD .*  L .*  R "), ("Mic indicator", "MIC (LIVE|MUTED|PTT|TALKING)") };
+            foreach (var (toggle, shown) in parts)
+            {
+                Driver.Seconds(0.3f);
+                Assert.Matches(shown, Do.Card("ElvomexHud"));
+                Do.Touch(toggle);
+                Driver.Seconds(0.3f);
+                Assert.DoesNotMatch(shown, Do.Card("ElvomexHud"));
+            }
+            Assert.Equal("ELVOMEX", Do.Card("ElvomexHud"));
             Game.NoErrors();
         }
     }
@@ -187,6 +191,16 @@ namespace TorriFen.Tests.Features
             Assert.Equal(UiKit.UiLayer, menu.layer);
             Assert.Equal(0, desk.cullingMask & (1 << UiKit.UiLayer));
             Assert.NotEqual(0, G.Cam.cullingMask & (1 << UiKit.UiLayer));
+
+            S.Tags.Value = true;
+            Photon.Pun.PhotonNetwork.JoinOrCreateRoom("REC1", new Photon.Realtime.RoomOptions { MaxPlayers = 10 });
+            GameScene.AddRemote("BOB", Color.red, "");
+            Driver.Seconds(2f);
+            var tag = GameObject.Find("ElvomexTag");
+            Assert.Equal(0, tag.layer);
+            Do.Touch("Hide nametags from PC view");
+            Driver.Seconds(1f);
+            Assert.Equal(UiKit.UiLayer, GameObject.Find("ElvomexTag").layer);
             Game.NoErrors();
         }
 
