@@ -14,7 +14,7 @@ namespace TorriFen.Tests.Features
         [Fact]
         public void ScreenshotPinUndoSearchAndTour()
         {
-            Game.Unlocked();
+            Do.Unlocked();
             Menu.Tab("Tools");
             Do.Touch("Take screenshot");
             var shot = Directory.GetFiles(Path.Combine(Game.Root, "BepInEx", "config", "ElvomexScreenshots"), "elvomex_*.png").Single();
@@ -49,13 +49,15 @@ namespace TorriFen.Tests.Features
             Assert.True(S.NoFog.Value);
             Do.Touch("Back");
 
-            Do.Touch("Skip");
+            Do.Touch("Replay the tour");
+            Menu.Tab("Tools");                                               // the card over a full page of rows
+            Assert.True(Menu.Shows("Welcome!"));
+            for (int i = 0; i < 5; i++) Do.Touch("Next");
+            Do.Touch("Done");
             Assert.True(S.TourDone.Value);
             Assert.False(Menu.Shows("Welcome!"));
             Do.Touch("Replay the tour");
-            Assert.True(Menu.Shows("Welcome!"));
-            for (int i = 0; i < 5; i++) Menu.Touch("Next");
-            Menu.Touch("Done");
+            Do.Touch("Skip");
             Assert.True(S.TourDone.Value);
             Game.NoErrors();
         }
