@@ -48,7 +48,7 @@ namespace TorriFen.Tests.Features
         {
             Find(label, true);
             var t = Menu.Visible().First(x => Menu.Plain(x.text) == label);
-            Put(t.transform.parent.Find("hit") as RectTransform, 0.03f + 0.94f * u);   // the ends of the hit area reach past the track
+            Put(t.transform.parent.Find("hit") as RectTransform, 0.03f + 0.94f * u);  // the ends of the hit area reach past the track
         }
 
         /// <summary>The value shown at the right of a menu row.</summary>
@@ -79,10 +79,10 @@ namespace TorriFen.Tests.Features
             var dn = BetterDayNightManager.instance;
             var rain = dn.weatherCycle.ToArray();
             Menu.Tab("World");
-            Menu.Touch("Time of day"); Menu.Touch("Time of day");           // Dawn: game slot 1
+            Menu.Touch("Time of day"); Menu.Touch("Time of day");  // Dawn: game slot 1
             Assert.Equal(1, dn.currentTimeIndex);
             Menu.Touch("Lock time");
-            Driver.Seconds(64f);                                            // the game moves on a slot; the lock pulls it back
+            Driver.Seconds(64f);  // the game moves on a slot; the lock pulls it back
             Assert.Equal(1, dn.currentTimeIndex);
 
             Menu.Touch("Weather"); Driver.Seconds(3.1f);
@@ -141,7 +141,7 @@ namespace TorriFen.Tests.Features
             Do.Touch("Elvomex Cam not installed");
             Assert.Contains("Put ElvomexCam.dll in BepInEx/plugins", Do.Toasts());
 
-            Do.Touch("Mode");                                               // smooth first person
+            Do.Touch("Mode");  // smooth first person
             Driver.Frames(2);
             Assert.Equal("Game's desktop camera", Do.Value("Using"));
             Assert.False(brain.enabled);
@@ -152,23 +152,23 @@ namespace TorriFen.Tests.Features
             Assert.Equal(120f, desk.fieldOfView);
             Assert.True(Vector3.Distance(head.position, desk.transform.position) < 0.01f);
 
-            Do.Touch("Mode");                                               // third person
+            Do.Touch("Mode");  // third person
             Do.Slide("3rd person distance", 1f);
             Driver.Frames(2);
             var back = head.InverseTransformPoint(desk.transform.position);
             Assert.Equal(-3f, back.z, 1);
-            Assert.True(back.x > 0f);                                       // over the right shoulder
+            Assert.True(back.x > 0f);  // over the right shoulder
             Do.Touch("Right shoulder"); Driver.Frames(2);
             Assert.True(head.InverseTransformPoint(desk.transform.position).x < 0f);
 
             Do.Touch("Place tripod here");
             Assert.Equal(3, S.CamMode.Value);
             var spot = head.position;
-            G.Cam.transform.parent.position += Vector3.forward * 2f;         // the player walks on; the tripod stays
+            G.Cam.transform.parent.position += Vector3.forward * 2f;  // the player walks on; the tripod stays
             Driver.Frames(2);
             Assert.True(Vector3.Distance(spot, desk.transform.position) < 0.01f);
 
-            Do.Touch("Mode");                                               // back to the game's own view
+            Do.Touch("Mode");  // back to the game's own view
             Driver.Frames(2);
             Assert.True(brain.enabled);
             Assert.Equal(fov0, desk.fieldOfView);
@@ -220,7 +220,7 @@ namespace TorriFen.Tests.Features
             Assert.Equal(640, cam.targetTexture.width);
             Do.Slide("Mirror size", 1f); Driver.Frame();
             Assert.Equal(1.2f, quad.transform.localScale.y, 2);
-            head.parent.Rotate(Vector3.up, 90f, Space.World);             // turn right; the menu follows the hand
+            head.parent.Rotate(Vector3.up, 90f, Space.World);  // turn right; the menu follows the hand
             Driver.Frames(30);
             Do.Touch("Move mirror in front of me"); Driver.Frame();
             Assert.True(Vector3.Dot(quad.transform.position - head.position, head.forward) > 0.6f);
@@ -242,9 +242,9 @@ namespace TorriFen.Tests.Features
             Menu.Tab("Cosmetics");
             Assert.Equal("1250", Do.Value("Shiny rocks"));
             Assert.Equal("7 of 7", Do.Value("Showing"));
-            for (int i = 0; i < 3; i++) Do.Touch("Category");                 // All, Badge, Face, Hat
+            for (int i = 0; i < 3; i++) Do.Touch("Category");  // All, Badge, Face, Hat
             Assert.Equal("2 of 7", Do.Value("Showing"));
-            Do.Touch("Owned"); Do.Touch("Owned");                          // not owned
+            Do.Touch("Owned"); Do.Touch("Owned");  // not owned
             Assert.Equal("1 of 7", Do.Value("Showing"));
             Do.Touch("PARTY HAT");
             Assert.Equal("250 Shiny Rocks", Do.Value("Price"));
@@ -259,8 +259,8 @@ namespace TorriFen.Tests.Features
             Assert.True(pivot == null);
             Do.Touch("Back");
             Assert.Equal("250 SR (1 items)", Do.Value("Wishlist total"));
-            Do.Touch("Owned");                                             // all again
-            Do.Touch("Starts with"); Do.Touch("Starts with");              // B
+            Do.Touch("Owned");  // all again
+            Do.Touch("Starts with"); Do.Touch("Starts with");  // B
             Assert.Equal("1 of 7", Do.Value("Showing"));
             Do.Find("BANANA HAT");
 
@@ -269,7 +269,7 @@ namespace TorriFen.Tests.Features
             Do.Touch("Outfit presets");
             Do.Touch("Save what I'm wearing"); Do.Touch("Tap again");
             Assert.Equal("Saved outfit 1 (1 items)", Do.Value("Status"));
-            shop.ApplyCosmeticItemToSet(shop.currentWornSet, shop.allCosmetics[0], false, false);   // takes the hat off
+            shop.ApplyCosmeticItemToSet(shop.currentWornSet, shop.allCosmetics[0], false, false);  // takes the hat off
             shop.UpdateWornCosmetics(true);
             Assert.False(rig.cosmetics[0].activeSelf);
             Do.Touch("Wear outfit 1");
@@ -325,7 +325,7 @@ namespace TorriFen.Tests.Features
             Assert.Equal(0.35f, S.RsContrast.Value, 3);
             Assert.True(S.RsOn.Value);
             Assert.Equal("on", Do.Value("Cinematic"));
-            Do.Slide("Contrast", 1f);                                       // the look is now the player's own
+            Do.Slide("Contrast", 1f);  // the look is now the player's own
             Assert.Equal(1f, S.RsContrast.Value, 3);
             Assert.Equal("", Do.Value("Cinematic"));
             Do.Touch("Save as a ReShade preset");
@@ -354,7 +354,7 @@ namespace TorriFen.Tests.Features
             Do.Touch("Noir");
             Driver.Seconds(0.7f);
             string noir = new[] { a, b }.Single(f => File.ReadAllText(f).Contains("LIGHTROOM_GLOBAL_SATURATION=-1.000000"));
-            Do.Touch("Shaders on");                                         // off: the other slot gets the look with no techniques
+            Do.Touch("Shaders on");  // off: the other slot gets the look with no techniques
             Driver.Seconds(0.7f);
             string off = File.ReadAllText(noir == a ? b : a).Replace("\r", "");
             Assert.Contains("Techniques=\n", off);
@@ -393,9 +393,9 @@ namespace TorriFen.Tests.Features
             Assert.Equal((50f, 1, 1f, 0, 1f), (urp.shadowDistance, urp.msaaSampleCount, UnityEngine.XR.XRSettings.eyeTextureResolutionScale,
                 QualitySettings.globalTextureMipmapLimit, QualitySettings.lodBias));
 
-            Do.Touch("Shadows"); Do.Touch("Shadows");                       // low: 40 % of the game's, at least 5 m
-            Do.Touch("Anti-aliasing"); Do.Touch("Anti-aliasing");           // 2x
-            Do.Touch("Textures"); Do.Touch("Textures"); Do.Touch("Textures");   // quarter
+            Do.Touch("Shadows"); Do.Touch("Shadows");  // low: 40 % of the game's, at least 5 m
+            Do.Touch("Anti-aliasing"); Do.Touch("Anti-aliasing");  // 2x
+            Do.Touch("Textures"); Do.Touch("Textures"); Do.Touch("Textures");  // quarter
             Do.Slide("Render scale", 0f);
             Do.Slide("Detail distance (0 = game)", 1f);
             Do.Touch("Particles");
@@ -452,12 +452,12 @@ namespace TorriFen.Tests.Features
             Driver.Seconds(1f);
             Assert.Equal(at, src.time);
             Do.Touch("Play");
-            Driver.Seconds(1.2f);                                            // the first track ends; the next one starts
+            Driver.Seconds(1.2f);  // the first track ends; the next one starts
             Assert.Equal("b_second", Do.Value("Now playing"));
             Assert.True(Music.Playing);
 
             Do.Touch("Next"); Driver.Frames(3);
-            Assert.Equal("a_first", Do.Value("Now playing"));               // wraps round
+            Assert.Equal("a_first", Do.Value("Now playing"));  // wraps round
             Do.Touch("Previous"); Driver.Frames(3);
             Assert.Equal("b_second", Do.Value("Now playing"));
             Do.Slide("Volume", 0f);
@@ -469,7 +469,7 @@ namespace TorriFen.Tests.Features
             Assert.Equal("a_first", Do.Value("Now playing"));
             Do.Touch("Shuffle");
             Assert.True(S.MusicShuffle.Value);
-            Driver.Seconds(1.1f);                                            // a shuffled pick follows
+            Driver.Seconds(1.1f);  // a shuffled pick follows
             Assert.True(Music.Playing);
             Game.NoErrors();
         }
@@ -491,7 +491,7 @@ namespace TorriFen.Tests.Features
             var start = G.Cam.transform.position;
             Body.velocity = new Vector3(5f, 0f, 0f);
             Driver.Seconds(1.5f);
-            Assert.Matches(@"^[45]\.\d m/s   top 5\.\d", Do.Card("ElvomexChips"));       // physics steps at 50 Hz, frames at 60
+            Assert.Matches(@"^[45]\.\d m/s   top 5\.\d", Do.Card("ElvomexChips"));  // physics steps at 50 Hz, frames at 60
             Body.velocity = Vector3.zero;
             Driver.Seconds(1f);
             Assert.Equal("0.0 m/s", Do.Value("Speed now"));
@@ -499,20 +499,20 @@ namespace TorriFen.Tests.Features
             Assert.Equal(Trainer.TopSpeed.ToString("0.0") + " m/s", Do.Value("Top speed"));
             Assert.StartsWith("speed=" + Trainer.TopSpeed.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture), S.Records.Value);
 
-            Body.velocity = new Vector3(0f, 4f, 4f);                           // a leap forward
+            Body.velocity = new Vector3(0f, 4f, 4f);  // a leap forward
             Driver.Seconds(1.2f);
             Body.velocity = Vector3.zero;
             Driver.Seconds(0.5f);
-            Assert.InRange(Trainer.LastJump, 3.0f, 3.6f);                        // 3.26 m in flight, give or take the smoothing
+            Assert.InRange(Trainer.LastJump, 3.0f, 3.6f);  // 3.26 m in flight, give or take the smoothing
             Assert.Equal(Trainer.LastJump, Trainer.BestJump);
             Assert.Contains("jump=", S.Records.Value);
 
             Do.Touch("Replay my last 30 seconds");
             Driver.Frames(2);
             var ghost = GameObject.Find("ElvomexGhost").transform.Find("head");
-            Assert.True(Vector3.Distance(start, ghost.position) < 0.2f);         // the replay starts where I stood
+            Assert.True(Vector3.Distance(start, ghost.position) < 0.2f);  // the replay starts where I stood
             Driver.Seconds(3f);
-            Assert.True(ghost.position.x > start.x + 4f);                        // and follows my run
+            Assert.True(ghost.position.x > start.x + 4f);  // and follows my run
             Assert.True(Trainer.GhostWatched);
             Game.NoErrors();
         }
@@ -531,13 +531,13 @@ namespace TorriFen.Tests.Features
             Assert.Equal("2 / 12", Do.Value("Waypoints"));
             Assert.Equal(2, Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Count(t => t.name == "ElvomexWaypoint"));
 
-            root.position -= new Vector3(0f, 0f, 5f);                            // back to the first: the lap starts
+            root.position -= new Vector3(0f, 0f, 5f);  // back to the first: the lap starts
             Driver.Frames(2);
             Assert.Contains("Course started", Do.Toasts());
             for (int i = 0; i < 50; i++) { root.position += new Vector3(0f, 0f, 0.1f); Driver.Frame(); }
             Assert.Contains("New personal best!", Do.Toasts());
             Assert.Equal(1, Trainer.CoursesFinished);
-            Assert.InRange(Trainer.Pb("forest"), 0.65f, 0.75f);                // 4.1 m to within 0.9 m of the second point
+            Assert.InRange(Trainer.Pb("forest"), 0.65f, 0.75f);  // 4.1 m to within 0.9 m of the second point
             Assert.Equal(Trainer.Pb("forest").ToString("0.00") + " s", Do.Value("Personal best"));
             Assert.Contains("pb:forest=0.7", S.Records.Value);
 
@@ -558,7 +558,7 @@ namespace TorriFen.Tests.Features
             int from = G.T.vibrations.Count;
             Driver.Seconds(1.01f);
             var beats = G.T.vibrations.Skip(from).Where(v => v.amplitude == 0.18f).Select(v => v.left).ToList();
-            Assert.Equal(4, beats.Count);                                        // 240 per minute
+            Assert.Equal(4, beats.Count);  // 240 per minute
             Assert.Equal(new[] { true, false, true, false }.Take(beats.Count).Select((b, i) => b ^ !beats[0]), beats);
             Game.NoErrors();
         }
@@ -575,7 +575,7 @@ namespace TorriFen.Tests.Features
             Do.Unlocked();
             Menu.Tab("Awards");
             Assert.Equal(Achievements.Count + " / 31", Do.Value("Unlocked"));
-            Assert.Contains("first", Achievements.Unlocked);                      // "open the menu"
+            Assert.Contains("first", Achievements.Unlocked);  // "open the menu"
             Do.Touch("Screenshot when I unlock one");
             Photon.Pun.PhotonNetwork.JoinOrCreateRoom("AWARD1", new Photon.Realtime.RoomOptions { MaxPlayers = 10 });
             Driver.Seconds(2.1f);
@@ -587,7 +587,7 @@ namespace TorriFen.Tests.Features
 
             Do.Touch("Hello there");
             Assert.Equal("showcased", Do.Value("Hello there"));
-            Do.Touch("??? Zoomer");                                                // locked badges can't be shown
+            Do.Touch("??? Zoomer");  // locked badges can't be shown
             Assert.Equal("first", S.Showcase.Value);
             Do.Touch("Door opener"); Do.Touch("Hello there");
             Assert.Equal("room1", S.Showcase.Value);
@@ -598,11 +598,11 @@ namespace TorriFen.Tests.Features
         public void TodaysChallengesAreMarkedDoneAndAllThreeUnlockABadge()
         {
             Do.Unlocked();
-            S.PlayDate.Value = DateTime.Now.ToString("yyyy-MM-dd");               // 47 minutes played today already
+            S.PlayDate.Value = DateTime.Now.ToString("yyyy-MM-dd");  // 47 minutes played today already
             S.PlaySeconds.Value = 2820f;
             S.Preset.Value = 1;
             var body = GorillaLocomotion.GTPlayer.Instance.playerRigidBody;
-            Photon.Pun.PhotonNetwork.JoinOrCreateRoom("SOLO", new Photon.Realtime.RoomOptions { MaxPlayers = 1 });   // a full room
+            Photon.Pun.PhotonNetwork.JoinOrCreateRoom("SOLO", new Photon.Realtime.RoomOptions { MaxPlayers = 1 });  // a full room
             Driver.Seconds(1f);
             GorillaNetworking.PhotonNetworkController.Instance.AttemptToJoinSpecificRoom("ROOM2"); Driver.Seconds(1f);
             GorillaNetworking.PhotonNetworkController.Instance.AttemptToJoinSpecificRoom("ROOM3"); Driver.Seconds(1f);
@@ -635,7 +635,7 @@ namespace TorriFen.Tests.Features
             var hand = G.Hand(S.MenuHand.Value != 0);
             var was = hand.position;
             hand.position = (c[0] + c[2]) * 0.5f - hand.forward * S.Reach.Value;
-            Driver.Frames(6);                                                     // a finger rests a moment on the glass
+            Driver.Frames(6);  // a finger rests a moment on the glass
             hand.position = was;
             Driver.Frames(30);
         }
@@ -645,7 +645,7 @@ namespace TorriFen.Tests.Features
         {
             Do.Unlocked();
             Menu.Tab("Modes");
-            Do.Touch("Mode");                                                   // Watch
+            Do.Touch("Mode");  // Watch
             Assert.Equal(1, S.Mode.Value);
             Menu.Key(UnityEngine.InputSystem.Key.Tab);
             Driver.Seconds(1f);
@@ -691,7 +691,7 @@ namespace TorriFen.Tests.Features
             Assert.Contains(G.Battery(UnityEngine.XR.XRNode.Head), card);
             var wrist = GameObject.Find("ElvomexWrist").transform;
             Assert.True(Vector3.Distance(wrist.position, G.Hand(S.MenuHand.Value == 0).position) < 0.2f);
-            Trainer.ToggleFocus();                                             // the clap gesture's effect
+            Trainer.ToggleFocus();  // the clap gesture's effect
             Driver.Frame();
             Assert.Equal("", Do.Card("ElvomexWrist"));
             Game.NoErrors();

@@ -24,7 +24,7 @@ namespace TorriFen.Tests.Features
             Do.Touch("Pin menu here");
             var title = Menu.Visible().First(t => t.text.Contains("Tools")).transform;
             var at = title.position;
-            Menu.Key(UnityEngine.InputSystem.Key.Tab);                       // the keyboard lets go; the pin keeps it open
+            Menu.Key(UnityEngine.InputSystem.Key.Tab);  // the keyboard lets go; the pin keeps it open
             var hand = G.Hand(S.MenuHand.Value == 0);
             hand.position += Vector3.right * 0.5f;
             Driver.Frames(30);
@@ -45,12 +45,12 @@ namespace TorriFen.Tests.Features
             foreach (var k in new[] { "F", "O", "G" }) Menu.Touch(k);
             Assert.Equal("FOG", Do.Value("Search"));
             Do.Find("PERFORMANCE");
-            Do.Touch("Remove fog");                                          // a found setting works in place
+            Do.Touch("Remove fog");  // a found setting works in place
             Assert.True(S.NoFog.Value);
             Do.Touch("Back");
 
             Do.Touch("Replay the tour");
-            Menu.Tab("Tools");                                               // the card over a full page of rows
+            Menu.Tab("Tools");  // the card over a full page of rows
             Assert.True(Menu.Shows("Welcome!"));
             for (int i = 0; i < 5; i++) Do.Touch("Next");
             Do.Touch("Done");
@@ -70,11 +70,11 @@ namespace TorriFen.Tests.Features
             Do.Touch("Auto-rejoin after disconnect");
             PhotonNetworkController.Instance.AttemptToJoinSpecificRoom("TREE22");
             Driver.Seconds(1f);
-            PhotonNetwork.LeaveRoom();                                       // dropped by the server
+            PhotonNetwork.LeaveRoom();  // dropped by the server
             Driver.Seconds(3.8f);
             Assert.Equal("TREE22", PhotonNetwork.CurrentRoom?.Name);
             Assert.Contains("Rejoining TREE22", Do.Toasts());
-            G.Disconnect();                                                  // leaving on purpose
+            G.Disconnect();  // leaving on purpose
             Driver.Seconds(4f);
             Assert.False(PhotonNetwork.InRoom);
             Game.NoErrors();
@@ -135,7 +135,7 @@ namespace TorriFen.Tests.Features
             var rig = G.T.offlineVRRig;
             Menu.Tab("Tools");
             Do.Touch("Gorilla Computer shortcuts");
-            Do.Touch("Red"); Do.Touch("Green");                              // 9 5 9 becomes 0 6 9
+            Do.Touch("Red"); Do.Touch("Green");  // 9 5 9 becomes 0 6 9
             Do.Touch("Apply this color");
             Assert.Equal(new Color(0f, 6f / 9f, 1f), rig.playerColor);
             Assert.Equal(6f / 9f, PlayerPrefs.GetFloat("greenValue", 0f));
@@ -176,7 +176,7 @@ namespace TorriFen.Tests.Features
             Do.Touch("Reset");
             Assert.Equal("0:00", Do.Value("Time"));
 
-            Do.Slide("Minutes", 0f);                                          // at least one minute
+            Do.Slide("Minutes", 0f);  // at least one minute
             Do.Touch("Start timer");
             Driver.Seconds(0.5f);
             Assert.Equal("0:59", Do.Value("Left"));
@@ -201,7 +201,7 @@ namespace TorriFen.Tests.Features
             Menu.Tab("Tools");
             var body = G.Cam.transform.parent;
             for (int i = 0; i < 12; i++) { body.position += Vector3.forward; Driver.Frame(); }
-            body.position += Vector3.forward * 50f;                           // a teleport is not walked
+            body.position += Vector3.forward * 50f;  // a teleport is not walked
             Driver.Frames(30);
             Assert.Equal("12 m here  |  12 m total", Do.Value("Distance moved"));
 
@@ -235,13 +235,13 @@ namespace TorriFen.Tests.Features
             Assert.True(S.AutoRejoin.Value);
             Do.Touch("Profile #1");
             Do.Touch("Load this profile");
-            Assert.True(S.AutoRejoin.Value);                                 // the first tap only arms it
+            Assert.True(S.AutoRejoin.Value);  // the first tap only arms it
             Do.Touch("Tap again");
             Assert.False(S.AutoRejoin.Value);
             Assert.Contains("Profile loaded", Do.Toasts());
             Do.Touch("Delete"); Do.Touch("Tap again");
             Assert.False(File.Exists(file));
-            Do.Find("Save current settings");                               // back on the Tools page
+            Do.Find("Save current settings");  // back on the Tools page
             Game.NoErrors();
         }
     }
