@@ -37,8 +37,6 @@ namespace TorriFen
             int hits = 0;
             for (int ti = 0; ti < Tabs.All.Length && hits < 40; ti++)
             {
-                // Building the Mods root opens its warning, so that tab is searched only once the warning is accepted.
-                if (Tabs.All[ti].Name == "Mods" && !S.MoveWarned.Value) continue;
                 List<Item> built;
                 // A tab whose page fails to build is skipped so one broken tab cannot empty the
                 // results.

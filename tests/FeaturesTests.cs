@@ -12,7 +12,7 @@ namespace TorriFen.Tests.Features
     static class Do
     {
         /// <summary>Starts behind the gates as a returning player, who has seen the tour (its card would cover the rows).</summary>
-        public static void Unlocked() { Game.Unlocked(); S.TourDone.Value = true; }
+        public static void Unlocked() => Game.Unlocked();
 
         /// <summary>Turns the page with the pager arrow until the words show.</summary>
         public static void Find(string words, bool exact = false)

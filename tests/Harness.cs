@@ -62,6 +62,7 @@ namespace TorriFen.Tests
             S.TermsAccepted.Value = true;
             License.TermsRev.Value = Consent.Rev;
             License.Now = License.State.Valid;
+            S.TourDone.Value = true;                       // a returning player: the first-run tour is done
             Driver.Frames(2);
             return p;
         }

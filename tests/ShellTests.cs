@@ -14,11 +14,10 @@ namespace TorriFen.Tests
         public static ControllerInputPoller Pad => ControllerInputPoller.instance;
         public static bool Open => ElvomexMenu.Visible;
 
-        /// <summary>Behind the gates with the first-run tour already seen.</summary>
+        /// <summary>Behind the gates, on a tab.</summary>
         public static void Go(string tab = null)
         {
             Game.Unlocked();
-            S.TourDone.Value = true;
             if (tab != null) Menu.Tab(tab);
         }
 
@@ -402,6 +401,7 @@ namespace TorriFen.Tests
         public void TourStepsToDoneAndReplaysFromTools()
         {
             Game.Unlocked();
+            S.TourDone.Value = false;                      // a first run
             Menu.Open();
             Assert.True(Menu.Shows("Welcome!") && Menu.Shows("1 / 6"));
             for (int i = 0; i < 5; i++) Menu.Touch("Next");
