@@ -33,14 +33,7 @@ namespace TorriFen.Tests.Features
 
         static void Put(RectTransform rt, float u)
         {
-            var c = new Vector3[4];
-            rt.GetWorldCorners(c);
-            var hand = G.Hand(S.MenuHand.Value != 0);
-            var was = hand.position;
-            hand.position = Vector3.Lerp(c[0], c[3], u) + (c[1] - c[0]) * 0.5f - hand.forward * S.Reach.Value;
-            Driver.Frame();
-            hand.position = was;
-            Driver.Frames(12);
+            Menu.Finger(Menu.On(rt, u));
         }
 
         /// <summary>Puts the pointer finger on the slider's track at fraction u (0 = left end, 1 = right end).</summary>
@@ -630,14 +623,7 @@ namespace TorriFen.Tests.Features
         /// <summary>Puts the pointer finger on the middle of a world-space rect, then takes it away.</summary>
         static void Tap(RectTransform rt)
         {
-            var c = new Vector3[4];
-            rt.GetWorldCorners(c);
-            var hand = G.Hand(S.MenuHand.Value != 0);
-            var was = hand.position;
-            hand.position = (c[0] + c[2]) * 0.5f - hand.forward * S.Reach.Value;
-            Driver.Frames(6);  // a finger rests a moment on the glass
-            hand.position = was;
-            Driver.Frames(30);
+            Menu.Finger(Menu.On(rt), 6, 30);  // a finger rests a moment on the glass
         }
 
         [Fact]

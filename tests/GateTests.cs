@@ -39,14 +39,7 @@ namespace TorriFen.Tests
         {
             var rt = (RectTransform)Object.FindObjectsByType<RectTransform>(FindObjectsSortMode.None)
                 .First(r => r.name == name && r.gameObject.activeInHierarchy && r.transform.root.name == "EldeRa");
-            var c = new Vector3[4];
-            rt.GetWorldCorners(c);
-            var hand = G.Hand(S.MenuHand.Value != 0);
-            var was = hand.position;
-            hand.position = (c[0] + c[2]) * 0.5f - hand.forward * S.Reach.Value;
-            Driver.Frame();
-            hand.position = was;
-            Driver.Frames(12);
+            Menu.Finger(Menu.On(rt));
         }
 
         // Sign as License documents it: the first 12 bytes of SHA256(key|hwid|date|tum-grace) in lowercase hex.

@@ -120,14 +120,26 @@ namespace TorriFen.Tests
         public static void Touch(string words)
         {
             var t = Find(words) ?? throw new Xunit.Sdk.XunitException("menu shows no \"" + words + "\": " + string.Join(" | ", Texts()));
+            Finger(On(t.rectTransform));
+        }
+
+        /// <summary>The world point at fraction u along the rect's width, halfway up.</summary>
+        public static Vector3 On(RectTransform rt, float u = 0.5f)
+        {
             var c = new Vector3[4];
-            t.rectTransform.GetWorldCorners(c);
+            rt.GetWorldCorners(c);
+            return Vector3.Lerp(c[0], c[3], u) + (c[1] - c[0]) * 0.5f;
+        }
+
+        /// <summary>Rests the pointer finger on a world point for some frames, then takes it away.</summary>
+        public static void Finger(Vector3 at, int hold = 1, int after = 12)
+        {
             var hand = G.Hand(S.MenuHand.Value != 0);
             var was = hand.position;
-            hand.position = (c[0] + c[2]) * 0.5f - hand.forward * S.Reach.Value;
-            Driver.Frame();
+            hand.position = at - hand.forward * S.Reach.Value;
+            Driver.Frames(hold);
             hand.position = was;
-            Driver.Frames(12);
+            Driver.Frames(after);
         }
     }
 }

@@ -88,12 +88,7 @@ namespace TorriFen.Tests
 
         static void Point(Vector3 at)
         {
-            var hand = G.Hand(S.MenuHand.Value != 0);
-            var was = hand.position;
-            hand.position = at - hand.forward * S.Reach.Value;
-            Driver.Frame();
-            hand.position = was;
-            Driver.Frames(12);
+            Menu.Finger(at);
         }
 
         /// <summary>Drags the slider with this label to a fraction of its track.</summary>

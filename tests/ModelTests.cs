@@ -22,12 +22,7 @@ namespace TorriFen.Tests
             var track = (RectTransform)Text(label).transform.parent.Find("track");
             var r = track.rect;
             var at = track.TransformPoint(new Vector3(Mathf.Lerp(r.xMin, r.xMax, p), r.center.y, 0f));
-            var hand = G.Hand(S.MenuHand.Value != 0);
-            var was = hand.position;
-            hand.position = at - hand.forward * S.Reach.Value;
-            Driver.Frames(3);
-            hand.position = was;
-            Driver.Frames(12);
+            Menu.Finger(at, 3);
         }
 
         [Fact]

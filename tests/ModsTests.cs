@@ -36,14 +36,7 @@ namespace TorriFen.Tests
         {
             Find(label);
             var track = (RectTransform)Menu.Visible().First(t => Menu.Plain(t.text) == label).transform.parent.Find("track");
-            var c = new Vector3[4];
-            track.GetWorldCorners(c);
-            var hand = G.Hand(S.MenuHand.Value != 0);
-            var was = hand.position;
-            hand.position = Vector3.Lerp(c[0], c[3], at) + (c[1] - c[0]) * 0.5f - hand.forward * S.Reach.Value;
-            Driver.Frame();
-            hand.position = was;
-            Driver.Frames(2);
+            Menu.Finger(Menu.On(track, at), 1, 2);
         }
 
         // A toast shows at once or, with four cards up, once one has gone (4 s).
