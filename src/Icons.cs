@@ -72,15 +72,9 @@ namespace TorriFen
                 if (!File.Exists(path)) continue;
                 try
                 {
-                    // LoadImage resizes the texture to the picture's own size.
-                    var t = new Texture2D(2, 2, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear };
-                    if (ImageConversion.LoadImage(t, File.ReadAllBytes(path)))
-                    {
-                        t.name = "ElvomexIcon_" + Files[i];
-                        custom[i] = Sprite.Create(t, new Rect(0, 0, t.width, t.height), new Vector2(0.5f, 0.5f), 100f);
-                        n++;
-                    }
-                    else { UnityEngine.Object.Destroy(t); failed[i] = true; }
+                    custom[i] = Gfx.FileSprite(path, "ElvomexIcon_" + Files[i]);
+                    if (custom[i] != null) n++;
+                    else failed[i] = true;
                 }
                 catch (Exception e)
                 {

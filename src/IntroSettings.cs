@@ -18,7 +18,6 @@ namespace TorriFen
             new HeaderItem("Custom image"),
             new InfoItem("Custom image", () => MountainArt.CustomStatus),
             new InfoItem("", "Put ElvomexIntro.png in BepInEx/config and pick \"Custom image\""),
-            new BtnItem("Play intro", ElvomexMenu.PlayIntro) { Icon = "play" },
         }, false);
     }
 }

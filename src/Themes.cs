@@ -193,7 +193,8 @@ namespace TorriFen
         public static bool Holo { get; set; }
         public static MenuLayout Layout => S.LayoutOverride.Value >= 0 ? (MenuLayout)S.LayoutOverride.Value : Current.Layout;
         /// <summary>Opaque hologram tint by S.HoloTint; 1 is the theme's accent.</summary>
-        public static Color HoloColor => S.HoloTint.Value == 1 ? A(Current.AccB, 1f) : holoTints[Mathf.Clamp(S.HoloTint.Value, 0, holoTints.Length - 1)];
+        public static Color HoloColor => Tint(Current.AccB);
+        static Color Tint(Color accent) => S.HoloTint.Value == 1 ? A(accent, 1f) : holoTints[Mathf.Clamp(S.HoloTint.Value, 0, holoTints.Length - 1)];
 
         static string key;
         static Theme cur;
@@ -249,9 +250,8 @@ namespace TorriFen
             if (Holo)
             {
                 // Translucent panel lit by the tint; "Theme" keeps the accents and tints with AccB.
-                int ht = Mathf.Clamp(S.HoloTint.Value, 0, holoTints.Length - 1);
-                Color h = ht == 1 ? A(t.AccB, 1f) : holoTints[ht];
-                if (ht != 1) { t.AccA = Color.Lerp(h, Color.white, .35f); t.AccB = h; }
+                Color h = Tint(t.AccB);
+                if (S.HoloTint.Value != 1) { t.AccA = Color.Lerp(h, Color.white, .35f); t.AccB = h; }
                 t.BgA = A(Color.Lerp(Color.black, h, .22f), .55f); t.BgB = A(Color.Lerp(Color.black, h, .1f), .4f);
                 t.Card = Fade(h, .1f); t.Btn = Fade(h, .14f); t.Border = Fade(h, .55f);
                 t.Text = Color.Lerp(h, Color.white, .8f); t.Sub = Color.Lerp(h, Color.white, .55f);

@@ -57,10 +57,7 @@ namespace TorriFen
                     if (current) { UnityEngine.Object.Destroy(current.texture); UnityEngine.Object.Destroy(current); }
                     current = null;
                     currentName = name; currentStamp = stamp;
-                    var t = new Texture2D(2, 2, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear };
-                    if (!ImageConversion.LoadImage(t, File.ReadAllBytes(path))) { UnityEngine.Object.Destroy(t); return null; }
-                    t.name = "ElvomexWallpaper";
-                    return current = Sprite.Create(t, new Rect(0, 0, t.width, t.height), new Vector2(0.5f, 0.5f), 100f);
+                    return current = Gfx.FileSprite(path, "ElvomexWallpaper");
                 }
                 catch { return null; }
             }

@@ -448,6 +448,7 @@ namespace TorriFen.Tests
             Menu.Touch("Intro scene");
             Menu.Touch("Mountains");
             Assert.Equal(1, S.IntroScene.Value);
+            Menu.Tab("Style");
             Do.Seek("Play intro");
             Menu.Touch("Play intro");
             Assert.True(Do.Obj("fx").childCount > 0);
