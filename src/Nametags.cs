@@ -308,7 +308,7 @@ public class Nametags : MonoBehaviour
         bool showIcon = S.TagIcons.Value;
         // Layout only reruns when something visible changes; any new input that affects text,
         // colour or size must be added here or the tag keeps its stale look.
-        string sig2 = $"{name}|{info}|{k}|{atag}|{badges}|{showIcon}|{p.Col}|{p.Platform}|{S.IconSize.Value}|{p.Speaking}|{S.HideTags.Value}|{Icons.Version}|{noteTag}";
+        string sig2 = $"{name}|{info}|{k}|{atag}|{badges}|{showIcon}|{p.Col}|{p.Platform}|{S.IconSize.Value}|{p.Speaking}|{S.TagSpeaking.Value}|{S.HideTags.Value}|{Icons.Version}|{noteTag}";
         if (sig2 == t.TextSig) return;
         t.TextSig = sig2;
 

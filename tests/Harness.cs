@@ -67,6 +67,9 @@ namespace TorriFen.Tests
             return p;
         }
 
+        /// <summary>The names of the clips the menu's sounds played, in order (the audio stand-in records them).</summary>
+        public static List<string> Played() => Sounds.I.GetComponents<AudioSource>().SelectMany(a => a.OneShots).Select(o => o.clip.name).ToList();
+
         /// <summary>No exception reached the frame loop and no error was logged.</summary>
         public static void NoErrors() => Assert(Driver.Exceptions.Count == 0 && BepInEx.Logging.ManualLogSource.Errors.Count == 0,
             string.Join("\n", Driver.Exceptions.Select(e => e.ToString()).Concat(BepInEx.Logging.ManualLogSource.Errors)));

@@ -295,6 +295,7 @@ namespace TorriFen.Tests
             Assert.Equal("Bob", Social.TaggedBy.Single().Split('~')[0]);
             Lobby.Touch("Send a test alert");
             Assert.True(Lobby.Toasted("Test alert"));
+            Assert.Contains("alert", Game.Played());
             Lobby.Touch("Alert sound");
             Assert.False(S.AlertSound.Value);
             Game.NoErrors();

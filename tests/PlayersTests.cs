@@ -325,7 +325,11 @@ namespace TorriFen.Tests
             Lobby.Touch("My own tag (preview)");
             Driver.Seconds(0.6f);
             Assert.NotNull(Tag("GORILLA"));
-            Assert.Equal(new Color(0.35f, 1f, 0.55f), Tag("Ann").transform.parent.Find("dot").GetComponent<UnityEngine.UI.Image>().color);
+            var dot = Tag("Ann").transform.parent.Find("dot").GetComponent<UnityEngine.UI.Image>();
+            Assert.Equal(new Color(0.35f, 1f, 0.55f), dot.color);
+            Lobby.Touch("Talking dot");
+            Driver.Frames(10);
+            Assert.NotEqual(new Color(0.35f, 1f, 0.55f), dot.color);   // off while Ann still talks
             Lobby.Touch("Nametags");
             Assert.False(S.Tags.Value);
             Assert.Null(Tag("Ann"));

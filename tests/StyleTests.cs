@@ -191,7 +191,7 @@ namespace TorriFen.Tests
             Assert.Equal((false, 0.35f, 0.05f), buzz[0]);
             Set("Click sounds", 1);                                // Soft: the embedded clip
             Menu.Touch("Haptic pattern");
-            Assert.Equal("soft", Sounds.I.GetComponents<AudioSource>().SelectMany(a => a.OneShots).Last().clip.name);
+            Assert.Equal("soft", Game.Played().Last());
             Set("Click sounds", 6);                                // Silent
             taps.Clear();
             Menu.Touch("Haptic pattern");
@@ -353,17 +353,24 @@ namespace TorriFen.Tests
             Driver.Frames(5);
             GameScene.AddRemote("Bob", Color.red, "S. FIRST LOGIN");
             Driver.Frames(30);
+            var cam = G.Cam.GetComponent<UniversalAdditionalCameraData>();
             Menu.Touch("Color-blind-safe");
             Driver.Frames(30);
             Assert.Contains(Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None), t => t.transform.root.name == "ElvomexTag" && t.text.Contains("[S] STEAM"));
             Menu.Touch("Type");                                    // Protanopia
             Driver.Frames(2);
-            var mix = Object.FindObjectsByType<Volume>(FindObjectsSortMode.None).Single().sharedProfile.components.OfType<ChannelMixer>().Single();
+            var vol = Object.FindObjectsByType<Volume>(FindObjectsSortMode.None).Single();
+            var mix = vol.sharedProfile.components.OfType<ChannelMixer>().Single();
             Assert.True(mix.active);
             Assert.Equal(47.9f, mix.greenOutRedIn.value, 1);       // green takes up the lost red
             Do.Slide("Strength", 0.02f);
             Driver.Frames(2);
             Assert.Equal(0f, mix.greenOutRedIn.value, 1);          // strength 0: no change
+            Assert.True(cam.renderPostProcessing);
+            Assert.NotEqual(0, cam.volumeLayerMask & (1 << vol.gameObject.layer));
+            for (int i = 0; i < 8; i++) Menu.Touch("Type");       // round to Off
+            Driver.Frames(2);
+            Assert.False(cam.renderPostProcessing);                // the camera's own value is back
             Menu.Touch("High contrast");
             Assert.Equal(Color.black, Themes.Current.BgA);
             Do.Seek("Text size");

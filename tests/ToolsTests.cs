@@ -20,6 +20,7 @@ namespace TorriFen.Tests.Features
             var shot = Directory.GetFiles(Path.Combine(Game.Root, "BepInEx", "config", "ElvomexScreenshots"), "elvomex_*.png").Single();
             Assert.Equal(0x89, File.ReadAllBytes(shot)[0]);
             Assert.Contains("Screenshot saved", Do.Toasts());
+            Assert.Contains("shutter", Game.Played());
 
             Do.Touch("Pin menu here");
             var title = Menu.Visible().First(t => t.text.Contains("Tools")).transform;
@@ -125,6 +126,7 @@ namespace TorriFen.Tests.Features
             Do.Touch("Race countdown");
             Driver.Seconds(3.1f);
             Assert.Contains("GO!", Do.Toasts());
+            Assert.Equal(new[] { "count", "count", "count", "go" }, Game.Played().Where(n => n == "count" || n == "go"));
             Game.NoErrors();
         }
 

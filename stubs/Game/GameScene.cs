@@ -11,6 +11,7 @@ using Photon.Realtime;
 using Photon.Voice.Unity;
 using PlayFab;
 using UnityEngine;
+using UnityEngine.Rendering.Universal;
 using Object = UnityEngine.Object;
 
 public static class GameScene
@@ -64,6 +65,7 @@ public static class GameScene
         var cam = Child(root.transform, "Main Camera", new Vector3(0f, 0.3f, 0f));
         cam.tag = "MainCamera";
         cam.AddComponent<Camera>().nearClipPlane = 0.01f;   // a VR head camera's near plane
+        cam.AddComponent<UniversalAdditionalCameraData>();   // every camera of a URP scene carries it
         var headGo = Child(cam.transform, "HeadCollider", Vector3.zero);
         headGo.layer = PlayerLayer;
         var head = headGo.AddComponent<SphereCollider>();
@@ -111,6 +113,7 @@ public static class GameScene
         var shoulder = new GameObject("Shoulder Camera");
         shoulder.transform.position = new Vector3(0f, 1f, -1.2f);
         shoulder.AddComponent<Camera>().stereoTargetEye = StereoTargetEyeMask.None;
+        shoulder.AddComponent<UniversalAdditionalCameraData>();
         shoulder.AddComponent<CinemachineBrain>().follow = cam.transform;
     }
 
