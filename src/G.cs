@@ -93,9 +93,9 @@ public static class G
     // The room's gameMode property names the mode it is playing.
     private static readonly string[,] Modes =
     {
-        { "INFECTION", "Infection" }, { "HUNT", "Hunt" }, { "BATTLE", "Paintbrawl" }, { "PAINTBRAWL", "Paintbrawl" },
+        { "INFECTION", "Infection" }, { "PROPHUNT", "Prop Hunt" }, { "HUNT", "Hunt" }, { "BATTLE", "Paintbrawl" }, { "PAINTBRAWL", "Paintbrawl" },
         { "AMBUSH", "Ambush" }, { "GHOST", "Ghost" }, { "FREEZE", "Freeze Tag" }, { "GUARDIAN", "Guardian" },
-        { "PROPHUNT", "Prop Hunt" }, { "CASUAL", "Casual" },
+        { "CASUAL", "Casual" },
     };
     public static string Mode
     {

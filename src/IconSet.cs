@@ -45,7 +45,7 @@ public static class IconSet
     static float Star(Vector2 p, float cx, float cy, float r, int n, float inner)
     {
         var q = p - new Vector2(cx, cy);
-        float a = Mathf.Atan2(q.y, q.x) + Mathf.PI / 2f, step = Mathf.PI * 2f / n;
+        float a = Mathf.Atan2(q.y, q.x) - Mathf.PI / 2f, step = Mathf.PI * 2f / n;
         // f is 1 on each point's axis and 0 halfway between points. The pi/2 shift puts a point
         // straight up. With n = 4, step is pi/2.
         float f = Mathf.Abs(Mathf.Repeat(a, step) - step / 2f) / (step / 2f);
@@ -103,7 +103,7 @@ public static class IconSet
         ["play"] = p => Tri(p, new Vector2(.30f, .18f), new Vector2(.82f, .5f), new Vector2(.30f, .82f)),
         ["pause"] = p => U(Box(p, .36f, .5f, .08f, .30f, .02f), Box(p, .64f, .5f, .08f, .30f, .02f)),
         ["next"] = p => U(Tri(p, new Vector2(.22f, .2f), new Vector2(.66f, .5f), new Vector2(.22f, .8f)), Box(p, .74f, .5f, .05f, .3f)),
-        ["undo"] = p => U(And(Ring(Cir(p, .52f, .45f, .26f), .05f), p.x - .3f + Mathf.Max(0f, .45f - p.y) * 0f), Tri(p, new Vector2(.12f, .55f), new Vector2(.4f, .74f), new Vector2(.36f, .4f))),
+        ["undo"] = p => U(And(Ring(Cir(p, .52f, .45f, .26f), .05f), p.x - .3f + Mathf.Max(0f, .45f - p.y) * 0f), Tri(p, new Vector2(.12f, .55f), new Vector2(.36f, .4f), new Vector2(.4f, .74f))),
         ["check"] = p => U(Box(Rot(p, .4f, .38f, 45f), .4f, .38f, .05f, .14f, .04f), Box(Rot(p, .58f, .50f, -40f), .58f, .5f, .05f, .3f, .04f)),
         ["grid"] = p => U(Box(p, .3f, .3f, .13f, .13f, .04f), Box(p, .7f, .3f, .13f, .13f, .04f), Box(p, .3f, .7f, .13f, .13f, .04f), Box(p, .7f, .7f, .13f, .13f, .04f)),
         ["move"] = p => U(Tri(p, new Vector2(.5f, .86f), new Vector2(.24f, .56f), new Vector2(.76f, .56f)), Box(p, .5f, .4f, .07f, .2f, .02f), Box(p, .5f, .14f, .2f, .04f, .02f)),

@@ -359,7 +359,7 @@ namespace TorriFen
             r.material = m;
             fading.Add(new Fading { Go = go, R = r, Born = Time.time, Life = life, Grow = grow, C = c });
             // Only the 40 newest decals are kept, and the oldest is destroyed first.
-            while (fading.Count > 40) { Destroy(fading[0].Go); fading.RemoveAt(0); }
+            while (fading.Count > 40) { if (fading[0].Go) Destroy(fading[0].R.sharedMaterial); Destroy(fading[0].Go); fading.RemoveAt(0); }
         }
 
         void UpdateFading()
@@ -369,7 +369,7 @@ namespace TorriFen
                 var f = fading[i];
                 float u = (Time.time - f.Born) / f.Life;
                 // Entries whose object was destroyed elsewhere are dropped too.
-                if (u >= 1f || f.Go == null) { if (f.Go) Destroy(f.Go); fading.RemoveAt(i); continue; }
+                if (u >= 1f || f.Go == null) { if (f.Go) { Destroy(f.R.sharedMaterial); Destroy(f.Go); } fading.RemoveAt(i); continue; }
                 // Prints stay fully visible for the first two thirds of their life and then fade,
                 // so at u = 0.8 the alpha is 0.6. Rings fade linearly.
                 var c = f.C; c.a *= f.Grow ? (1f - u) : Mathf.Clamp01((1f - u) * 3f);
@@ -620,7 +620,7 @@ namespace TorriFen
                 // Rise speed eases from 9 to 2 m/s over 1.2 s, about 6.6 m of climb before the
                 // burst.
                 r.T.position += Vector3.up * Mathf.Lerp(9f, 2f, u / 1.2f) * Time.deltaTime;
-                if (u > 1.2f) { Burst(r.T.position, r.C); Destroy(r.T.gameObject); rockets.RemoveAt(i); Fx.Boom(); }
+                if (u > 1.2f) { Burst(r.T.position, r.C); foreach (var rr in r.T.GetComponents<Renderer>()) Destroy(rr.sharedMaterial); Destroy(r.T.gameObject); rockets.RemoveAt(i); Fx.Boom(); }
             }
         }
 
@@ -663,6 +663,7 @@ namespace TorriFen
             ps.Play();
             // Three seconds covers the 0.2 s duration plus the longest 1.6 s particle lifetime.
             Destroy(go, 3f);
+            Destroy(m, 3f);
         }
 
         // ---- sandbox props ---------------------------------------------------------------

@@ -66,6 +66,7 @@ namespace TorriFen
                 // The file is decoded again only when its last-write time changes; an unchanged
                 // stamp hands back the texture built earlier.
                 if (customTex != null && stamp == customStamp) return customTex;
+                var bytes = File.ReadAllBytes(CustomPath);
                 // LoadImage resizes the texture to the picture's real size, so 2x2 is only a
                 // placeholder.
                 var t = new Texture2D(2, 2, TextureFormat.RGBA32, false);
@@ -73,7 +74,9 @@ namespace TorriFen
                 t.name = "ElvomexIntroCustom";
                 // A failed decode returns null without replacing customTex, so the next call
                 // retries the same file.
-                if (!ImageConversion.LoadImage(t, File.ReadAllBytes(CustomPath))) return null;
+                if (!ImageConversion.LoadImage(t, bytes)) { UnityEngine.Object.Destroy(t); return null; }
+                // The texture of the file's earlier version is superseded.
+                if (customTex != null) UnityEngine.Object.Destroy(customTex);
                 customTex = t; customStamp = stamp;
                 return t;
             }

@@ -52,7 +52,7 @@ namespace TorriFen
         string sig;
         /// <summary>
         /// This is the camera's own post-processing flag, recorded the first time a filter turns on
-        /// and restored when the mode goes back to Off.
+        /// and restored when the mode goes back to Off or the camera is replaced.
         /// </summary>
         bool? origPost;
         Camera lastCam;
@@ -67,6 +67,13 @@ namespace TorriFen
             string s = $"{S.ColorBlind.Value}|{S.CbStrength.Value}";
             bool sameCam = cam == lastCam;
             if (s == sig && sameCam && Time.unscaledTime < nextCheck) return;   // re-check every couple of seconds too - the volume needs to stay on this camera
+            if (!sameCam && origPost.HasValue)
+            {
+                // A replaced camera gets its own flag back, and the new camera's is recorded afresh.
+                UniversalAdditionalCameraData old = lastCam ? lastCam.GetComponent<UniversalAdditionalCameraData>() : null;
+                if (old != null) old.renderPostProcessing = origPost.Value;
+                origPost = null;
+            }
             sig = s; lastCam = cam; nextCheck = Time.unscaledTime + 2f;
 
             int mode = S.ColorBlind.Value;
@@ -95,7 +102,7 @@ namespace TorriFen
             float sat = 0, con = 0, exp = 0;
             // k scales each effect. At k=1, a saturation of -100 removes all colour.
             if (mode == 7) { sat = -100 * k; con = 25 * k; exp = -0.4f * k; }            // achromatopsia
-            if (mode == 8) { sat = 45 * k; con = 12 * k; }                               // achromatomaly: put some colour back
+            if (mode == 8) { sat = -45 * k; con = 12 * k; }                              // achromatomaly: put some colour back
 
             // Modes other than 7 and 8 switch this component off, and their values are still
             // overridden to zero.

@@ -170,6 +170,8 @@ namespace TorriFen.Tests
             TermsDone();
             Menu.Open();
             Assert.True(Menu.Shows("Activate TUM"));
+            var star = Do.Find("keyIcon").GetComponent<UnityEngine.UI.Image>().sprite.texture;
+            Assert.True(star.GetPixel(32, 53).a > 0.5f && star.GetPixel(32, 10).a < 0.5f);   // the star's point is up
             GUIUtility.systemCopyBuffer = AKey;
             Menu.Touch("Paste key");
             Assert.Equal(AKey, License.Key);

@@ -147,6 +147,9 @@ namespace TorriFen.Tests
             Lobby.Start();
             Menu.Tab("Room");
             Lobby.See("ABC", "Private  |  Default", "Infection", "1 / 10", "USW  |  48 ms", "GORILLA");
+            PhotonNetwork.CurrentRoom.CustomProperties["gameMode"] = "forestDEFAULTPROPHUNT";
+            Driver.Seconds(0.6f);
+            Assert.Equal("Prop Hunt", Lobby.Value("Mode"));
             Lobby.Touch("Copy room code");
             Assert.Equal("ABC", GUIUtility.systemCopyBuffer);
             Lobby.Touch("Add to favorites");

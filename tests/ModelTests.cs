@@ -341,6 +341,20 @@ namespace TorriFen.Tests
             Assert.True(Menu.Shows(MountainArt.Scenes[1]));
             Menu.Touch(">");
             Assert.True(Menu.Shows(MountainArt.CustomStatus));
+            int Customs() => Resources.FindObjectsOfTypeAll<Texture2D>().Count(t => t.name == "ElvomexIntroCustom");
+            File.WriteAllText(MountainArt.CustomPath, "not a picture");
+            Driver.Seconds(1.2f);
+            Assert.True(Menu.Shows("ElvomexIntro.png isn't a real PNG"));
+            Assert.Equal(0, Customs());                                // each failed try is let go
+            var png = new Texture2D(4, 4);
+            for (int i = 0; i < 2; i++)
+            {
+                File.WriteAllBytes(MountainArt.CustomPath, png.EncodeToPNG());
+                File.SetLastWriteTimeUtc(MountainArt.CustomPath, new System.DateTime(2026, 1, 1 + i));
+                Driver.Seconds(0.6f);
+            }
+            Assert.True(Menu.Shows("ElvomexIntro.png loaded"));
+            Assert.Equal(1, Customs());                                // the replaced file's texture is let go
             Game.NoErrors();
         }
     }

@@ -359,6 +359,7 @@ namespace TorriFen.Tests
             Menu.Touch("High contrast");
             Driver.Seconds(3);                                      // achievements and stats are written meanwhile
             Assert.NotEqual("", S.Achieved.Value);
+            Assert.True(Do.Obj("undo").Find("icon").GetComponent<UnityEngine.UI.Image>().sprite.texture.GetPixel(11, 35).a > 0.5f);   // the arrowhead
             Do.Press("undo");
             Assert.False(S.HighContrast.Value);
             Assert.Equal(0, Undo.Count);

@@ -368,7 +368,11 @@ namespace TorriFen.Tests
             Assert.Equal(0f, mix.greenOutRedIn.value, 1);          // strength 0: no change
             Assert.True(cam.renderPostProcessing);
             Assert.NotEqual(0, cam.volumeLayerMask & (1 << vol.gameObject.layer));
-            for (int i = 0; i < 8; i++) Menu.Touch("Type");       // round to Off
+            for (int i = 0; i < 7; i++) Menu.Touch("Type");       // Achromatomaly (weak color)
+            Do.Slide("Strength", 0.97f);
+            Driver.Frames(2);
+            Assert.True(vol.sharedProfile.components.OfType<ColorAdjustments>().Single().saturation.value < -40f);   // less colour, not more
+            Menu.Touch("Type");                                     // round to Off
             Driver.Frames(2);
             Assert.False(cam.renderPostProcessing);                // the camera's own value is back
             Menu.Touch("High contrast");
