@@ -301,8 +301,8 @@ namespace TorriFen
                     OnlineStatus = "the online list was empty";
                     yield break;
                 }
-                // A failed write is ignored.
-                try { File.WriteAllText(CachePath, text); } catch { }
+                // A failed write keeps the last download and says so.
+                try { File.WriteAllText(CachePath, text); } catch { LoadCodes(); OnlineStatus = "couldn't save the download"; yield break; }
                 // LoadCodes reads the list back from the cache file, not from text, so the write
                 // above has to happen first.
                 LoadCodes();

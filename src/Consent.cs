@@ -70,9 +70,14 @@ namespace TorriFen
             // can't reset Page partway through the notice.
             if (S.MoveWarned.Value || MoveFlow) return;
             MoveFlow = true;
-            Page = 0;
-            // The timer starts at once here, unlike the terms flow, which waits for Start.
-            PageAt = Time.unscaledTime;
+            // While the terms are still showing, their page and timer are left alone; the notice
+            // follows once the terms are accepted.
+            if (!LaunchNeeded)
+            {
+                Page = 0;
+                // The timer starts at once here, unlike the terms flow, which waits for Start.
+                PageAt = Time.unscaledTime;
+            }
             ElvomexMenu.Refresh();
         }
 

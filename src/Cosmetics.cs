@@ -128,11 +128,13 @@ namespace TorriFen {
         static CosmeticPreview I;
         public static string Showing = "";
         GameObject current;
+        readonly List<Mesh> baked = new List<Mesh>();
 
         void Awake() { I = this; }
 
         public static void Close() {
             if (I && I.current) Destroy(I.current);
+            if (I) { foreach (var m in I.baked) Destroy(m); I.baked.Clear(); }
             Showing = "";
         }
 
@@ -165,7 +167,7 @@ namespace TorriFen {
 
             // bake skins into meshes so the copy doesn't reference the original rig
             foreach (var s in clone.GetComponentsInChildren<SkinnedMeshRenderer>(true)) {
-                Mesh m = new Mesh();
+                Mesh m = new Mesh(); I.baked.Add(m);
                 // If baking fails, the clone falls back to the unposed shared mesh rather than
                 // being dropped.
                 try { s.BakeMesh(m); } catch { m = s.sharedMesh; }

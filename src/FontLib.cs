@@ -122,13 +122,13 @@ namespace TorriFen
                 var src = Font.CreateDynamicFontFromOSFont(name, 90);
                 if (src == null) return null;
                 var a = TMP_FontAsset.CreateFontAsset(src);
-                if (a == null) return null;
+                if (a == null) { Object.Destroy(src); return null; }
                 a.name = name;
 
                 // A font that can't draw any of the sample characters is useless.
                 if (!a.TryAddCharacters("ABCabc0123", out var missing, false)
                     && missing != null && missing.Length >= 10)
-                    return null;
+                { Object.Destroy(a.atlasTexture); Object.Destroy(a); Object.Destroy(src); return null; }
                 return a;
             }
             catch { return null; }

@@ -13,6 +13,7 @@ namespace TorriFen {
         Image beam, emitter;
         bool show;
         float amount;   // 0..1 reveal animation
+        bool hideUi;    // the HideUi value the layer was last set for
 
         public void Show(bool on, float anim) { show = on; amount = anim; }
 
@@ -20,6 +21,7 @@ namespace TorriFen {
             Camera cam = G.Cam;
             if (!show || cam == null) { if (root) root.SetActive(false); return; }
             if (root == null) Create();
+            if (hideUi != S.HideUi.Value) { hideUi = S.HideUi.Value; UiKit.SetLayer(root, hideUi ? UiKit.UiLayer : 0); }
             root.SetActive(true);
 
             Vector3 from = ElvomexMenu.EmitterPos;

@@ -179,7 +179,7 @@ public class InfoPanel : MonoBehaviour
     /// </summary>
     private static int actor = -1;
     private static bool dirty;
-    private const int PW = 300, PH = 430;
+    private const int PW = 300, PH = 472;
 
     private GameObject root;
     private RectTransform panel;

@@ -37,6 +37,8 @@ public class Intro {
     private readonly float starAmount;
     private readonly string hexA, hexB;
     private float nextScramble;
+    // The two jittering glyphs after each word in the decode phase, re-rolled on the throttle.
+    private readonly char[] jit = new char[Words.Length * 2];
     private int lastTick = -1;
     private string scrambleCache = "";
     private bool boomed, chimed;
@@ -243,8 +245,8 @@ public class Intro {
         var sb = new StringBuilder();
         // Decode and the scramble share nextScramble, so the random glyphs still jitter on a
         // throttle, here every 0.045 s.
-        bool doJit = now > nextScramble;
-        if (doJit) nextScramble = now + 0.045f;
+        bool doJit = now > nextScramble || jit[0] == '\0';
+        if (doJit) { nextScramble = now + 0.045f; for (int i = 0; i < jit.Length; i++) jit[i] = RandomGlyph(); }
         for (int w = 0; w < Words.Length; w++) {
             string word = Words[w];
             // p runs from 0 to 1. At p = 0 only the first letter of each word shows; e.g. UTILITY
@@ -257,10 +259,10 @@ public class Intro {
             sb.Append(word, 0, solid);
             if (solid < word.Length) {
                 string h = w % 2 == 0 ? hexA : hexB;
-                sb.Append("<color=#").Append(h).Append(">").Append(RandomGlyph()).Append("</color>");
+                sb.Append("<color=#").Append(h).Append(">").Append(jit[w * 2]).Append("</color>");
                 // A second glyph at half alpha (the 80 suffix) appears once the next letter is
                 // more than halfway revealed, as long as another letter is still left.
-                if (rev - solid > 0.5f && solid + 1 < word.Length) sb.Append("<color=#").Append(h).Append("80>").Append(RandomGlyph()).Append("</color>");
+                if (rev - solid > 0.5f && solid + 1 < word.Length) sb.Append("<color=#").Append(h).Append("80>").Append(jit[w * 2 + 1]).Append("</color>");
             }
         }
         return sb.ToString();

@@ -19,6 +19,7 @@ namespace TorriFen
         List<string> files = new List<string>();
         int index = -1;
         bool paused, loading;
+        IEnumerator loader;
         public static string Folder => Path.Combine(Paths.ConfigPath, "ElvomexMusic");
 
         void Awake()
@@ -64,9 +65,11 @@ namespace TorriFen
             // + 5) % 5 = 4 and 5 becomes 0.
             I.index = ((i % list.Count) + list.Count) % list.Count;
             // Stopping running coroutines drops an earlier Load still in flight, so a slow file
-            // can't start after a newer pick.
+            // can't start after a newer pick; disposing it runs its using block and frees its
+            // web request.
             I.StopAllCoroutines();
-            I.StartCoroutine(I.Load(list[I.index]));
+            (I.loader as IDisposable)?.Dispose();
+            I.StartCoroutine(I.loader = I.Load(list[I.index]));
         }
 
         public static void PlayPause()
@@ -92,7 +95,9 @@ namespace TorriFen
         public static void Stop()
         {
             if (I == null) return;
-            I.src.Stop(); I.src.clip = null; I.paused = false; Status = "Stopped";
+            // A track still loading is dropped too, so it can't start after the stop.
+            I.StopAllCoroutines(); (I.loader as IDisposable)?.Dispose();
+            I.src.Stop(); if (I.src.clip != null) Destroy(I.src.clip); I.src.clip = null; I.paused = false; Status = "Stopped";
         }
 
         IEnumerator Load(string path)

@@ -108,9 +108,9 @@ public class Nametags : MonoBehaviour
 
         if (motion)
         {
-            // Rainbow is skipped while lava is on because the lava path sets its own fixed
-            // gradient in Refresh.
-            if (NameMode == 3 && !t.LavaOn)              // rainbow name gradient (never under lava text)
+            // Rainbow is skipped while lava text is on (no plate) because the lava path sets its
+            // own fixed gradient in Refresh.
+            if (NameMode == 3 && !(t.LavaOn && TT.Bg == TagBg.None))   // rainbow name gradient (never under lava text)
             {
                 // Hue cycles every 4 seconds; the actor offset of 0.17 keeps neighbouring players
                 // out of step.
@@ -308,7 +308,7 @@ public class Nametags : MonoBehaviour
         bool showIcon = S.TagIcons.Value;
         // Layout only reruns when something visible changes; any new input that affects text,
         // colour or size must be added here or the tag keeps its stale look.
-        string sig2 = $"{name}|{info}|{k}|{atag}|{badges}|{showIcon}|{p.Col}|{p.Platform}|{S.IconSize.Value}|{p.Speaking}|{S.TagSpeaking.Value}|{S.HideTags.Value}|{Icons.Version}|{noteTag}";
+        string sig2 = $"{name}|{info}|{k}|{atag}|{badges}|{showIcon}|{p.Col}|{p.Platform}|{S.IconSize.Value}|{p.Speaking}|{S.TagSpeaking.Value}|{S.HideTags.Value}|{Icons.Version}|{noteTag}|{S.ReduceMotion.Value}";
         if (sig2 == t.TextSig) return;
         t.TextSig = sig2;
 

@@ -43,10 +43,11 @@ namespace TorriFen {
         public static void Save(int i) {
             List<string> worn = Worn();
             string[] slots = Slots;
-            // Saving while nothing can be read writes an empty slot, which overwrites the previous
-            // contents.
-            slots[i] = string.Join(",", worn);
-            S.Outfits.Value = string.Join("|", slots);
+            // Saving while nothing can be read keeps the previous contents of the slot.
+            if (worn.Count > 0) {
+                slots[i] = string.Join(",", worn);
+                S.Outfits.Value = string.Join("|", slots);
+            }
             Status = worn.Count > 0 ? string.Format("Saved outfit {0} ({1} items)", i + 1, worn.Count)
                                     : "Couldn't read what you're wearing";
         }

@@ -82,9 +82,9 @@ namespace TorriFen
             var th = Themes.Current;
             // Clamps a stored style index outside 0 to 4 to the nearest valid style.
             int style = Mathf.Clamp(S.PointerStyle.Value, 0, Styles.Length - 1);
-            // Materials and sprites are rebuilt only when the style or accent colour changes, not
+            // Materials and sprites are rebuilt only when the style or an accent colour changes, not
             // on every frame.
-            string sig = style + "|" + th.AccB;
+            string sig = style + "|" + th.AccA + "|" + th.AccB;
             if (sig != themeSig)
             {
                 themeSig = sig; this.style = style;

@@ -90,10 +90,14 @@ namespace TorriFen
             {
                 foreach (string f in Directory.GetFiles(Folder, "*.wav"))
                 {
-                    AudioClip clip = Wav(File.ReadAllBytes(f), Path.GetFileNameWithoutExtension(f));
-                    // A loose file only replaces a clip name that is already built in; new names
-                    // are ignored.
-                    if (clip != null && builtIn.ContainsKey(clip.name)) builtIn[clip.name] = clip;
+                    try
+                    {
+                        AudioClip clip = Wav(File.ReadAllBytes(f), Path.GetFileNameWithoutExtension(f));
+                        // A loose file only replaces a clip name that is already built in; new names
+                        // are ignored.
+                        if (clip != null && builtIn.ContainsKey(clip.name)) builtIn[clip.name] = clip;
+                    }
+                    catch (Exception e) { Plugin.Log.LogWarning($"Sound {f}: {e.Message}"); }
                 }
             }
             catch { }
@@ -119,8 +123,8 @@ namespace TorriFen
                 // Chunks are padded to even length, so an odd length skips one extra byte.
                 p += 8 + len + (len & 1);
             }
-            if (dataStart < 0 || channels < 1) return null;
-            // Any bit depth other than 8 or 24 reads as 16-bit.
+            if (dataStart < 0 || channels < 1 || bits != 8 && bits != 16 && bits != 24) return null;
+            // Only 8, 16 and 24-bit samples get this far; 16-bit is read by the default case.
             int bytesPerSample = bits / 8, frames = dataLen / (bytesPerSample * channels);
             if (frames <= 0) return null;
             float[] data = new float[frames * channels];

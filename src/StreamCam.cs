@@ -20,7 +20,10 @@ public class StreamCam : MonoBehaviour
     static StreamCam I;
     Camera own, driven;
     Behaviour brain;
-    float savedFov;
+    float savedFov, savedNear;
+    bool savedXr;
+    Vector3 savedPos;
+    Quaternion savedRot;
 
     Vector3 pos, tripodPos;
     Quaternion rot, tripodRot;
@@ -33,7 +36,7 @@ public class StreamCam : MonoBehaviour
 
     /// <summary>Name of the camera we're currently driving.</summary>
     public static string Using =>
-        I == null ? "-" : I.driven != null && I.driven != I.own ? "Game's desktop camera" : I.own != null ? "Menu's desktop camera" : "-";
+        I == null ? "-" : I.driven != null && I.driven != I.own ? "Game's desktop camera" : I.driven != null ? "Menu's desktop camera" : "-";
 
     /// <summary>
     /// Index matches S.CamMode: 0 releases, 1 and 2 are handled by the switch, and any other value
@@ -65,8 +68,12 @@ public class StreamCam : MonoBehaviour
             if (cand != null)
             {
                 if (own) own.gameObject.SetActive(false);
-                // The field of view is saved before it is overwritten so Release can restore it.
-                driven = cand; savedFov = cand.fieldOfView;
+                // The field of view, near plane, XR flag and pose are saved before they are
+                // overwritten so Release can restore them.
+                driven = cand; savedFov = cand.fieldOfView; savedNear = cand.nearClipPlane;
+                savedPos = cand.transform.localPosition; savedRot = cand.transform.localRotation;
+                savedXr = true;
+                try { var extra = cand.GetUniversalAdditionalCameraData(); if (extra != null) savedXr = extra.allowXRRendering; } catch { }
                 // Looked up by type name, so the brain is disabled only when that component is
                 // present; if it stayed on it would keep moving the camera against us.
                 brain = cand.GetComponent("CinemachineBrain") as Behaviour;
@@ -105,8 +112,9 @@ public class StreamCam : MonoBehaviour
             {
                 var fwd = Vector3.ProjectOnPlane(c.forward, Vector3.up);
                 // When looking straight up or down the flattened forward is near zero, so the
-                // head's up vector serves as the heading.
-                fwd = fwd.sqrMagnitude < 0.01f ? c.up : fwd.normalized;
+                // head's up vector serves as the heading; looking up it points backwards, so it
+                // is reversed.
+                fwd = fwd.sqrMagnitude < 0.01f ? (c.forward.y > 0f ? -c.up : c.up) : fwd.normalized;
                 var right = Vector3.Cross(Vector3.up, fwd);
                 var off = S.CamRightShoulder.Value ? right * 0.35f : -right * 0.35f;
                 target = c.position - fwd * S.CamDistance.Value + Vector3.up * 0.3f + off;
@@ -147,7 +155,13 @@ public class StreamCam : MonoBehaviour
         init = false;
         if (own) own.gameObject.SetActive(false);
         // Only a borrowed game camera is restored; our own camera is just hidden.
-        if (driven != null && driven != own) { if (brain) brain.enabled = true; driven.fieldOfView = savedFov; }
+        if (driven != null && driven != own)
+        {
+            if (brain) brain.enabled = true;
+            driven.fieldOfView = savedFov; driven.nearClipPlane = savedNear;
+            driven.transform.localPosition = savedPos; driven.transform.localRotation = savedRot;
+            try { var extra = driven.GetUniversalAdditionalCameraData(); if (extra != null) extra.allowXRRendering = savedXr; } catch { }
+        }
         driven = null; brain = null;
     }
 

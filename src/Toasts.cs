@@ -118,7 +118,7 @@ public class Toasts : MonoBehaviour
 
         // the stack packs flush at the anchor - each toast just shifts up by its own height
         live.Add(new Toast { Rt = c, G = grp, Born = Time.unscaledTime, Life = 4f,
-            Y = -live.Count * 66 - 20 }); // start just under its resting slot, then slide up
+            Y = -20 }); // start just under its resting slot, then slide up
 
         // Only this exact red hex plays the error sound.
         if (d[4] == "1" && S.AlertSound.Value) Sounds.Play(d[3] == "#F87171" ? "error" : "alert", .5f, true);

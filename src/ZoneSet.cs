@@ -180,13 +180,14 @@ public class ZoneSet
 		LastLocal = local;
 		Sounds.Buzz(pointerLeft);
 		Sounds.Click(pointerLeft);
-		// Listener errors are swallowed so the button's own action still runs.
+		// Listener errors are logged and caught so the button's own action still runs.
 		try
 		{
 			ZoneSet.Pressed?.Invoke(z.Rt, local);
 		}
-		catch
+		catch (Exception arg)
 		{
+			Plugin.Log.LogError((object)arg);
 		}
 		try
 		{

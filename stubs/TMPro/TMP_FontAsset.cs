@@ -8,6 +8,7 @@ namespace TMPro
     {
         internal Font source;
         public List<TMP_FontAsset> fallbackFontAssetTable = new List<TMP_FontAsset>();
+        public Texture2D atlasTexture { get; internal set; }
 
         public static TMP_FontAsset CreateFontAsset(Font font) => new TMP_FontAsset { source = font, name = font.name };
 
