@@ -362,7 +362,7 @@ namespace TorriFen
         /// Tab 8 is the tab that hosts the report page. The report page is pushed on top of its
         /// root, so Back returns to that tab.
         /// </summary>
-        public static void OpenReport(int actor) { SetTab(8); Push(Tabs.ReportPlayer(actor)); }
+        public static void OpenReport(int actor) { SetTab(Tabs.ReportTab); Push(Tabs.ReportPlayer(actor)); }
 
         void OnPressed(RectTransform rt, Vector2 local)
         {
@@ -447,7 +447,7 @@ namespace TorriFen
             // Content rests at x 180 (half of W) and y -H/2, offset by the decaying slide. At
             // slide 46 the alpha is 1 - 0.92 * 0.85, about 0.22, and it reaches 1 as the offset
             // drops under half a pixel.
-            if (content) { slide = Mathf.Lerp(slide, 0f, S.Anim ? k : 1); if (Mathf.Abs(slide) < 0.5f) slide = 0; content.anchoredPosition = new Vector2(180 + slide, -H / 2f); contentGroup.alpha = 1f - Mathf.Min(1f, Mathf.Abs(slide) / 50f) * 0.85f; }
+            if (content) { slide = Mathf.Lerp(slide, 0f, S.Anim ? k : 1); if (Mathf.Abs(slide) < 0.5f) slide = 0; content.anchoredPosition = new Vector2(W / 2f + slide, -H / 2f); contentGroup.alpha = 1f - Mathf.Min(1f, Mathf.Abs(slide) / 50f) * 0.85f; }
 
             foreach (var kn in knobs)
             {
@@ -680,23 +680,23 @@ namespace TorriFen
 
             // In a grid or wheel layout that is showing a page instead of the launcher, a button
             // to return to the launcher takes the title's left slot.
-            bool asLauncher = LauncherLayout && !launcher;
+            bool launcherButton = LauncherLayout && !launcher;
 
             bool slim = layout == MenuLayout.Topbar || layout == MenuLayout.Dock || layout == MenuLayout.Pills || layout == MenuLayout.Minimal;
             bool banner = layout == MenuLayout.Banner;
             float headerH = banner ? 84 : slim ? 52 : 58;
             float titleY = banner ? 12 : slim ? 6 : 8;
-            float titleSize = banner ? 36 : 26;
-            float secondSize = banner ? 27 : 18;
+            float titleH = banner ? 36 : 26;
+            float titleFontSize = banner ? 27 : 18;
             float secondY = banner ? 51 : slim ? 31 : 33;
             float iconY = banner ? 52 : slim ? 28 : 31;
-            float titleX = asLauncher ? 48 : 18;
+            float titleX = launcherButton ? 48 : 18;
 
-            if (asLauncher) IconBtn(panel, "launcher", 14, 12, 28, "grid", ToLauncher);
-            var title = UiKit.Title(panel, "Elvomex's Utility Menu", titleX, titleY, 210 - titleX, titleSize, secondSize);
+            if (launcherButton) IconBtn(panel, "launcher", 14, 12, 28, "grid", ToLauncher);
+            var title = UiKit.Title(panel, "Elvomex's Utility Menu", titleX, titleY, 210 - titleX, titleH, titleFontSize);
             title.enableAutoSizing = true;
             title.fontSizeMin = 11;
-            title.fontSizeMax = secondSize;   // grow only up to the standard size, so the title matches the other main titles
+            title.fontSizeMax = titleFontSize;   // grow only up to the standard size, so the title matches the other main titles
             string sub = launcher && LauncherLayout ? "Apps"
                        : stack.Count > 0 && stack.Last() != null && stack.Last().Title != cur.Title
                          ? UiKit.Cap(stack.Last().Title) + "  /  " + UiKit.Cap(cur.Title)
@@ -818,12 +818,12 @@ namespace TorriFen
             int used = 0;
             for (int i = 0; i < items.Count; i++)
             {
-                int w = Mathf.Clamp(items[i].Rows, 1, capacity);
+                int rows = Mathf.Clamp(items[i].Rows, 1, capacity);
                 // A new page starts only when the page already holds something. An item taller
                 // than capacity is clamped to capacity, so every page shows at least one item and
                 // the loop can never emit an empty page.
-                if (used + w > capacity && used > 0) { starts.Add(i); used = 0; }
-                used += w;
+                if (used + rows > capacity && used > 0) { starts.Add(i); used = 0; }
+                used += rows;
             }
             int pages = starts.Count;
             lastPages = pages;
@@ -835,11 +835,11 @@ namespace TorriFen
             float y = top;
             for (int i = starts[page]; i < end; i++)
             {
-                int w = Mathf.Clamp(items[i].Rows, 1, capacity);
-                // An item spanning w rows also covers the w - 1 gaps between them. A 2-row item is
+                int rows = Mathf.Clamp(items[i].Rows, 1, capacity);
+                // An item spanning n rows also covers the n - 1 gaps between them. A 2-row item is
                 // 2 * 34 + 6 = 74 tall.
-                DrawItem(items[i], left, y, body, w * RowH + (w - 1) * Gap, i);
-                y += (w * (RowH + Gap));
+                DrawItem(items[i], left, y, body, rows * RowH + (rows - 1) * Gap, i);
+                y += (rows * (RowH + Gap));
             }
 
             // pager
@@ -902,8 +902,8 @@ namespace TorriFen
             if (!doc)
             {
                 UiKit.Img(panel, "warnIcon", W / 2f - 24, 100, 48, 48, IconSet.Get("alerts"), th.Text);
-                var h = UiKit.Txt(panel, Consent.Headline(p), 30, 166, W - 60, 110, 22, th.Text, TextAlignmentOptions.Center, FontStyles.Bold, false, true);
-                h.enableWordWrapping = true;
+                var headline = UiKit.Txt(panel, Consent.Headline(p), 30, 166, W - 60, 110, 22, th.Text, TextAlignmentOptions.Center, FontStyles.Bold, false, true);
+                headline.enableWordWrapping = true;
                 var note = UiKit.Txt(panel, Consent.Note(p), 34, 266, W - 68, 76, 10.5f, th.Sub, TextAlignmentOptions.Center);
                 note.enableWordWrapping = true;
             }
@@ -927,10 +927,10 @@ namespace TorriFen
                 tmp.paragraphSpacing = 5f;
                 // The text's real height at this width, plus 8 pixels. Anything past the viewport
                 // height becomes scrollable.
-                float ph_ = tmp.GetPreferredValues(body, pw, 0).y + 8;
-                UiKit.Place(tmp.rectTransform, 0, 0, pw, ph_);
-                consentText = tmp.rectTransform; consentTextH = ph_;
-                Consent.MaxScroll = Mathf.Max(0, ph_ - ph);
+                float textH = tmp.GetPreferredValues(body, pw, 0).y + 8;
+                UiKit.Place(tmp.rectTransform, 0, 0, pw, textH);
+                consentText = tmp.rectTransform; consentTextH = textH;
+                Consent.MaxScroll = Mathf.Max(0, textH - ph);
                 Consent.Scroll = Mathf.Clamp(Consent.Scroll, 0, Consent.MaxScroll);
 
                 // Arrows stacked on the right inside the card so they never look detached from it
@@ -941,9 +941,9 @@ namespace TorriFen
                 UiKit.Img(panel, "track", sx + 10, tracky, 4, trackh, Gfx.Box(4, (int)trackh, 2, Themes.Fade(th.Text, 0.15f), Themes.Fade(th.Text, 0.15f), 0, Color.clear, false), Color.white);
                 // The thumb's share of the track equals the share of the text that is visible. A
                 // 200-tall viewport over 400 of text gives half the track, never under 24 pixels.
-                float th2 = Mathf.Max(24, trackh * Mathf.Clamp01(ph / Mathf.Max(ph, ph_)));
-                var thumb = UiKit.Img(panel, "thumb", sx + 9, tracky, 6, th2, Gfx.Box(6, (int)th2, 3, th.AccA, th.AccB, 0, Color.clear, false), Color.white);
-                consentThumb = thumb.rectTransform; consentTrackY = tracky; consentTrackH = trackh; consentThumbH = th2; consentThumbX = sx + 9;
+                float thumbH = Mathf.Max(24, trackh * Mathf.Clamp01(ph / Mathf.Max(ph, textH)));
+                var thumb = UiKit.Img(panel, "thumb", sx + 9, tracky, 6, thumbH, Gfx.Box(6, (int)thumbH, 3, th.AccA, th.AccB, 0, Color.clear, false), Color.white);
+                consentThumb = thumb.rectTransform; consentTrackY = tracky; consentTrackH = trackh; consentThumbH = thumbH; consentThumbX = sx + 9;
 
                 UiKit.Txt(panel, "Scroll with the arrows or thumbstick. Reading to the end isn't required.", cx, cy + ch + 4, cw, 14, 9, th.Sub, TextAlignmentOptions.Center);
             }
@@ -952,7 +952,7 @@ namespace TorriFen
             float bx = 22, by = 360, bw = W - 44, bh = 42;
             if (Consent.IsMoveFlow)
             {
-                UiKit.Button(zs, panel, "consentCancel", bx, by, 96, bh, "Not now", false, new Action(Consent.CancelMoveFlow), TextAlignmentOptions.Center, 13);
+                UiKit.Button(zs, panel, "consentCancel", bx, by, 96, bh, "Not now", false, Consent.CancelMoveFlow, TextAlignmentOptions.Center, 13);
                 // In the move flow a "Not now" button takes the left 96 pixels plus an 8-pixel gap
                 // from the accept button.
                 bx += 104; bw -= 104;
@@ -1014,10 +1014,10 @@ namespace TorriFen
             // Keep the document scrolling with the stick while the sheet is up
             if (consentText != null)
             {
-                var h = Consent.Stick();
+                var stick = Consent.Stick();
                 // A dead zone of 0.25 ignores drift. Full deflection scrolls 260 pixels per
                 // second, and pushing up scrolls back.
-                if (Mathf.Abs(h) > 0.25f) Consent.ScrollBy((-h) * 260f * Time.unscaledDeltaTime);
+                if (Mathf.Abs(stick) > 0.25f) Consent.ScrollBy((-stick) * 260f * Time.unscaledDeltaTime);
                 // The text rect is centred on its anchor, so -height/2 puts its top at the
                 // viewport's top before the scroll offset is added.
                 consentText.anchoredPosition = new Vector2(consentText.anchoredPosition.x, -consentTextH / 2f + Consent.Scroll);
@@ -1035,8 +1035,8 @@ namespace TorriFen
             // Each consent page waits 2 seconds. The label counts up from the remainder, so 1.3 s
             // left shows "Accept in 2".
             float wait = 2f - (Time.unscaledTime - Consent.PageAt);
-            string label = last ? "I understand" : "Accept", again = $"{label} in {Mathf.CeilToInt(Mathf.Max(0, wait))}";
-            consentBtnTxt.text = Consent.Ready ? label : again;
+            string label = last ? "I understand" : "Accept", countdown = $"{label} in {Mathf.CeilToInt(Mathf.Max(0, wait))}";
+            consentBtnTxt.text = Consent.Ready ? label : countdown;
             consentBtnTxt.alpha = Consent.Ready ? 1f : 0.5f;
             if (consentBar != null) consentBar.localScale = new Vector3(Consent.Progress, 1, 1);
         }
@@ -1389,8 +1389,8 @@ namespace TorriFen
                         try { v = inf.Value() ?? ""; } catch { }
                         // An info item with an empty label is drawn as a free-standing paragraph
                         // instead of a label and value card.
-                        bool before = inf.Label.Length > 0;
-                        if (!before)   // the whole row is the text
+                        bool hasLabel = inf.Label.Length > 0;
+                        if (!hasLabel)   // the whole row is the text
                         {
                             var t = UiKit.Txt(content, v, x + 6, y, w - 12, h, 11, th.Sub, TextAlignmentOptions.Left);
                             t.enableWordWrapping = true;
@@ -1401,10 +1401,10 @@ namespace TorriFen
                             break;
                         }
                         var bg = UiKit.Img(content, id, x, y, w, h, UiKit.CardSprite((int)w, (int)h), Color.white);
-                        if (before) UiKit.Txt(bg.transform, inf.Label, 12, 0, w * 0.45f, h, 12, th.Sub, TextAlignmentOptions.Left);
-                        var t2 = UiKit.Txt(bg.transform, v, before ? w * 0.38f : 12, 0, before ? w * 0.62f - 12 : w - 24, h, before ? 13 : 11,
-                            before ? th.Text : th.Sub, before ? TextAlignmentOptions.Right : TextAlignmentOptions.Left, before ? FontStyles.Bold : FontStyles.Italic);
-                        Bind(t2, inf.Value);
+                        if (hasLabel) UiKit.Txt(bg.transform, inf.Label, 12, 0, w * 0.45f, h, 12, th.Sub, TextAlignmentOptions.Left);
+                        var valueText = UiKit.Txt(bg.transform, v, hasLabel ? w * 0.38f : 12, 0, hasLabel ? w * 0.62f - 12 : w - 24, h, hasLabel ? 13 : 11,
+                            hasLabel ? th.Text : th.Sub, hasLabel ? TextAlignmentOptions.Right : TextAlignmentOptions.Left, hasLabel ? FontStyles.Bold : FontStyles.Italic);
+                        Bind(valueText, inf.Value);
                         break;
                     }
 
@@ -1414,7 +1414,7 @@ namespace TorriFen
                         string right = b.Right?.Invoke();
                         Sprite tbGlyph = b.Platform != null ? Icons.Get(b.Platform) : IconSet.Get(b.Icon);
                         Color tbTint = b.Platform != null ? Icons.Tint(b.Platform) : default(Color);
-                        var plat = UiKit.Button(zs, content, id, x, y, w, h, b.Label, tbActive, b.Press, TextAlignmentOptions.Left, 13, right != null ? 96 : 0, tbGlyph, tbTint);
+                        var zone = UiKit.Button(zs, content, id, x, y, w, h, b.Label, tbActive, b.Press, TextAlignmentOptions.Left, 13, right != null ? 96 : 0, tbGlyph, tbTint);
                         if (right != null)
                         {
                             // a short right label sits in a soft capsule so it reads as a chip, not loose text.
@@ -1425,11 +1425,11 @@ namespace TorriFen
                                 // characters give 49 pixels.
                                 float bw = Mathf.Min(96f, right.Length * 6.6f + 16f);
                                 Color bg = tbActive ? Themes.Fade(th.ActiveText, 0.18f) : th.Flat ? th.Border : Themes.Fade(th.AccB, 0.22f);
-                                UiKit.Img(plat.Img.transform, "badge", w - 12 - bw, (h - 18) / 2f, bw, 18, Gfx.Box((int)bw, 18, 9f, bg, bg, 0, Color.clear, false), Color.white);
-                                Bind(UiKit.Txt(plat.Img.transform, right, w - 12 - bw, 0, bw, h, 10, tbActive ? th.ActiveText : th.Text, TextAlignmentOptions.Center, FontStyles.Bold), b.Right);
+                                UiKit.Img(zone.Img.transform, "badge", w - 12 - bw, (h - 18) / 2f, bw, 18, Gfx.Box((int)bw, 18, 9f, bg, bg, 0, Color.clear, false), Color.white);
+                                Bind(UiKit.Txt(zone.Img.transform, right, w - 12 - bw, 0, bw, h, 10, tbActive ? th.ActiveText : th.Text, TextAlignmentOptions.Center, FontStyles.Bold), b.Right);
                             }
                             else
-                                Bind(UiKit.Txt(plat.Img.transform, right, w - 108, 0, 96, h, 11, tbActive ? th.ActiveText : th.Sub, TextAlignmentOptions.Right), b.Right);
+                                Bind(UiKit.Txt(zone.Img.transform, right, w - 108, 0, 96, h, 11, tbActive ? th.ActiveText : th.Sub, TextAlignmentOptions.Right), b.Right);
                         }
                         break;
                     }
@@ -1555,8 +1555,8 @@ namespace TorriFen
             {
                 // Text style: the whole row takes the active look when on, with a plain ON or OFF
                 // at the right.
-                var b2 = UiKit.Button(zs, content, id, x, y, w, h, tg.Label, on, () => tg.Set(!tg.Get()), TextAlignmentOptions.Left, 13, 46);
-                UiKit.Txt(b2.Img.transform, on ? "ON" : "OFF", w - 56, 0, 44, h, 11, on ? th.ActiveText : th.Sub, TextAlignmentOptions.Right, FontStyles.Bold);
+                var textBtn = UiKit.Button(zs, content, id, x, y, w, h, tg.Label, on, () => tg.Set(!tg.Get()), TextAlignmentOptions.Left, 13, 46);
+                UiKit.Txt(textBtn.Img.transform, on ? "ON" : "OFF", w - 56, 0, 44, h, 11, on ? th.ActiveText : th.Sub, TextAlignmentOptions.Right, FontStyles.Bold);
                 return;
             }
 
@@ -1647,7 +1647,7 @@ namespace TorriFen
             var val = UiKit.Txt(bg.transform, st.Get().ToString(st.Fmt), w - 52, 0, 44, h, 11, th.Light ? th.AccA : th.AccB, TextAlignmentOptions.Right, FontStyles.Bold);
 
             float trackX = w * 0.42f, trackW = w - 58 - trackX;
-            var track = UiKit.Img(bg.transform, "track", trackX, h / 2f - 3, trackW, 6, Gfx.Box((int)Mathf.Max(8, (int)trackW), 6, 3, Themes.Fade(th.Text, 0.15f), Themes.Fade(th.Text, 0.15f), 0, Color.clear, false), Color.white);
+            var track = UiKit.Img(bg.transform, "track", trackX, h / 2f - 3, trackW, 6, Gfx.Box(Mathf.Max(8, (int)trackW), 6, 3, Themes.Fade(th.Text, 0.15f), Themes.Fade(th.Text, 0.15f), 0, Color.clear, false), Color.white);
             float frac = Mathf.InverseLerp(st.Min, st.Max, st.Get());
             var fill = UiKit.Img(bg.transform, "fill", trackX, h / 2f - 3, Mathf.Max(6, trackW * frac), 6, Gfx.Box(64, 6, 3, th.AccA, th.AccB, 0, Color.clear, true), Color.white);
             var knob = UiKit.Img(bg.transform, "knob", trackX + trackW * frac - 8, h / 2f - 8, 16, 16, Gfx.Box(16, 16, 8, Color.white, Color.white, 1.5f, th.AccB, false), Color.white);
@@ -1670,9 +1670,9 @@ namespace TorriFen
                 st.Set(quant);
                 // Read back from Get after Set, so the fill and knob show any value the setting
                 // itself adjusted.
-                float v2 = Mathf.InverseLerp(st.Min, st.Max, st.Get());
-                UiKit.Place(fill.rectTransform, trackX, h / 2f - 3, Mathf.Max(6, trackW * v2), 6);
-                UiKit.Place(knob.rectTransform, trackX + trackW * v2 - 8, h / 2f - 8, 16, 16);
+                float newFrac = Mathf.InverseLerp(st.Min, st.Max, st.Get());
+                UiKit.Place(fill.rectTransform, trackX, h / 2f - 3, Mathf.Max(6, trackW * newFrac), 6);
+                UiKit.Place(knob.rectTransform, trackX + trackW * newFrac - 8, h / 2f - 8, 16, 16);
                 val.text = st.Get().ToString(st.Fmt);
             } });
         }

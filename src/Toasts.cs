@@ -26,7 +26,7 @@ public class Toasts : MonoBehaviour
     class Toast
     {
         public RectTransform Rt;
-        public CanvasGroup G;
+        public CanvasGroup Group;
         public float Born, Life, Y;
     }
 
@@ -86,7 +86,7 @@ public class Toasts : MonoBehaviour
             float outA = Mathf.Clamp01((toast.Life - age) / 0.3f);
             float slide = S.Anim ? (1f - inA) * 60f : 0f;
             toast.Rt.anchoredPosition = new Vector2(slide, toast.Y);
-            toast.G.alpha = Mathf.Min(inA, outA);
+            toast.Group.alpha = Mathf.Min(inA, outA);
         }
         UiKit.SetLayer(root, S.HideUi.Value ? UiKit.UiLayer : 0); // on the menu layer when the UI is hidden
     }
@@ -102,14 +102,14 @@ public class Toasts : MonoBehaviour
         go.transform.SetParent(rt, false);
         var c = (RectTransform)go.transform;
         c.anchorMin = c.anchorMax = new Vector2(0.5f, 0f); c.pivot = new Vector2(0.5f, 0f); // bottom centre: every frame sits on the same spot; the stack grows up from it
-        c.sizeDelta = new Vector2(320, 58);
+        c.sizeDelta = new Vector2(TW, TH);
         var grp = go.AddComponent<CanvasGroup>();
 
         UiKit.Img(c, "shadow", -10, -6, 340, 78, Gfx.Shadow(TW, TH, 16, 10), new Color(1, 1, 1, .7f));
         // Backgrounds under 0.6 alpha are boosted so the card stays readable in world space.
         var topC = th.BgA.a < .6f ? Themes.Fade(th.BgA, 2.2f) : th.BgA;
         var botC = th.BgB.a < .6f ? Themes.Fade(th.BgB, 2.2f) : th.BgB;
-        UiKit.Img(c, "bg", 0, 0, 320, 58, Gfx.Box(TW, TH, 16, topC, botC, 1.5f, Themes.Fade(bar, .7f), true), Color.white);
+        UiKit.Img(c, "bg", 0, 0, TW, TH, Gfx.Box(TW, TH, 16, topC, botC, 1.5f, Themes.Fade(bar, .7f), true), Color.white);
         UiKit.Img(c, "bar", 0, 10, 4, 38, Gfx.Box(4, 38, 2, bar, bar, 0, Color.clear, false), Color.white);
         UiKit.Img(c, "iconBg", 14, 11, 36, 36, Gfx.Box(36, 36, 11, Themes.Fade(bar, .25f), Themes.Fade(bar, .25f), 0, Color.clear, false), Color.white);
         UiKit.Img(c, "icon", 22, 19, 20, 20, IconSet.Get(d[2]) ?? IconSet.Get("alerts"), bar);
@@ -117,7 +117,7 @@ public class Toasts : MonoBehaviour
         if (d[1].Length > 0) UiKit.Txt(c, d[1], 60, 29, 248, 18, 11, th.Sub, TextAlignmentOptions.Left, FontStyles.Normal);
 
         // the stack packs flush at the anchor - each toast just shifts up by its own height
-        live.Add(new Toast { Rt = c, G = grp, Born = Time.unscaledTime, Life = 4f,
+        live.Add(new Toast { Rt = c, Group = grp, Born = Time.unscaledTime, Life = 4f,
             Y = -20 }); // start just under its resting slot, then slide up
 
         // Only this exact red hex plays the error sound.

@@ -95,7 +95,7 @@ public static class UiKit
 		string name = ((title && S.TitleFont.Value != "Same as body") ? S.TitleFont.Value : current.Font);
 		TMP_FontAsset font = FontLib.Get(name);
 		// Keeps the default font if the named one cannot be loaded.
-		if ((bool)font)
+		if (font)
 		{
 			text.font = font;
 		}

@@ -85,7 +85,7 @@ public class ZoneSet
 		}
 		foreach (Zone zone in Zones)
 		{
-			if ((bool)zone.Img)
+			if (zone.Img)
 			{
 				zone.Img.color = ((zone == hit) ? Color.white : UiKit.Dim);
 			}
@@ -101,9 +101,9 @@ public class ZoneSet
 			{
 				hit.Drag(value);
 			}
-			catch (Exception arg)
+			catch (Exception e)
 			{
-				Plugin.Log.LogError((object)arg);
+				Plugin.Log.LogError(e);
 			}
 			// Drag zones buzz only on entry but keep receiving values every frame while hovered.
 			if (hit.Id != insideId)
@@ -119,12 +119,12 @@ public class ZoneSet
 		}
 		// Cleared when nothing is hit, so leaving and re-entering the same zone presses again.
 		insideId = ((hit != null) ? hit.Id : null);
-		Mouse current = Mouse.current;
+		Mouse mouse = Mouse.current;
 		Camera cam = G.Cam;
 		// Mouse input is checked only when the hand pointer did nothing this frame.
-		if (!pressed && !dragged && ready && current != null && cam != null && current.leftButton.isPressed)
+		if (!pressed && !dragged && ready && mouse != null && cam != null && mouse.leftButton.isPressed)
 		{
-			Ray ray = cam.ScreenPointToRay((Vector3)current.position.ReadValue());
+			Ray ray = cam.ScreenPointToRay((Vector3)mouse.position.ReadValue());
 			Plane plane = new Plane(canvas.forward, canvas.position);
 			if (plane.Raycast(ray, out float distance))
 			{
@@ -145,7 +145,7 @@ public class ZoneSet
 						zone.Drag(Mathf.InverseLerp(zone.Rt.rect.xMin, zone.Rt.rect.xMax, mouseLocal.x));
 						dragged = true;
 					}
-					else if (current.leftButton.wasPressedThisFrame)
+					else if (mouse.leftButton.wasPressedThisFrame)
 					{
 						Fire(zone, pointerLeft, mouseLocal);
 						pressed = true;
@@ -159,7 +159,7 @@ public class ZoneSet
 		float pulse = (Time.unscaledTime - pulseAt) / 0.22f;
 		foreach (Zone zone in Zones)
 		{
-			if ((bool)zone.Rt)
+			if (zone.Rt)
 			{
 				// Shrinks the pressed zone by up to 7% at mid-pulse and returns it to full scale.
 				float scale = ((S.Anim && zone.Id == pulseId && pulse < 1f) ? (1f - 0.07f * Mathf.Sin(pulse * MathF.PI)) : 1f);
@@ -185,17 +185,17 @@ public class ZoneSet
 		{
 			ZoneSet.Pressed?.Invoke(z.Rt, local);
 		}
-		catch (Exception arg)
+		catch (Exception e)
 		{
-			Plugin.Log.LogError((object)arg);
+			Plugin.Log.LogError(e);
 		}
 		try
 		{
 			z.Act?.Invoke();
 		}
-		catch (Exception arg)
+		catch (Exception e)
 		{
-			Plugin.Log.LogError((object)arg);
+			Plugin.Log.LogError(e);
 		}
 	}
 }
