@@ -33,10 +33,9 @@ public static class Watch
 
     public static string Time()
     {
-        var now = DateTime.Now;
         // Local time. In 12-hour form it reads like 3:07 PM, with the AM/PM text taken from the
         // current culture.
-        return now.ToString(S.Clock24.Value ? "HH:mm" : "h:mm tt");
+        return DateTime.Now.ToString(S.Clock24.Value ? "HH:mm" : "h:mm tt");
     }
 
     public static string Date()

@@ -45,12 +45,12 @@ namespace TorriFen
             get
             {
                 var keys = Keys;
-                var all = new List<Item>();
-                if (keys.Count == 0) return all;
+                var pinned = new List<Item>();
+                if (keys.Count == 0) return pinned;
                 // Home shows pins in tab order, not pin order, and a pin whose toggle no longer
                 // exists is silently ignored.
-                foreach (var kv in AllToggles()) if (keys.Contains(kv.Key)) all.Add(kv.Value);
-                return all;
+                foreach (var kv in AllToggles()) if (keys.Contains(kv.Key)) pinned.Add(kv.Value);
+                return pinned;
             }
         }
 

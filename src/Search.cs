@@ -137,7 +137,7 @@ namespace TorriFen
             int n = Steps.GetLength(0);
             // Reaching the end through any path marks the tour done and draws nothing.
             if (step >= n) { S.TourDone.Value = true; return; }
-            int w = 360, h = 430;
+            int w = ElvomexMenu.W, h = ElvomexMenu.H;
             UiKit.Img(panel, "tourDim", 0, 0, w, h, Gfx.Box(w, h, th.Radius, new Color(0f, 0f, 0f, 0.55f), new Color(0f, 0f, 0f, 0.55f), 0f, Color.clear), Color.white);
             // The card is 300 by 190, centred vertically in the 430-tall panel at y 120.
             float cw = w - 60f, ch = 190f, cx = 30f, cy = (h - ch) / 2f;

@@ -609,7 +609,7 @@ namespace TorriFen
             return items;
         });
 
-        // ---------------------------------------------------- style + modes + longtail
+        // ---------------------------------------------------- style + modes + more
 
         private static Page StylePage() => new Page("Style", () => new List<Item>
         {
@@ -674,7 +674,7 @@ namespace TorriFen
         private static Page ModesPage() => new Page("Modes", () => new List<Item>
         {
             new CycleItem("Mode", Modes.Names, () => S.Mode.Value, v => { S.Mode.Value = v; ElvomexMenu.HoloOpen = false; }),
-            new InfoItem("", () => Modes.Blurbs[Mathf.Clamp(S.Mode.Value, 0, 2)]),
+            new InfoItem("", () => Modes.Blurbs[Mathf.Clamp(S.Mode.Value, 0, Modes.Blurbs.Length - 1)]),
             new HeaderItem("Hologram look (Watch + Holo Projector)"),
             new CycleItem("Tint", Themes.HoloTintNames, S.HoloTint),
             new ToggleItem("Flicker", S.HoloFlicker),
@@ -1270,8 +1270,8 @@ namespace TorriFen
             {
                 // Entries are split on '~'. With fewer than three parts, only the first part is
                 // shown and the detail is left blank.
-                var p = raw.Split('~');
-                items.Add(new InfoItem(p[0], p.Length > 2 ? p[1] + "  " + p[2] : ""));
+                var parts = raw.Split('~');
+                items.Add(new InfoItem(parts[0], parts.Length > 2 ? parts[1] + "  " + parts[2] : ""));
             }
             return items;
         });
@@ -1486,7 +1486,7 @@ namespace TorriFen
             items.Add(new BtnItem("Replay my last 30 seconds", Trainer.PlayGhost) { Icon = "players" });
             items.Add(new HeaderItem("Waypoint course"));
             items.Add(new InfoItem("Map", () => Trainer.MapName));
-            items.Add(new InfoItem("Waypoints", () => Trainer.PointCount + " / 12"));
+            items.Add(new InfoItem("Waypoints", () => Trainer.PointCount + " / " + Trainer.MaxPoints));
             items.Add(new BtnItem("Drop waypoint here", Trainer.AddPoint) { Icon = "pin" });
             items.Add(new BtnItem("Remove last waypoint", Trainer.UndoPoint) { Icon = "undo" });
             items.Add(new BtnItem(Confirm.Label("clrwp", "Clear waypoints"),

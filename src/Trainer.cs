@@ -245,7 +245,7 @@ namespace TorriFen
 
         // ---------- course / waypoints ----------
 
-        const int MaxPoints = 12;
+        public const int MaxPoints = 12;
 
         static List<Vector3> Points
         {
