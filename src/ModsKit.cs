@@ -585,16 +585,16 @@ namespace TorriFen
         public static void LaunchFireworks()
         {
             if (I == null || G.Head == null) return;
-            var cam = G.Head;
+            var head = G.Head;
             // Forward is flattened so launch spots do not depend on head pitch.
-            var dir = Vector3.ProjectOnPlane(cam.forward, Vector3.up).normalized;
+            var dir = Vector3.ProjectOnPlane(head.forward, Vector3.up).normalized;
             for (int i = 0; i < 3; i++)
             {
                 var go = Prim(PrimitiveType.Sphere, "ElvomexRocket");
                 go.transform.localScale = Vector3.one * 0.05f;
                 // Three rockets sit 3, 3.6 and 4.2 m ahead, spread 1.2 m to either side (i − 1 is
                 // −1, 0, 1) and 1.2 m below head height.
-                go.transform.position = cam.position + dir * (3f + i * 0.6f) + Vector3.Cross(Vector3.up, dir) * (i - 1) * 1.2f - Vector3.up * 1.2f;
+                go.transform.position = head.position + dir * (3f + i * 0.6f) + Vector3.Cross(Vector3.up, dir) * (i - 1) * 1.2f - Vector3.up * 1.2f;
                 var c = Color.HSVToRGB(UnityEngine.Random.value, 0.7f, 1f);
                 go.GetComponent<Renderer>().material = Mat(c, false);
                 var tr = go.AddComponent<TrailRenderer>();
@@ -653,13 +653,13 @@ namespace TorriFen
                 colorKeys = new[] { new GradientColorKey(Color.white, 0), new GradientColorKey(c, 0.3f) },
                 alphaKeys = new[] { new GradientAlphaKey(1, 0), new GradientAlphaKey(0, 1) },
             });
-            var rnd = ps.GetComponent<ParticleSystemRenderer>();
+            var rend = ps.GetComponent<ParticleSystemRenderer>();
             var sh = Shader.Find("Universal Render Pipeline/Particles/Unlit") ?? Shader.Find("Sprites/Default");
             var m = new Material(sh);
             if (m.HasProperty("_BaseMap")) m.SetTexture("_BaseMap", Dot);
             m.mainTexture = Dot;
             if (m.HasProperty("_Surface")) { m.SetFloat("_Surface", 1); m.EnableKeyword("_SURFACE_TYPE_TRANSPARENT"); m.renderQueue = 3000; }
-            rnd.material = m;
+            rend.material = m;
             ps.Play();
             // Three seconds covers the 0.2 s duration plus the longest 1.6 s particle lifetime.
             Destroy(go, 3f);
@@ -758,7 +758,6 @@ namespace TorriFen
             // The canvas's forward points away from the head, which is the side a world-space
             // canvas reads correctly from.
             go.transform.rotation = Quaternion.LookRotation(go.transform.position - G.Head.position);
-            var th = Themes.Current;
             UiKit.Img(go.transform, "bg", 0, 0, 160, 90, Gfx.Box(160, 90, 10, new Color(1, 0.93f, 0.55f), new Color(1, 0.88f, 0.4f)), Color.white);
             UiKit.Txt(go.transform, $"Note {I.notes.Count + 1}", 12, 10, 136, 24, 18, new Color(0.2f, 0.16f, 0.05f), TextAlignmentOptions.Left, FontStyles.Bold);
             UiKit.Txt(go.transform, System.DateTime.Now.ToString("h:mm tt") + "\n" + (G.InRoom ? G.RoomCode : "Offline"), 12, 38, 136, 44, 13,
@@ -885,7 +884,7 @@ namespace TorriFen
                 {
                     if (transferable != null)
                         foreach (var comp in rig.GetComponentsInChildren(transferable, true))
-                            AddFrom(items, ((Component)comp).gameObject, Cat.Items, names, seen);
+                            AddFrom(items, comp.gameObject, Cat.Items, names, seen);
                     if (Reflect.Raw(rig, "cosmetics") is GameObject[] owned)
                         foreach (var go in owned)
                         {
@@ -965,7 +964,7 @@ namespace TorriFen
                     if (r == null || r is ParticleSystemRenderer || r is TrailRenderer || r is LineRenderer) continue;
                     // Skinned meshes keep their mesh on the renderer; everything else takes it
                     // from a sibling MeshFilter.
-                    Mesh m = r is SkinnedMeshRenderer smr ? smr.sharedMesh : ((Component)r).GetComponent<MeshFilter>()?.sharedMesh;
+                    Mesh m = r is SkinnedMeshRenderer smr ? smr.sharedMesh : r.GetComponent<MeshFilter>()?.sharedMesh;
                     var mats = r.sharedMaterials;
                     // Parts with any missing material are skipped, because the spawned copy reuses
                     // these material arrays directly.
@@ -974,7 +973,7 @@ namespace TorriFen
                     // The vertex budget covers all of the prop's renderers together. Going over it
                     // drops the whole entry, not just this part.
                     if (verts > 60000) return;
-                    var local = inv * ((Component)r).transform.localToWorldMatrix;
+                    var local = inv * r.transform.localToWorldMatrix;
                     e.Parts.Add(new Part { Mesh = m, Mats = mats, M = local });
                     var b = m.bounds;
                     for (int i = 0; i < 8; i++)

@@ -193,14 +193,13 @@ namespace TorriFen
         static bool Check()
         {
             var n = Net;
-            bool connected = Photon.Pun.PhotonNetwork.InRoom;
-            bool physical = NetBool(n, "InRoom") ?? false;
+            bool photonInRoom = Photon.Pun.PhotonNetwork.InRoom;
+            bool netInRoom = NetBool(n, "InRoom") ?? false;
 
-            if (!connected && !physical)
+            if (!photonInRoom && !netInRoom)
             {
                 // still joining or leaving a game server: stay locked until that settles
-                var st = Photon.Pun.PhotonNetwork.NetworkClientState;
-                switch (st)
+                switch (Photon.Pun.PhotonNetwork.NetworkClientState)
                 {
                     case Photon.Realtime.ClientState.ConnectingToGameServer:
                     case Photon.Realtime.ClientState.ConnectedToGameServer:
@@ -224,7 +223,7 @@ namespace TorriFen
             if (Time.unscaledTime < settleUntil) return false;     // take nothing off the previous room
 
             bool privateLobby = false;
-            if (connected)
+            if (photonInRoom)
             {
                 var r = Photon.Pun.PhotonNetwork.CurrentRoom;
                 if (r == null) return false;
@@ -239,11 +238,11 @@ namespace TorriFen
 
             // When both Photon and NetworkSystem report a room, Photon must see a modded or hidden
             // room and the session must be flagged private or modded.
-            if (connected && n != null && physical)
+            if (photonInRoom && n != null && netInRoom)
                 return privateLobby && privateFlag;
             // With only Photon in a room, an unknown private flag does not lock. Only an explicit
             // false without a modded mode does.
-            if (connected)
+            if (photonInRoom)
                 return privateLobby && (sessionPrivate != false || IsModded(mode ?? G.GameMode));
             // With only NetworkSystem in a room, the private flag must be readable at all. An
             // unknown value locks.
@@ -445,8 +444,8 @@ namespace TorriFen
             prevDash = dash;
 
             // grapple hook from the face button
-            bool grip = S.MoveGrapple.Value && GrappleHeld;
-            if (grip && !grappling)
+            bool held = S.MoveGrapple.Value && GrappleHeld;
+            if (held && !grappling)
             {
                 var from = G.Hand(GrappleLeft);
                 RaycastHit hit;
@@ -460,7 +459,7 @@ namespace TorriFen
                 }
             }
             // The hook point stays fixed until the button is released.
-            if (!grip) grappling = false;
+            if (!held) grappling = false;
             DrawGrapple();
         }
 
