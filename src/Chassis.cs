@@ -335,16 +335,16 @@ namespace TorriFen
             }
 
             // Inner lip: wall around the content hole, from the front face back to the panel.
-            var holeStrip = new int[N]; var holeFront = new int[N];
+            var lipFront = new int[N]; var lipBack = new int[N];
             for (int i = 0; i < N; i++)
             {
                 var gr = -Grad(hole, holeLoop[i]);
                 // The lip runs from the front plane back to z = 1.5, just behind the panel plane.
                 // Its normals point into the hole.
-                holeStrip[i] = mb.Add(new Vector3(holeLoop[i].x, holeLoop[i].y, zf), new Vector3(gr.x, gr.y, 0), new Vector2(i * 8f / N, 0));
-                holeFront[i] = mb.Add(new Vector3(holeLoop[i].x, holeLoop[i].y, 1.5f), new Vector3(gr.x, gr.y, 0), new Vector2(i * 8f / N, 0.1f));
+                lipFront[i] = mb.Add(new Vector3(holeLoop[i].x, holeLoop[i].y, zf), new Vector3(gr.x, gr.y, 0), new Vector2(i * 8f / N, 0));
+                lipBack[i] = mb.Add(new Vector3(holeLoop[i].x, holeLoop[i].y, 1.5f), new Vector3(gr.x, gr.y, 0), new Vector2(i * 8f / N, 0.1f));
             }
-            mb.Strip(holeStrip, holeFront, 0);
+            mb.Strip(lipFront, lipBack, 0);
 
             // Closed variants seal the back of the body.
             if (!hollow)
@@ -466,25 +466,25 @@ namespace TorriFen
             // The glass-like materials (4 and 7) glow more than the rest: 0.22, against 0.16 for 5
             // and 0.12 otherwise.
             float emis = d.Mat == 4 || d.Mat == 7 ? 0.22f : d.Mat == 5 ? 0.16f : 0.12f;
-            Texture2D ph = null, eh = null;
+            Texture2D tex = null, emisTex = null;
             Color eColor = baseC * emis;
             // These branches must pick the same texture kind as TexKind. Otherwise Request would
             // prepare different pixels from the ones used here.
             if (d.Mat == 3 || d.Pat == 4)
             {
-                ph = RockTex(d, out eh); eColor = d.Glow * 2.6f;
+                tex = RockTex(d, out emisTex); eColor = d.Glow * 2.6f;
             }
             else if (d.Pat != 0 && d.Pat != 5 && d.Pat != 6)
             {
-                ph = PatternTex(d, out eh);
+                tex = PatternTex(d, out emisTex);
                 // Only the grid, star and sparkle patterns produce an emission map. Stars glow
                 // white, the others glow in colour B.
-                if (eh != null) eColor = d.Pat == 3 ? Color.white * 1.2f : d.B * 1.8f; // grid/sparkle wear their second colour as light
+                if (emisTex != null) eColor = d.Pat == 3 ? Color.white * 1.2f : d.B * 1.8f; // grid/sparkle wear their second colour as light
             }
             // When the texture carries all the colour and there is no emission map, the base is
             // white so the texture is not tinted twice.
-            if (ph != null && d.Mat != 3 && eh == null) { baseC = Color.white; eColor = Color.white * emis * 0.6f; }
-            var front = Lit(ph != null && d.Mat != 3 ? Color.white : baseC, metal, smooth, ph, eh, eColor);
+            if (tex != null && d.Mat != 3 && emisTex == null) { baseC = Color.white; eColor = Color.white * emis * 0.6f; }
+            var front = Lit(tex != null && d.Mat != 3 ? Color.white : baseC, metal, smooth, tex, emisTex, eColor);
             // Stone has its colour baked into the texture, so its base tint is forced to white.
             if (d.Mat == 3 && front.HasProperty("_BaseColor")) front.SetColor("_BaseColor", Color.white);
             // The glass pattern (6) gives the back its own untextured material in colour B. Every
@@ -697,8 +697,8 @@ namespace TorriFen
             var i = new Vector2(Mathf.Floor(x.x), Mathf.Floor(x.y));
             // Smoothstep weights remove creases at the cell boundaries.
             var f = x - i; f = new Vector2(f.x * f.x * (3 - 2 * f.x), f.y * f.y * (3 - 2 * f.y));
-            float a = Hash(i), b = Hash(i + Vector2.right), c = Hash(i + Vector2.up), dd = Hash(i + Vector2.one);
-            return Mathf.Lerp(Mathf.Lerp(a, b, f.x), Mathf.Lerp(c, dd, f.x), f.y);
+            float a = Hash(i), b = Hash(i + Vector2.right), c = Hash(i + Vector2.up), d = Hash(i + Vector2.one);
+            return Mathf.Lerp(Mathf.Lerp(a, b, f.x), Mathf.Lerp(c, d, f.x), f.y);
         }
 
         static float Fbm(Vector2 p)
@@ -715,20 +715,20 @@ namespace TorriFen
         {
             var i = new Vector2(Mathf.Floor(x.x), Mathf.Floor(x.y));
             var f = x - i;
-            Vector2 o1 = Vector2.zero, o3 = Vector2.zero; float f1 = 8f;
+            Vector2 o1 = Vector2.zero, nearCell = Vector2.zero; float f1 = 8f;
             for (int j = -1; j <= 1; j++) for (int k = -1; k <= 1; k++)
             {
                 var nb = new Vector2(k, j);
                 var po = new Vector2(Hash(i + nb + new Vector2(seed * 17, 3)), Hash(i + nb + new Vector2(7, seed * 31)));
-                // The first pass finds the nearest feature point in the 3×3 neighbourhood. o3
+                // The first pass finds the nearest feature point in the 3×3 neighbourhood. nearCell
                 // keeps its cell.
                 var d = nb + po - f; float sd = Vector2.Dot(d, d);
-                if (sd < f1) { f1 = sd; o1 = d; o3 = nb; }
+                if (sd < f1) { f1 = sd; o1 = d; nearCell = nb; }
             }
             float f2 = 8f;
             for (int j = -2; j <= 2; j++) for (int k = -2; k <= 2; k++)
             {
-                var nb = o3 + new Vector2(k, j);
+                var nb = nearCell + new Vector2(k, j);
                 var po = new Vector2(Hash(i + nb + new Vector2(seed * 17, 3)), Hash(i + nb + new Vector2(7, seed * 31)));
                 var d = nb + po - f;
                 // The second pass measures the distance to the perpendicular bisector between the

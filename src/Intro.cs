@@ -55,7 +55,7 @@ public class Intro {
         UiKit.Place((RectTransform)root.transform, 0, 0, W, H);
         group = root.AddComponent<CanvasGroup>();
 
-        MountainArt.Resolve(t, out int region, out Mood m);
+        MountainArt.Resolve(t, out int scene, out Mood m);
         starAmount = m.Stars;
         var sky = UiKit.Img(root.transform, "sky", 0, 0, W, H, Gfx.Box((int)W, (int)H, t.Radius, Mood.C(m.Top), Mood.C(m.Hor), t.BorderW, t.Border), Color.white);
         var skyMask = sky.gameObject.AddComponent<Mask>(); skyMask.showMaskGraphic = true;
@@ -73,7 +73,7 @@ public class Intro {
         glow = glowImg.rectTransform;
 
         // Skyline textures, far to near; each layer slides from its own depth.
-        var mountains = MountainArt.Build(t, m, region);
+        var mountains = MountainArt.Build(t, m, scene);
         for (int i = 0; i < mountains.Layers.Length; i++) {
             var g = new GameObject("layer" + i, typeof(RectTransform));
             g.transform.SetParent(sky.transform, false);
@@ -210,12 +210,12 @@ public class Intro {
         nameRt.localScale = new Vector3(push, push, 1);
 
         // Accent rule grows in; the version rides up and fades in with it.
-        float ity = calm ? Smooth(0.4f, 0.9f, e) : Smooth(2.15f, 2.6f, e);
+        float reveal = calm ? Smooth(0.4f, 0.9f, e) : Smooth(2.15f, 2.6f, e);
         // In normal mode the rule starts growing at 2.0 s, ahead of the version fade at 2.15 s; in
         // calm mode both follow the same curve.
-        line.localScale = new Vector3(Ease(calm ? ity : (e - 2.0f) / 0.45f), 1, 1);
-        ver.alpha = ity;
-        verRt.anchoredPosition = new Vector2(verRt.anchoredPosition.x, -(verY + 9) - (1 - ity) * 14);
+        line.localScale = new Vector3(Ease(calm ? reveal : (e - 2.0f) / 0.45f), 1, 1);
+        ver.alpha = reveal;
+        verRt.anchoredPosition = new Vector2(verRt.anchoredPosition.x, -(verY + 9) - (1 - reveal) * 14);
         // chimed keeps this a one-shot, and it never plays in calm mode.
         if (!calm && !chimed && e > 2.15f) { chimed = true; Chime(); }
 

@@ -466,16 +466,16 @@ namespace TorriFen
             }
         }
 
-        private static float[] Ridge(float seed, float bas, float amp, float freq, bool r = false)
+        private static float[] Ridge(float seed, float bas, float amp, float freq, bool ridged = false)
         {
             var h = new float[SW];
             for (int x = 0; x < SW; x++)
             {
                 // u runs 0..1 across the 360 columns, so freq counts noise cells per screen width.
-                float u = x / 360f;
+                float u = x / (float)SW;
                 // bas and amp are fractions of the 230 px height, e.g. bas .30 and amp .10 give
                 // ridges of about 69 to 92 px.
-                h[x] = 230f * (bas + amp * (r ? Ridged(u * freq, seed) : Fbm(u * freq, seed)));
+                h[x] = SH * (bas + amp * (ridged ? Ridged(u * freq, seed) : Fbm(u * freq, seed)));
             }
             return h;
         }
@@ -505,7 +505,7 @@ namespace TorriFen
                     var fuji = new float[SW];
                     for (int x = 0; x < SW; x++)
                     {
-                        float u = (x + .5f) / 360f;
+                        float u = (x + .5f) / SW;
                         float d = Mathf.Abs(u - .5f);
                         // Half-width of the flat summit crater, as a fraction of screen width.
                         const float sum = .052f;
@@ -514,12 +514,12 @@ namespace TorriFen
                         if (d < sum + .004f)
                             y += .004f * (Fbm(u * 40f, 3) - .5f)
                                  - .006f * Mathf.Exp(-Mathf.Pow((u - .488f) / .006f, 2));
-                        fuji[x] = 230f * y;
+                        fuji[x] = SH * y;
                     }
                     var fb = Blur(fuji, 2);
                     for (int x = 0; x < SW; x++)
-                        fuji[x] = fb[x] + .92f * (Fbm(x / 360f * 30f, 9) - .5f)
-                                       * Mathf.Pow(1f - Mathf.Abs(x / 360f - .5f) * 2f, 2);
+                        fuji[x] = fb[x] + .92f * (Fbm(x / (float)SW * 30f, 9) - .5f)
+                                       * Mathf.Pow(1f - Mathf.Abs(x / (float)SW - .5f) * 2f, 2);
                     // Peak and Cx are taken after the blur so the radial snow and shading in
                     // Render centre on the real summit.
                     L.Add(new Layer { H = fuji, D = .50f, Hero = "fuji", Cx = 180f, Peak = Max(fuji) });
@@ -549,7 +549,7 @@ namespace TorriFen
                     var m = new float[SW];
                     for (int x = 0; x < SW; x++)
                     {
-                        float u = (x + .5f) / 360f, y;
+                        float u = (x + .5f) / SW, y;
                         // The peak sits at u = .555; the left face is short and steep, and the
                         // right face is longer with a shoulder bump at ln = .42.
                         if (u < .555f)
@@ -565,7 +565,7 @@ namespace TorriFen
                                 + .11f * Mathf.Exp(-Mathf.Pow((ln - .42f) / .12f, 2));
                         }
                         y += .035f * (Ridged(u * 7, 22, 6) - .5f);
-                        m[x] = 230f * y;
+                        m[x] = SH * y;
                     }
                     // Cx 199.8 is .555 of 360, the peak column.
                     L.Add(new Layer { H = Blur(m, 1), D = .50f, Hero = "matter", Cx = 199.8f });
@@ -582,8 +582,8 @@ namespace TorriFen
                     var far = new float[SW];
                     for (int x = 0; x < SW; x++)
                     {
-                        float u = x / 360f;
-                        far[x] = 230f * (.20f + .12f * SS(.05f, .07f, u) * (1f - SS(.30f, .32f, u))
+                        float u = x / (float)SW;
+                        far[x] = SH * (.20f + .12f * SS(.05f, .07f, u) * (1f - SS(.30f, .32f, u))
                                  + .09f * SS(.62f, .64f, u) * (1f - SS(.95f, .97f, u))
                                  + .015f * Fbm(u * 12f, 31));
                     }
@@ -591,8 +591,8 @@ namespace TorriFen
                     var mid = new float[SW];
                     for (int x = 0; x < SW; x++)
                     {
-                        float u = x / 360f;
-                        mid[x] = 230f * (.10f + Mathf.Max(Butte(u, .120f, .330f, .34f),
+                        float u = x / (float)SW;
+                        mid[x] = SH * (.10f + Mathf.Max(Butte(u, .120f, .330f, .34f),
                                  Mathf.Max(Butte(u, .580f, .700f, .42f), Butte(u, .440f, .470f, .26f)))
                                  + .006f * (Fbm(u * 50f, 33) - .5f));
                     }
@@ -642,7 +642,7 @@ namespace TorriFen
                         // above it at y = 11.5.
                         for (int i = 0; i < SW; i++) h[i] = 9.2f;
                         var win = new List<Bld>();
-                        Buildings(h, rng, 230f * d[1], 230f * d[2], (int)d[3], (int)d[4], win);
+                        Buildings(h, rng, SH * d[1], SH * d[2], (int)d[3], (int)d[4], win);
                         L.Add(new Layer { H = h, D = d[0], City = win });
                     }
                     break;
@@ -677,7 +677,7 @@ namespace TorriFen
             float fogk = (1 - d) * .55f + .12f;
             // Double-blurred heights give smooth slope values, so light and shade change over wide
             // faces and not per column.
-            var dt = Blur(Blur(h, 7), 7);
+            var blurred = Blur(Blur(h, 7), 7);
             bool nightLit = style > 0 && layer.City == null;
             bool shaded = style == 2;
             Vector3 dark = Vector3.zero;
@@ -687,7 +687,7 @@ namespace TorriFen
                 float top = h[x];
                 // Central difference of the smoothed height; x is clamped to 0..359 so the ends
                 // stay in range.
-                float r = (dt[Mathf.Min(359, x + 1)] - dt[Mathf.Max(0, x - 1)]) * .5f;
+                float r = (blurred[Mathf.Min(SW - 1, x + 1)] - blurred[Mathf.Max(0, x - 1)]) * .5f;
                 // Slope above 0.5 means the height rises to the right. Far layers (small d) get
                 // less contrast.
                 float s = .5f + .5f * (float)Math.Tanh(r * 1.6f) * (.35f + .65f * d);
@@ -752,7 +752,7 @@ namespace TorriFen
                         {
                             // Snow line lies at about 120-147 px, rising and falling across the
                             // screen.
-                            float gl = 230f * (.52f + .12f * Fbm(x / 360f * 5, 77));
+                            float gl = SH * (.52f + .12f * Fbm(x / (float)SW * 5, 77));
                             float ns = Noise(x * .16f, y * .04f);
                             sw = Cl((y - gl) / 3f + (ns - .5f) * 1.6f + (s - .5f) * .8f);
                             // Snow weight .25 gives 0.55 strength, so distant alpine layers get
@@ -780,16 +780,16 @@ namespace TorriFen
                             float w = b.X1 - b.X0;
                             float edge = b.Setback > 0 && (x < b.X0 + w * .2f || x >= b.X1 - w * .2f) ? b.Setback : 0;
                             float lvl = b.Top - edge;
-                            int col_ = (int)(x - b.X0 - 1);
+                            int bcol = (int)(x - b.X0 - 1);
                             float dep = y - 11.5f;
                             if (y > lvl - 3 || dep < 0) break;
                             // Columns come in sets of 3 (2 window, 1 wall) and rows in sets of 4
                             // (2 window, 2 wall).
-                            if (col_ % 3 != 2 && (int)Mathf.Floor(dep) % 4 < 2)
+                            if (bcol % 3 != 2 && (int)Mathf.Floor(dep) % 4 < 2)
                             {
                                 // The large primes mix column and row cells so each window's lit
                                 // state is set and stays the same between renders.
-                                float hh = Hash((int)Mathf.Floor(b.Seed) + (col_ / 3) * 7919 +
+                                float hh = Hash((int)Mathf.Floor(b.Seed) + (bcol / 3) * 7919 +
                                                 (int)Mathf.Floor(dep / 4f) * 104729);
                                 // Near layers have more lit windows: up to 16% at d = 1 and 8% at
                                 // d = 0.
