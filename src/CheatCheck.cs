@@ -457,7 +457,7 @@ namespace TorriFen
         }
 
         public static IEnumerable<FlagInfo> Flags(int actor)
-            => states.TryGetValue(actor, out var s) ? (IEnumerable<FlagInfo>)s.Flags.Values : Enumerable.Empty<FlagInfo>();
+            => states.TryGetValue(actor, out var s) ? s.Flags.Values : Enumerable.Empty<FlagInfo>();
 
         // Cheat confidence, shown as Possible cheat or Cheat detected
         public static string Level(FlagInfo f) => f.Sure ? "detected" : "possible";

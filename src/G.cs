@@ -211,11 +211,11 @@ public static class G
 
     private static string Format(DateTime d)
     {
-        var una = DateTime.UtcNow - d;
+        var age = DateTime.UtcNow - d;
         // For 800 days this gives 2 years and (800 - 730.5) / 30.44 = 2 months, shown as "(2y
         // 2m)". Under a year, only months are shown.
-        int years = (int)(una.TotalDays / 365.25);
-        int months = (int)((una.TotalDays % 365.25) / 30.44);
+        int years = (int)(age.TotalDays / 365.25);
+        int months = (int)((age.TotalDays % 365.25) / 30.44);
         return $"{d:MMM d, yyyy}  ({(years > 0 ? years + "y " : "") + months}m)";
     }
 

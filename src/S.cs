@@ -58,14 +58,14 @@ namespace TorriFen
         public static ConfigEntry<string> Favorites, History, Outfits;
 
         /// <summary>
-        /// Holds the ConfigFile the entries were bound to. It is set inside Bind2, so it is also
-        /// null until Bind has been called.
+        /// Holds the ConfigFile the entries were bound to. It is set inside BindLookAndTools, so it is
+        /// also null until Bind has been called.
         /// </summary>
         public static ConfigFile File;
 
         /// <summary>
-        /// Binds every entry to the given file, then chains into Bind2 and Bind3. BepInEx looks
-        /// each entry up by section and key, so a value already saved in the file wins over the
+        /// Binds every entry to the given file, then chains into BindLookAndTools and BindExtras.
+        /// BepInEx looks each entry up by section and key, so a value already saved in the file wins over the
         /// default given here. Renaming a section or key makes the old saved value unreachable, and
         /// the default comes back.
         /// </summary>
@@ -204,9 +204,9 @@ namespace TorriFen
             History = c.Bind("Room", "History", "", "");
             Outfits = c.Bind("Outfits", "Slots", "||", "");
 
-            // Bind2 binds the second group of entries and sets File. It then calls Bind3, so one
-            // call to Bind covers all three groups.
-            Bind2(c);
+            // BindLookAndTools binds the second group of entries and sets File. It then calls
+            // BindExtras, so one call to Bind covers all three groups.
+            BindLookAndTools(c);
         }
 
         /// <summary>
@@ -303,9 +303,9 @@ namespace TorriFen
         /// <summary>
         /// Sets File first, so that every entry bound from here on belongs to the same ConfigFile
         /// that Bind received. Adds the Look, HUD, Alerts and Tools entries, then continues into
-        /// Bind3.
+        /// BindExtras.
         /// </summary>
-        static void Bind2(ConfigFile c)
+        static void BindLookAndTools(ConfigFile c)
         {
             File = c;
             OpenAnim = c.Bind("Look", "OpenAnimation", 0, "");
@@ -357,7 +357,7 @@ namespace TorriFen
             Wishlist = c.Bind("Tools", "Wishlist", "", "");
             PlayDate = c.Bind("Tools", "PlaytimeDate", "", "");
             PlaySeconds = c.Bind("Tools", "PlaytimeSeconds", 0f, "");
-            Bind3(c);
+            BindExtras(c);
         }
 
         /// <summary>
@@ -365,7 +365,7 @@ namespace TorriFen
         /// effect mods, trainer, comfort and social. It adds more keys to the Look and Modes
         /// sections, which must not reuse any key already bound there.
         /// </summary>
-        static void Bind3(ConfigFile c)
+        static void BindExtras(ConfigFile c)
         {
             Splash = c.Bind("Pizzazz", "SplashOnOpen", true, "");
             Parallax = c.Bind("Pizzazz", "Parallax", false, "");
