@@ -82,8 +82,8 @@ namespace TorriFen
                 if(Unlocked.Contains(a.Id)) continue;
                 // A check that throws counts as not met, so one failing achievement cannot stop
                 // the rest of the loop.
-                bool x; try{ x=a.Check(); }catch{ x=false; }
-                if(!x) continue;
+                bool met; try{ met=a.Check(); }catch{ met=false; }
+                if(!met) continue;
                 Unlocked.Add(a.Id);
                 // Saved right after each unlock as a semicolon-joined list, the same format the
                 // Unlocked getter splits back.

@@ -260,14 +260,14 @@ public class Nametags : MonoBehaviour
         var th = Themes.Current;
         float k = S.TagSize.Value * S.TextScale.Value;
         bool badges = Badges;
-        int atag = NameMode;
+        int nameMode = NameMode;
         bool lava = S.TagLava.Value && p.Tagged;
         t.LavaOn = lava;
-        string sig = $"{S.TagPreset.Value}|{FontName}|{S.Preset.Value}|{S.Palette.Value}|{lava}";
+        string styleSig = $"{S.TagPreset.Value}|{FontName}|{S.Preset.Value}|{S.Palette.Value}|{lava}";
         // The style signature covers every setting that can change font, palette or lava state; a
         // change clears TextSig so the layout below is re-measured with the new font, since
         // preferred sizes depend on it.
-        if (t.StyleSig != sig) { t.StyleSig = sig; t.TextSig = ""; ApplyTextStyle(t, tt, lava); }   // fonts swap → re-style and re-measure
+        if (t.StyleSig != styleSig) { t.StyleSig = styleSig; t.TextSig = ""; ApplyTextStyle(t, tt, lava); }   // fonts swap → re-style and re-measure
 
         // ---- info row: colored segments, separated by dividers ----
         parts.Clear();
@@ -308,9 +308,9 @@ public class Nametags : MonoBehaviour
         bool showIcon = S.TagIcons.Value;
         // Layout only reruns when something visible changes; any new input that affects text,
         // colour or size must be added here or the tag keeps its stale look.
-        string sig2 = $"{name}|{info}|{k}|{atag}|{badges}|{showIcon}|{p.Col}|{p.Platform}|{S.IconSize.Value}|{p.Speaking}|{S.TagSpeaking.Value}|{S.HideTags.Value}|{Icons.Version}|{noteTag}|{S.ReduceMotion.Value}";
-        if (sig2 == t.TextSig) return;
-        t.TextSig = sig2;
+        string textSig = $"{name}|{info}|{k}|{nameMode}|{badges}|{showIcon}|{p.Col}|{p.Platform}|{S.IconSize.Value}|{p.Speaking}|{S.TagSpeaking.Value}|{S.HideTags.Value}|{Icons.Version}|{noteTag}|{S.ReduceMotion.Value}";
+        if (textSig == t.TextSig) return;
+        t.TextSig = textSig;
 
         t.Name.text = name;
         t.Name.fontSize = 40f * k;
@@ -325,8 +325,8 @@ public class Nametags : MonoBehaviour
         {
             // Vertex gradient is on only for modes 1 and 3; mode 3 gets its colours each frame in
             // Draw.
-            t.Name.enableVertexGradient = atag == 1 || atag == 3;
-            switch (atag)
+            t.Name.enableVertexGradient = nameMode == 1 || nameMode == 3;
+            switch (nameMode)
             {
                 case 0: t.Name.color = p.Col; break;                       // their color
                 case 1: t.Name.color = Color.white;                         // fixed theme gradient
@@ -345,14 +345,14 @@ public class Nametags : MonoBehaviour
         t.Info.gameObject.SetActive(hasInfo);
 
         // ---- sizing ----
-        float padX = 16f * k, padY = 10f * k;
+        float dotSz = 16f * k, nameGap = 10f * k;
         float iconSz = showIcon ? 34f * k * S.IconSize.Value : 0f;
-        float gS = showIcon ? 8f * k : 0f;                               // icon ⇄ dot gap
+        float iconGap = showIcon ? 8f * k : 0f;                          // icon ⇄ dot gap
         var nm = t.Name.GetPreferredValues(t.Name.text);
         var inf = hasInfo ? t.Info.GetPreferredValues(t.Info.text) : Vector2.zero;
         bool round = tt.Bg == TagBg.Bubble;
         float pX = (round ? 30f : 22f) * k, pY = (round ? 14f : 10f) * k;  // Bubble: wider + rounder
-        float lead = iconSz + gS + padX + padY;          // icon ... dot ... gap ... name
+        float lead = iconSz + iconGap + dotSz + nameGap; // icon ... dot ... gap ... name
         // Width fits the wider of the name row and the info row, plus side padding; e.g. name 200,
         // lead 50, info 180, pX 22 gives 294.
         float w = Mathf.Max(nm.x + lead, inf.x) + pX * 2f;
@@ -376,8 +376,8 @@ public class Nametags : MonoBehaviour
         }
 
         // ---- dot ----
-        t.DotRt.sizeDelta = new Vector2(padX, padX);
-        t.DotRt.anchoredPosition = new Vector2(left + iconSz + gS + padX / 2f, row1Y);     // right before the name
+        t.DotRt.sizeDelta = new Vector2(dotSz, dotSz);
+        t.DotRt.anchoredPosition = new Vector2(left + iconSz + iconGap + dotSz / 2f, row1Y);     // right before the name
         t.Dot.color = S.TagSpeaking.Value && p.Speaking ? new Color(0.35f, 1f, 0.55f) : p.Col;
 
         // ---- texts ----

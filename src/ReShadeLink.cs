@@ -360,7 +360,7 @@ namespace TorriFen
                 // last one.
                 useB = !useB;
                 WritePreset(useB, want);
-                byte key = useB ? (byte)0x83 : (byte)0x82;
+                byte key = useB ? SlotB : SlotA;
                 heldKey = key;
                 keybd_event(key, 0, 0, UIntPtr.Zero);
                 keyUpAt = Time.unscaledTime + 0.06f;
