@@ -43,7 +43,7 @@ namespace TorriFen {
             root.transform.localScale = Vector3.one * (0.001f);   // 1 px = 1 mm
 
             // Beam width tracks the panel scale, e.g. Scale 1 gives 324 units, which is 0.324 m.
-            float w = 360f * S.Scale.Value * 0.9f;
+            float w = ElvomexMenu.W * S.Scale.Value * 0.9f;
             beamRt.sizeDelta = new Vector2(w, len * 1000f * amount);
             Color holo = Themes.HoloColor;
             float flick = (S.HoloFlicker.Value && !S.ReduceMotion.Value)
@@ -62,15 +62,15 @@ namespace TorriFen {
             c.renderMode = RenderMode.WorldSpace; c.sortingOrder = 480;
             ((RectTransform)root.transform).sizeDelta = new Vector2(10f, 10f);
 
-            GameObject bg = new GameObject("beam", typeof(RectTransform));
-            bg.transform.SetParent(root.transform, false);
-            beamRt = (RectTransform)bg.transform;
+            GameObject beamGo = new GameObject("beam", typeof(RectTransform));
+            beamGo.transform.SetParent(root.transform, false);
+            beamRt = (RectTransform)beamGo.transform;
             beamRt.anchorMin = beamRt.anchorMax = new Vector2(0.5f, 0.5f);
             // Pivot at the bottom, so the beam grows from the emitter towards the panel as amount
             // goes from 0 to 1.
             beamRt.pivot = new Vector2(0.5f, 0f);
             beamRt.anchoredPosition = Vector2.zero;
-            beam = bg.AddComponent<Image>();
+            beam = beamGo.AddComponent<Image>();
             beam.sprite = GfxExtra.BeamFade;
             beam.raycastTarget = false;
 
@@ -128,11 +128,11 @@ namespace TorriFen {
             bool visible = S.HudOn.Value && cam != null && G.Ready && !Trainer.Focus;
             if (!visible) { if (go) go.SetActive(false); return; }
             Theme th = Themes.Current;
-            string oldSig = S.HudStyle.Value + "|" + S.HudGraph.Value + "|" + S.Preset.Value + "|" +
+            string sigNow = S.HudStyle.Value + "|" + S.HudGraph.Value + "|" + S.Preset.Value + "|" +
                 S.Palette.Value + "|" + S.MenuFont.Value + "|" + S.HideUi.Value;
             // The HUD is rebuilt only when a setting that changes its structure or look changes.
             // Text and position are updated on every frame.
-            if (go == null || oldSig != sig) { sig = oldSig; Make(); }
+            if (go == null || sigNow != sig) { sig = sigNow; Make(); }
             go.SetActive(true);
             Transform t = cam.transform;
             // anchored to a corner by the setting
@@ -149,7 +149,7 @@ namespace TorriFen {
             nextText = Time.unscaledTime + 0.25f;
             int style = S.HudStyle.Value;
             bool stack = style == 5;
-            string J = stack ? "\n" : "   ";
+            string sep = stack ? "\n" : "   ";
             var parts = new System.Collections.Generic.List<string> {
                 "<color=#" + C(th.AccB) + "><b>ELVOMEX</b></color>"
             };
@@ -169,7 +169,7 @@ namespace TorriFen {
             if (Tracker.TimerEnd > 0f) meta.Add("Timer " + Tracker.TimerLeft);
             if (Tracker.SwRunning) meta.Add("SW " + Tracker.Fmt(Tracker.Stopwatch));
 
-            string line = string.Join(J, parts);
+            string line = string.Join(sep, parts);
             if (meta.Count > 0)
                 line += (stack ? "\n" : "\n<size=80%>") + "<color=#FFFFFFBB>" +
                         string.Join(stack ? "\n" : "   ", meta) + "</color>" + (stack ? "" : "</size>");
@@ -244,9 +244,9 @@ namespace TorriFen {
 
             graph = null;
             if (S.HudGraph.Value) {
-                GameObject go2 = new GameObject("graph", typeof(RectTransform));
-                go2.transform.SetParent(go.transform, false);
-                graph = (RectTransform)go2.transform;
+                GameObject graphGo = new GameObject("graph", typeof(RectTransform));
+                graphGo.transform.SetParent(go.transform, false);
+                graph = (RectTransform)graphGo.transform;
                 // One 4-unit column per history sample, with each bar centred at i*4+2.
                 graph.sizeDelta = new Vector2(history.Length * 4, 32);
                 for (int i = 0; i < history.Length; i++) {

@@ -38,7 +38,7 @@ namespace TorriFen
             if (Texture != null) { Texture.Release(); Destroy(Texture); }
             // Height keeps the panel's 360 by 430 aspect, so a width of 260 gives a 310-pixel-tall
             // texture.
-            int h = Mathf.RoundToInt(width * 430f / 360f);
+            int h = Mathf.RoundToInt(width * (float)ElvomexMenu.H / ElvomexMenu.W);
             Texture = new RenderTexture(width, h, 16, RenderTextureFormat.ARGB32);
             Texture.name = "ElvomexGlassRT";
             Texture.filterMode = FilterMode.Bilinear;
@@ -172,12 +172,12 @@ namespace TorriFen
                     var data = req.GetData<byte>(0);
                     int n = data.Length / 4;
                     if (n == 0) return;
-                    float r2 = 0, g = 0, b2 = 0;
+                    float sumR = 0, sumG = 0, sumB = 0;
                     for (int i = 0; i < n; i++)
                     {
-                        r2 += data[i * 4]; g += data[i * 4 + 1]; b2 += data[i * 4 + 2];
+                        sumR += data[i * 4]; sumG += data[i * 4 + 1]; sumB += data[i * 4 + 2];
                     }
-                    Avg = new Color(r2 / n / 255f, g / n / 255f, b2 / n / 255f);
+                    Avg = new Color(sumR / n / 255f, sumG / n / 255f, sumB / n / 255f);
                     // Rec. 709 luma weights; a mid-grey average of 0.5 in every channel gives Lum
                     // 0.5.
                     Lum = 0.2126f * Avg.r + 0.7152f * Avg.g + 0.0722f * Avg.b;

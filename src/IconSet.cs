@@ -37,10 +37,10 @@ public static class IconSet
         // Each edge's normal points to the right of its direction. With counterclockwise vertices
         // it points outward, so inside is negative. Reversing the vertex order turns the triangle
         // inside out.
-        float gp(Vector2 u, Vector2 v) { var d = v - u; var n = new Vector2(d.y, -d.x).normalized; return Vector2.Dot(p - u, n); }
+        float edge(Vector2 u, Vector2 v) { var d = v - u; var n = new Vector2(d.y, -d.x).normalized; return Vector2.Dot(p - u, n); }
         // This is the largest of the three half-plane distances. Its sign is exact, but outside
         // the corners it is less than the true distance.
-        return Mathf.Max(gp(a, b), Mathf.Max(gp(b, c), gp(c, a)));
+        return Mathf.Max(edge(a, b), Mathf.Max(edge(b, c), edge(c, a)));
     }
     static float Star(Vector2 p, float cx, float cy, float r, int n, float inner)
     {
@@ -121,24 +121,24 @@ public static class IconSet
         string key = "anim" + kind;
         if (tex.TryGetValue(key, out var cached) && cached) return cached;
         // Repeat wrapping lets callers tile and scroll the texture.
-        const int S = 128; var t = new Texture2D(S, S, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Repeat, filterMode = FilterMode.Bilinear };
-        var px = new Color32[S * S];
+        const int Size = 128; var t = new Texture2D(Size, Size, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Repeat, filterMode = FilterMode.Bilinear };
+        var px = new Color32[Size * Size];
         // The seed depends only on kind, so each tile comes out the same on every build.
         var rnd = new System.Random(kind * 31 + 5);
         // Kinds that do not scatter points get zero points, so the default branch leaves alpha at
         // 0.
         int n = kind == 2 ? 40 : kind == 4 ? 18 : kind == 5 ? 10 : 0;
         var pts = new List<Vector3>();
-        for (int i = 0; i < n; i++) pts.Add(new Vector3((float)rnd.NextDouble() * S, (float)rnd.NextDouble() * S, (float)rnd.NextDouble()));
-        for (int y = 0; y < S; y++)
-            for (int x = 0; x < S; x++)
+        for (int i = 0; i < n; i++) pts.Add(new Vector3((float)rnd.NextDouble() * Size, (float)rnd.NextDouble() * Size, (float)rnd.NextDouble()));
+        for (int y = 0; y < Size; y++)
+            for (int x = 0; x < Size; x++)
         {
             float a = 0f;
             switch (kind)
             {
                 case 0: case 1: a = 0f; break; // preset / none
                 case 3: // aurora
-                    float wv = x / (float)S * Mathf.PI * 2; float v = y / (float)S;
+                    float wv = x / (float)Size * Mathf.PI * 2; float v = y / (float)Size;
                     float band = Mathf.Sin(wv + Mathf.Sin(wv * 2) * 0.6f) * 0.12f + 0.5f;
                     // There are two Gaussian bands. The second sits 0.25 below the first and is
                     // narrower and dimmer. Both follow a sine wave that repeats across the tile
@@ -154,7 +154,7 @@ public static class IconSet
                         float dx = Mathf.Abs(x - pt.x); float dy = Mathf.Abs(y - pt.y);
                         // Measuring distance around the wrap lets points near an edge continue on
                         // the opposite side, so the tile repeats without seams.
-                        dx = Mathf.Min(dx, S - dx); dy = Mathf.Min(dy, S - dy);
+                        dx = Mathf.Min(dx, Size - dx); dy = Mathf.Min(dy, Size - dy);
                         float d = Mathf.Sqrt(dx * dx + dy * dy);
                         // pt.z, in 0..1, scales each point's size and brightness. It spans radius
                         // 1.2 at alpha 0.4 up to radius 2.7 at alpha 1.0.
@@ -164,7 +164,7 @@ public static class IconSet
                     }
                     break;
             }
-            px[y * S + x] = new Color(1, 1, 1, Mathf.Clamp01(a));
+            px[y * Size + x] = new Color(1, 1, 1, Mathf.Clamp01(a));
         }
         t.SetPixels32(px); t.Apply();
         return tex[key] = t;
@@ -173,26 +173,26 @@ public static class IconSet
     public static Texture2D Shine { get
     {
         if (tex.TryGetValue("shine", out var t) && t) return t;
-        const int S = 128; t = new Texture2D(S, 32, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Repeat, filterMode = FilterMode.Bilinear };
-        var px = new Color32[S * 32];
-        for (int y = 0; y < 32; y++) for (int x = 0; x < S; x++)
-            { float d = ((x - y * 0.6f) - 40f) / 7f; px[y * S + x] = new Color(1, 1, 1, Mathf.Exp(-d * d) * 0.55f); }
+        const int Width = 128; t = new Texture2D(Width, 32, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Repeat, filterMode = FilterMode.Bilinear };
+        var px = new Color32[Width * 32];
+        for (int y = 0; y < 32; y++) for (int x = 0; x < Width; x++)
+            { float d = ((x - y * 0.6f) - 40f) / 7f; px[y * Width + x] = new Color(1, 1, 1, Mathf.Exp(-d * d) * 0.55f); }
         t.SetPixels32(px); t.Apply();
         return tex["shine"] = t; } }
     public static Texture2D Vignette { get
     {
         if (tex.TryGetValue("vig", out var t) && t) return t;
-        const int S = 128; t = new Texture2D(S, S, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear };
-        var px = new Color32[S * S];
-        for (int y = 0; y < S; y++) for (int x = 0; x < S; x++)
+        const int Size = 128; t = new Texture2D(Size, Size, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear };
+        var px = new Color32[Size * Size];
+        for (int y = 0; y < Size; y++) for (int x = 0; x < Size; x++)
         {
-            var q = new Vector2(x / (float)S - .5f, y / (float)S - .5f);
+            var q = new Vector2(x / (float)Size - .5f, y / (float)Size - .5f);
             // d is 0 at the centre and 1 at the edge midpoints. At the corners it reaches about
             // 1.41, where the alpha is clamped to 1.
             float d = q.magnitude * 2f;
             // Alpha stays 0 inside d = 0.35 and ramps to 1 at d = 1. For example, d = 0.675 gives
             // about 0.5^1.6 ≈ 0.33.
-            px[y * S + x] = new Color(0, 0, 0, Mathf.Clamp01(Mathf.Pow(Mathf.Max(0, d - 0.35f) / .65f, 1.6f)));
+            px[y * Size + x] = new Color(0, 0, 0, Mathf.Clamp01(Mathf.Pow(Mathf.Max(0, d - 0.35f) / .65f, 1.6f)));
         }
         t.SetPixels32(px); t.Apply();
         return tex["vig"] = t; } }
