@@ -71,8 +71,8 @@ namespace TorriFen
             try
             {
                 var t = Reflect.Type("GorillaSnapTurn");
-                Object obj = t != null ? Object.FindObjectOfType(t) : null;
-                if (obj != null) Reflect.Call(obj, t, "ChangeTurnMode", new object[] { mode, speed });
+                Object snapTurn = t != null ? Object.FindObjectOfType(t) : null;
+                if (snapTurn != null) Reflect.Call(snapTurn, t, "ChangeTurnMode", new object[] { mode, speed });
             }
             catch { }
         }

@@ -56,12 +56,12 @@ namespace TorriFen
                 // "Preset" always comes first. Get answers it with the fallback.
                 names = new List<string> { "Preset" };
 
-                var inst = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
-                try { foreach (var f in Font.GetOSInstalledFontNames()) inst.Add(f); }
+                var installed = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+                try { foreach (var f in Font.GetOSInstalledFontNames()) installed.Add(f); }
                 catch { /* rather have no picker than no launch */ }
 
                 // The wanted system fonts that are installed come first.
-                foreach (var n in Wanted) if (inst.Contains(n)) names.Add(n);
+                foreach (var n in Wanted) if (installed.Contains(n)) names.Add(n);
 
                 // Then the font assets already loaded, minus fallbacks.
                 foreach (var n in loaded.Keys)

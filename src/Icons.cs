@@ -19,8 +19,8 @@ namespace TorriFen
         static readonly string[] Platforms = { "STEAM", "QUEST", "OCULUS PC" };
         static readonly string[] Files = { "steam.png", "quest.png", "oculuspc.png" };
 
-        static readonly Sprite[] custom = new Sprite[3];
-        static readonly bool[] failed = new bool[3];
+        static readonly Sprite[] custom = new Sprite[Files.Length];
+        static readonly bool[] failed = new bool[Files.Length];
         static readonly Dictionary<string, Sprite> builtIn = new Dictionary<string, Sprite>();
 
         public static int Version { get; private set; }
@@ -153,17 +153,17 @@ namespace TorriFen
         /// <summary>A white disc with the glyph cut out of it, anti-aliased.</summary>
         static Sprite Badge(Func<Vector2, float> glyph)
         {
-            const int S = 64;
-            var px = new Color32[S * S];
-            for (int y = 0; y < S; y++)
-                for (int x = 0; x < S; x++)
+            const int Size = 64;
+            var px = new Color32[Size * Size];
+            for (int y = 0; y < Size; y++)
+                for (int x = 0; x < Size; x++)
                 {
                     var p = new Vector2(x + 0.5f, y + 0.5f);
                     float disc = Mathf.Clamp01(0.5f - Dot(p, 32, 32, 30f));
                     float cut = Mathf.Clamp01(0.5f - glyph(p));
-                    px[y * S + x] = new Color(1f, 1f, 1f, disc * (1f - cut));
+                    px[y * Size + x] = new Color(1f, 1f, 1f, disc * (1f - cut));
                 }
-            return Sprite.Create(Gfx.Tex(S, S, px, TextureWrapMode.Clamp), new Rect(0, 0, S, S), new Vector2(0.5f, 0.5f), 100f);
+            return Sprite.Create(Gfx.Tex(Size, Size, px, TextureWrapMode.Clamp), new Rect(0, 0, Size, Size), new Vector2(0.5f, 0.5f), 100f);
         }
     }
 }
